@@ -1,0 +1,18 @@
+namespace AstroMan
+{
+    /// <summary>
+    /// The main class.
+    /// </summary>
+    internal static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        private static void Main(string[] args)
+        {
+            using (Main game = new Main()) {
+                game.Run();
+            }
+        }
+    }
+}

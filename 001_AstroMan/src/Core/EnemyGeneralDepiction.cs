@@ -1,0 +1,472 @@
+namespace AstroMan
+{
+    using System;
+    using Quail2D;
+    using Microsoft.Xna.Framework;
+    using Microsoft.Xna.Framework.Graphics;
+
+    public struct Charger : IGameObject<Charger>
+    {
+        public static cSpriteSheet ChargerSheet;
+
+        private cSprite Sprite;
+        public Vector2 Location;
+        private eChargerAction fCurrentAction;
+
+        public bool FacingLeft;
+
+        private float ActionTimer;
+
+        private static float WalkSpeed = 120;
+        private static float ChargeSpeed = 400;
+        private int HitPoints;
+        private float FlashTime;
+        private int InvulnerabilityFrameCounter;
+
+        private bool Die;
+
+        private cGameObjectCollection<Charger> ParentCollection;
+        public cLayer Layer;
+        private int PrevObjectIndex;
+        private Vector2 OldLocation;
+        public Vector2 CollisionStepMovement;
+        public bool Destroy;
+        public bool Teleport;
+        public BoundingBox2D BoundingBox;
+        public BoundingBox2D CollisionBox;
+
+        public eChargerAction CurrentAction
+        {
+            get
+            {
+                return fCurrentAction;
+            }
+            set
+            {
+                ChangeCurrentAction(value);
+            }
+        }
+
+        private void Initialize()
+        {
+            CollisionBox = new BoundingBox2D(-68, -135, 72, 0);
+            Sprite.Init(ChargerSheet, 0, -75);
+            CurrentAction = eChargerAction.Walk;
+            HitPoints = 12;
+        }
+
+        private void Update()
+        {
+            InvulnerabilityFrameCounter = (InvulnerabilityFrameCounter > 0 ? InvulnerabilityFrameCounter - 1 : 0);
+            if (FlashTime > 0)
+            {
+                FlashTime -= Core.TimeElapsed;
+                if (FlashTime <= 0)
+                {
+                    FlashTime = 0;
+                    if (Die)
+                    {
+                        Main.EnemyExplode(Location + Sprite.SpriteTransform.Origin);
+                        Destroy = true;
+                        Main.DropPowerup(Location + Sprite.SpriteTransform.Origin, true);
+                    }
+                }
+                if (Die)
+                {
+                    Sprite.SpriteTransform.Rotation += 720 * (1 - FlashTime / 0.4f) * Core.TimeElapsed;
+                    Sprite.SpriteTransform.ScaleX -= 2 * Core.TimeElapsed;
+                    Sprite.SpriteTransform.ScaleY -= 2 * Core.TimeElapsed;
+                    return;
+                }
+            }
+            PlayerGeneral Player = Main.PlayerCollection.GameObjectsList[0];
+            float Movement = 0;
+            if (ActionTimer > 0)
+            {
+                ActionTimer -= Core.TimeElapsed;
+                if (ActionTimer <= 0)
+                {
+                    ActionTimer = 0;
+                    if (CurrentAction == eChargerAction.Walk)
+                    {
+                        CurrentAction = eChargerAction.Stand;
+                    }
+                    else if (CurrentAction == eChargerAction.Stand)
+                    {
+                        CurrentAction = eChargerAction.Walk;
+                    }
+                }
+            }
+            if (CurrentAction == eChargerAction.Walk || CurrentAction == eChargerAction.Charge)
+            {
+                float Speed = (CurrentAction == eChargerAction.Walk ? WalkSpeed : ChargeSpeed);
+                Movement = (FacingLeft ? -Speed : Speed) * Core.TimeElapsed;
+                
+                if (Layer.IsTileColumnSolid(this.Location.X + (FacingLeft ? CollisionBox.X1 : -CollisionBox.X1) + Movement, this.Location.Y + CollisionBox.Y1, this.Location.Y + CollisionBox.Y2) ||
+                    !Layer.IsTileRowSolid(this.Location.Y + 0.2f, this.Location.X + (FacingLeft ? CollisionBox.X1 : -CollisionBox.X1) + Movement, this.Location.X + (FacingLeft ? CollisionBox.X1 : -CollisionBox.X1) + Movement, true))
+                {
+                    FacingLeft = !FacingLeft;
+                    if (CurrentAction == eChargerAction.Walk)
+                    {
+                        Movement = -Movement;
+                    }
+                    else if (CurrentAction == eChargerAction.Charge)
+                    {
+                        Movement = 0;
+                        CurrentAction = eChargerAction.Stand;
+                    }
+                }
+            }
+            Location.X += Movement;
+            Sprite.HorzFlip = !FacingLeft;
+
+            // Don't use update; use IncrementalUpdate instead so we know when an animation ends which it's needed to do here.
+            cSpriteUpdateResult Result = Sprite.IncrementalUpdateInit();
+            do
+            {
+                Sprite.IncrementalUpdate(ref Result);
+                if (Result.AnimationSequenceEnded)
+                {
+                    AnimationSequenceEnded(Sprite.AnimationSequence);
+                }
+            } while (Result.Done == false);
+
+            Sprite.SetBoundingBox(ref BoundingBox);
+        }
+
+        private void ChangeCurrentAction(eChargerAction NewAction)
+        {
+            switch (NewAction)
+            {
+                case eChargerAction.Stand:
+                    Sprite.RunAnimation(0);
+                    ActionTimer = ((float)Core.RandomNumberGenerator.NextDouble() * 2) + 1;
+                    break;
+                case eChargerAction.Walk:
+                    Sprite.RunAnimation(1);
+                    ActionTimer = ((float)Core.RandomNumberGenerator.NextDouble() * 4) + 6;
+                    break;
+                case eChargerAction.Hit:
+                    Sprite.RunAnimation(2);
+                    ActionTimer = 0;
+                    break;
+                case eChargerAction.Charge:
+                    Sprite.RunAnimation(3);
+                    ActionTimer = 0;
+                    break;
+            }
+            fCurrentAction = NewAction;
+        }
+
+        private void AnimationSequenceEnded(int AnimationSequenceIndex)
+        {
+            switch (AnimationSequenceIndex)
+            {
+                case 2: // Hit
+                    CurrentAction = eChargerAction.Charge;
+                    break;
+            }
+        }
+
+        private void Collide<U>(ref U GameObject, int ObjectIndex) where U : struct, IGameObject<U>
+        {
+            if (Die)
+            {
+                return;
+            }
+            if (typeof(U) == typeof(PlayerBullet))
+            {
+                PlayerBullet Bullet = Main.PlayerBulletCollection.GameObjectsList[ObjectIndex];
+                if (InvulnerabilityFrameCounter == 0)
+                {
+                    if ((FacingLeft && Bullet.Direction.X < 0) || (!FacingLeft && Bullet.Direction.X > 0)
+                        || (Location.Y - Bullet.Location.Y < 53))
+                    {
+                        InvulnerabilityFrameCounter = 2;
+                        FlashTime = 0.2f;
+                        if (--HitPoints == 0)
+                        {
+                            Die = true;
+                            FlashTime *= 2;
+                            Main.SoundEffects.Play(Main.SoundEffects.EnemyDeath);
+                        }
+                        else
+                        {
+                            Main.SoundEffects.Play(Main.SoundEffects.EnemyHit);
+                        }
+                    }
+                }
+                if (CurrentAction != eChargerAction.Charge && CurrentAction != eChargerAction.Hit)
+                {
+                    CurrentAction = eChargerAction.Hit;
+                }
+            }
+        }
+
+        private void Draw()
+        {
+            Sprite.TintColor = (FlashTime > 0 ? new Color(1, 1, 1, (Die ? (float)Math.Abs(Math.Sin(FlashTime / 0.4f * Math.PI / 2 + Math.PI / 2)) : (float)Math.Abs(Math.Sin(FlashTime / 0.2f * Math.PI)) * 0.75f)) : Color.White);
+            Sprite.CustomEffect = (FlashTime > 0 ? Main.FlashEffect : null);
+            Sprite.Draw();
+        }
+
+        public int Internal_GetPrevObjectIndex()
+        {
+            return PrevObjectIndex;
+        }
+
+        public void Internal_SetPrevObjectIndex(int PrevObjectIndex)
+        {
+            this.PrevObjectIndex = PrevObjectIndex;
+        }
+
+        public bool Internal_GetDestroy()
+        {
+            return Destroy;
+        }
+
+        public bool Internal_GetTeleport()
+        {
+            return Teleport;
+        }
+
+        public void Internal_GetLocation(out Vector2 Location)
+        {
+            Location = this.Location;
+        }
+
+        public void Internal_GetBoundingBox(out BoundingBox2D BoundingBox)
+        {
+            BoundingBox = this.BoundingBox;
+        }
+
+        public void Internal_GetCollisionBox(out BoundingBox2D CollisionBox)
+        {
+            CollisionBox = this.CollisionBox;
+        }
+
+        public cGameObjectCollectionBase Internal_GetParentCollection()
+        {
+            return ParentCollection;
+        }
+
+        public void Internal_Initialize(cGameObjectCollection<Charger> ParentCollection, cLayer Layer)
+        {
+            this.ParentCollection = ParentCollection;
+            this.Layer = Layer;
+            PrevObjectIndex = -1;
+            Teleport = true;
+            Initialize();
+            OldLocation = Location;
+        }
+
+        public void Internal_Kill()
+        {
+        }
+
+        public void Internal_PrepareForCollision()
+        {
+            Location = OldLocation;
+        }
+
+        public void Internal_DoCollisionStepMovement()
+        {
+            Location += CollisionStepMovement;
+        }
+
+        public void Internal_CheckForCollisions(int ObjectIndex, int LayerIndex)
+        {
+            BoundingBox2D WorldBox = new BoundingBox2D(ref CollisionBox, ref Location);
+            if (ParentCollection.CollideWithTileMap && Layer.TileMap != null && Location != OldLocation)
+            {
+                cTileMap TileMap = Layer.TileMap;
+                cTileSet TileSet = TileMap.TileSet;
+                int TileWidth = TileSet.TileWidth;
+                int TileHeight = TileSet.TileHeight;
+                bool Resolved = false;
+                while (!Resolved)
+                {
+                    int Left = (int)WorldBox.X1 / TileWidth;
+                    int Top = (int)WorldBox.Y1 / TileHeight;
+                    int Right = (int)WorldBox.X2 / TileWidth;
+                    int Bottom = (int)WorldBox.Y2 / TileHeight;
+                    if (Left < 0)
+                    {
+                        Left = 0;
+                    }
+                    if (Top < 0)
+                    {
+                        Top = 0;
+                    }
+                    if (Right >= TileMap.Width)
+                    {
+                        Right = TileMap.Width - 1;
+                    }
+                    if (Bottom >= TileMap.Height)
+                    {
+                        Bottom = TileMap.Height - 1;
+                    }
+
+                    int MaxTiles = (Bottom - Top + 1) + (Right - Left + 1);
+                    if (Core.TilesToCheck.Length < MaxTiles)
+                    {
+                        Core.TilesToCheck = new Point[MaxTiles];
+                    }
+
+                    // Gather the leading column and row of tiles in the direction of movement.
+                    int TileCount = 0;
+                    if (CollisionStepMovement.X > 0)
+                    {
+                        for (int Row = Top; Row <= Bottom; Row++)
+                        {
+                            Core.TilesToCheck[TileCount++] = new Point(Right, Row);
+                        }
+                    }
+                    else if (CollisionStepMovement.X < 0)
+                    {
+                        for (int Row = Top; Row <= Bottom; Row++)
+                        {
+                            Core.TilesToCheck[TileCount++] = new Point(Left, Row);
+                        }
+                    }
+                    int FirstColumn = (CollisionStepMovement.X >= 0 ? Left : Left + 1);
+                    int LastColumn = (CollisionStepMovement.X <= 0 ? Right : Right - 1);
+                    if (CollisionStepMovement.Y > 0)
+                    {
+                        for (int Column = FirstColumn; Column <= LastColumn; Column++)
+                        {
+                            Core.TilesToCheck[TileCount++] = new Point(Column, Bottom);
+                        }
+                    }
+                    else if (CollisionStepMovement.Y < 0)
+                    {
+                        for (int Column = FirstColumn; Column <= LastColumn; Column++)
+                        {
+                            Core.TilesToCheck[TileCount++] = new Point(Column, Top);
+                        }
+                    }
+
+                    Resolved = true;
+                    for (int TileIndex = 0; TileIndex < TileCount && Resolved; TileIndex++)
+                    {
+                        int TileX = Core.TilesToCheck[TileIndex].X;
+                        int TileY = Core.TilesToCheck[TileIndex].Y;
+                        if (TileMap.Map[TileX, TileY].TileID == 65535)
+                        {
+                            continue;
+                        }
+                        eTileSolidity Solidity = TileSet.TileList[TileMap.Map[TileX, TileY].TileID].Solidity;
+                        if (Solidity == eTileSolidity.Solid)
+                        {
+                            float PushX = (CollisionStepMovement.X > 0 ? -(WorldBox.X2 - TileX * TileWidth) : (TileX + 1) * TileWidth - WorldBox.X1);
+                            float PushY = (CollisionStepMovement.Y > 0 ? -(WorldBox.Y2 - TileY * TileHeight) : (TileY + 1) * TileHeight - WorldBox.Y1);
+                            float TimeX = (CollisionStepMovement.X == 0 ? float.MaxValue : Math.Abs(PushX / CollisionStepMovement.X));
+                            float TimeY = (CollisionStepMovement.Y == 0 ? float.MaxValue : Math.Abs(PushY / CollisionStepMovement.Y));
+
+                            // A solid neighbour means this edge is inside a wall or floor, so don't push out through it.
+                            if (CollisionStepMovement.X != 0)
+                            {
+                                if (CollisionStepMovement.Y > 0)
+                                {
+                                    if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != 65535
+                                        && TileSet.TileList[TileMap.Map[TileX, TileY - 1].TileID].Solidity == eTileSolidity.Solid)
+                                    {
+                                        TimeY = float.MaxValue;
+                                    }
+                                }
+                                else if (CollisionStepMovement.Y < 0)
+                                {
+                                    if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != 65535
+                                        && TileSet.TileList[TileMap.Map[TileX, TileY + 1].TileID].Solidity == eTileSolidity.Solid)
+                                    {
+                                        TimeY = float.MaxValue;
+                                    }
+                                }
+                            }
+                            if (CollisionStepMovement.Y != 0)
+                            {
+                                if (CollisionStepMovement.X > 0)
+                                {
+                                    if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != 65535
+                                        && TileSet.TileList[TileMap.Map[TileX - 1, TileY].TileID].Solidity == eTileSolidity.Solid)
+                                    {
+                                        TimeX = float.MaxValue;
+                                    }
+                                }
+                                else if (CollisionStepMovement.X < 0)
+                                {
+                                    if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != 65535
+                                        && TileSet.TileList[TileMap.Map[TileX + 1, TileY].TileID].Solidity == eTileSolidity.Solid)
+                                    {
+                                        TimeX = float.MaxValue;
+                                    }
+                                }
+                            }
+
+                            if (TimeX < TimeY)
+                            {
+                                Location.X += PushX + (CollisionStepMovement.X > 0 ? -0.1f : 0.1f);
+                            }
+                            else
+                            {
+                                Location.Y += PushY + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f);
+                            }
+                            Resolved = false;
+                            break;
+                        }
+                        if (Solidity == eTileSolidity.Platform && CollisionStepMovement.Y > 0 && TileY == Bottom
+                            && WorldBox.Y2 - CollisionStepMovement.Y <= TileY * TileHeight)
+                        {
+                            float CrossingX = Location.X - CollisionStepMovement.X / CollisionStepMovement.Y * (WorldBox.Y2 - TileY * TileHeight);
+                            if (CrossingX + CollisionBox.X1 < (TileX + 1) * TileWidth && CrossingX + CollisionBox.X2 > TileX * TileWidth)
+                            {
+                                Location.Y = TileY * TileHeight - CollisionBox.Y2 - 0.1f;
+                                Resolved = false;
+                            }
+                        }
+                    }
+                    WorldBox.Set(ref CollisionBox, ref Location);
+                }
+            }
+            if (ParentCollection.CollideWithObjectTypes != null)
+            {
+                foreach (Type ObjectType in ParentCollection.CollideWithObjectTypes)
+                {
+                    Core.GameObjects.GameObjectCollections[ObjectType].CollisionCheckOnLayer<Charger>(ref this, ObjectIndex, LayerIndex);
+                }
+            }
+        }
+
+        public void Internal_Update()
+        {
+            Update();
+        }
+
+        public void Internal_LateUpdate()
+        {
+        }
+
+        public void Internal_UpdateWithCollisions()
+        {
+            OldLocation = Location;
+            Update();
+            if (Teleport)
+            {
+                Teleport = false;
+                OldLocation = Location;
+            }
+            CollisionStepMovement = (Location != OldLocation ? (Location - OldLocation) / Core.NumberOfCollisionSteps : Vector2.Zero);
+        }
+
+        public void Internal_Draw()
+        {
+            Display.LocalLocation = Location;
+            Draw();
+        }
+
+        public void Internal_Collide<U>(ref U GameObject, int ObjectIndex) where U : struct, IGameObject<U>
+        {
+            Collide<U>(ref GameObject, ObjectIndex);
+        }
+    }
+}

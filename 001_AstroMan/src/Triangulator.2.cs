@@ -1,0 +1,8 @@
+namespace Triangulator
+{
+    public enum WindingOrder
+    {
+        Clockwise,
+        CounterClockwise
+    }
+}
