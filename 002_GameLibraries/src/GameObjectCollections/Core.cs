@@ -5,7 +5,6 @@ using System.Xml;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Storage;
 
 namespace Quail2D
 {
@@ -154,7 +153,7 @@ namespace Quail2D
             T Resource = null;
             try
             {
-                using (FileStream Stream = File.OpenRead(Path.Combine(StorageContainer.TitleLocation, FileName)))
+                using (FileStream Stream = File.OpenRead(Path.Combine(AppContext.BaseDirectory, FileName)))
                 {
                     Resource = new T();
                     if (!Resource.LoadFromFile(Stream))
@@ -192,7 +191,7 @@ namespace Quail2D
             cXMLElement RootElement = null;
             try
             {
-                using (FileStream Stream = File.OpenRead(Path.Combine(StorageContainer.TitleLocation, FileName)))
+                using (FileStream Stream = File.OpenRead(Path.Combine(AppContext.BaseDirectory, FileName)))
                 {
                     RootElement = ParseXMLFile(Stream, RootElementName);
                 }

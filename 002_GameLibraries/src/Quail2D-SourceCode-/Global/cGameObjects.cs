@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Xna;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
@@ -42,6 +41,14 @@ namespace Quail2D {
 
         public cGameObjectCollection<T> RegisterGameObjectCollection<T>( int ObjectCapacity, int LayerCapacity, bool CollideWithTileMap, List<Type> CollideWithObjectTypes ) where T : struct, IGameObject<T> {
             return RegisterGameObjectCollection<T>(ObjectCapacity, LayerCapacity, CollideWithTileMap, CollideWithObjectTypes, false);
+        }
+
+        public cGameObjectCollection<T> RegisterGameObjectCollection<T>( int ObjectCapacity, int LayerCapacity, bool CollideWithTileMap ) where T : struct, IGameObject<T> {
+            return RegisterGameObjectCollection<T>(ObjectCapacity, LayerCapacity, CollideWithTileMap, null, false);
+        }
+
+        public cGameObjectCollection<T> RegisterGameObjectCollection<T>( int ObjectCapacity, int LayerCapacity ) where T : struct, IGameObject<T> {
+            return RegisterGameObjectCollection<T>(ObjectCapacity, LayerCapacity, false, null, false);
         }
 
         public int AddGameObject<T>( ref T GameObject, cLayer Layer ) where T : struct, IGameObject<T> {

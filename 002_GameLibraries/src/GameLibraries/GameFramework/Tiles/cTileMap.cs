@@ -61,9 +61,9 @@ namespace Quail2D
             {
                 Display.EndDrawing();
 
-                BackBuffer = Display.Device.GetRenderTarget(0) as RenderTarget2D;
-                Display.Device.SetRenderTarget(0, Display.SecondRenderTarget);
-                Display.Device.Clear(Color.TransparentBlack);
+                BackBuffer = Display.Device.GetRenderTargets().Length > 0 ? Display.Device.GetRenderTargets()[0].RenderTarget as RenderTarget2D : null;
+                Display.Device.SetRenderTarget(Display.SecondRenderTarget);
+                Display.Device.Clear(Color.Transparent);
                 
                 // Expand our viewing area by an amount around the edges so our effects don't cut off
                 Bounds = new Rect2D(Bounds.X - Display.SecondaryRenderTargetBufferSize,
@@ -140,7 +140,7 @@ namespace Quail2D
             if (CustomEffect != null)
             {
                 Display.EndDrawing();
-                Display.Device.SetRenderTarget(0, BackBuffer);
+                Display.Device.SetRenderTarget(BackBuffer);
                 
                 // Send information about what we are drawing to the shader
                 if (CustomEffect.Parameters["LayerUVOffset"] != null)

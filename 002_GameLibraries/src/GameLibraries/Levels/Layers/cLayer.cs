@@ -250,6 +250,11 @@ namespace Quail2D
 
             return false;
         }
+        public bool AreOverlappedTilesSolid(float LayerLocationX1, float LayerLocationY1,
+            float LayerLocationX2, float LayerLocationY2)
+        {
+            return AreOverlappedTilesSolid(LayerLocationX1, LayerLocationY1, LayerLocationX2, LayerLocationY2, false);
+        }
 
         #endregion
     }
