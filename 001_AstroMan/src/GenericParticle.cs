@@ -239,7 +239,7 @@ namespace AstroMan
                                     TilesChecked = false;
                                     break;
                                 }
-                                else if (TileSolidity == eTileSolidity.Platform)
+                                else if (TileSolidity == eTileSolidity.OneWayTop)
                                 {
                                     if (CollisionStepMovement.Y > 0f && Y == IndexY2
                                         && CollisionBox_.Y2 - CollisionStepMovement.Y <= Y * TileHeight)

@@ -214,7 +214,7 @@ namespace AstroMan
 										TileCollisionDone = false;
 										break; //only handle one collision per object
 									}
-									else if (TileSolidity == eTileSolidity.Platform && CollisionStepMovement.Y > 0)
+									else if (TileSolidity == eTileSolidity.OneWayTop && CollisionStepMovement.Y > 0)
 										if (TileY == MaxTileY && !(ObjectBox.Y2 - CollisionStepMovement.Y > TileY * TileHeight))
 										{
 											float XToCheck = Location.X - (CollisionStepMovement.X / CollisionStepMovement.Y) * (ObjectBox.Y2 - TileY * TileHeight);

@@ -278,7 +278,7 @@ namespace AstroMan
                         int CheckX = Core.TilesToCheck[i].X;
                         int CheckY = Core.TilesToCheck[i].Y;
 
-                        if (TileMap.Map[CheckX, CheckY].TileID != cTileMap.NO_TILE)
+                        if (TileMap.Map[CheckX, CheckY].TileID != ushort.MaxValue)
                         {
                             eTileSolidity TileCollisionSolidity = TileSet.TileList[TileMap.Map[CheckX, CheckY].TileID].Solidity;
 
@@ -310,7 +310,7 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.Y > 0)
                                     {
-                                        if (CheckY - 1 >= 0 && TileMap.Map[CheckX, CheckY - 1].TileID != cTileMap.NO_TILE)
+                                        if (CheckY - 1 >= 0 && TileMap.Map[CheckX, CheckY - 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity SecondTileCollisionSolidity = TileSet.TileList[TileMap.Map[CheckX, CheckY - 1].TileID].Solidity;
 
@@ -322,7 +322,7 @@ namespace AstroMan
                                     }
                                     else if (CollisionStepMovement.Y < 0)
                                     {
-                                        if (CheckY + 1 < TileMap.Height && TileMap.Map[CheckX, CheckY + 1].TileID != cTileMap.NO_TILE)
+                                        if (CheckY + 1 < TileMap.Height && TileMap.Map[CheckX, CheckY + 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity SecondTileCollisionSolidity = TileSet.TileList[TileMap.Map[CheckX, CheckY + 1].TileID].Solidity;
 
@@ -338,7 +338,7 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.X > 0)
                                     {
-                                        if (CheckX - 1 >= 0 && TileMap.Map[CheckX - 1, CheckY].TileID != cTileMap.NO_TILE)
+                                        if (CheckX - 1 >= 0 && TileMap.Map[CheckX - 1, CheckY].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity SecondTileCollisionSolidity = TileSet.TileList[TileMap.Map[CheckX - 1, CheckY].TileID].Solidity;
 
@@ -350,7 +350,7 @@ namespace AstroMan
                                     }
                                     else if (CollisionStepMovement.X < 0)
                                     {
-                                        if (CheckX + 1 < TileMap.Width && TileMap.Map[CheckX + 1, CheckY].TileID != cTileMap.NO_TILE)
+                                        if (CheckX + 1 < TileMap.Width && TileMap.Map[CheckX + 1, CheckY].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity SecondTileCollisionSolidity = TileSet.TileList[TileMap.Map[CheckX + 1, CheckY].TileID].Solidity;
 
@@ -376,7 +376,7 @@ namespace AstroMan
 
                                 break;
                             }
-                            else if (TileCollisionSolidity == eTileSolidity.FacingUp && CollisionStepMovement.Y > 0)
+                            else if (TileCollisionSolidity == eTileSolidity.OneWayTop && CollisionStepMovement.Y > 0)
                             {
                                 if (CheckY == BottomIndex)
                                 {

@@ -67,7 +67,7 @@ namespace AstroMan
 
                     // clear out check point spent items
                     for (int i = 0; i < PlayerStats.SpentItemList.Count; i++)
-                        if (PlayerStats.SpentItemList[i].Type == SpentItem.eSpentItemType.CheckPoint)
+                        if (PlayerStats.SpentItemList[i].Type == eSpentItemType.CheckPoint)
                             PlayerStats.SpentItemList.RemoveAt(i--);
 
                     MapStarField = Core.LoadResource<Texture2D>("MapStarField.png");
@@ -226,7 +226,7 @@ namespace AstroMan
                     Core.GameObjects.AddGameObject(ref endShip, PrimaryLayer);
 
                     Songs.Play(Songs.Ending, false);
-                    FadeFromBlack(1);
+                    FadeFromBlack(1, null);
                 }
 
                 return;
@@ -315,10 +315,10 @@ namespace AstroMan
                                 bool Vertical = tmap.Map[x, y].TileID == 7 || tmap.Map[x, y].TileID == 17;
 
                                 WallBug wb = new WallBug();
-                                wb.Direction = (eWallBugOrientation)(Vertical ? (tmap.Map[x, y].HorzFlip ? (int)eWallBugOrientation.West : (int)eWallBugOrientation.East) 
-                                    : (tmap.Map[x, y].VertFlip ? (int)eWallBugOrientation.North : (int)eWallBugOrientation.South));
-                                wb.Facing = (eWallBugOrientation)(Vertical ? (tmap.Map[x, y].VertFlip ? (int)eWallBugOrientation.North : (int)eWallBugOrientation.South) 
-                                    : (tmap.Map[x, y].HorzFlip ? (int)eWallBugOrientation.East : (int)eWallBugOrientation.West));
+                                wb.Direction = (eWallBugOrientation)(Vertical ? (tmap.Map[x, y].HorzFlip ? (int)eWallBugOrientation.Left : (int)eWallBugOrientation.Right) 
+                                    : (tmap.Map[x, y].VertFlip ? (int)eWallBugOrientation.Up : (int)eWallBugOrientation.Down));
+                                wb.Facing = (eWallBugOrientation)(Vertical ? (tmap.Map[x, y].VertFlip ? (int)eWallBugOrientation.Up : (int)eWallBugOrientation.Down) 
+                                    : (tmap.Map[x, y].HorzFlip ? (int)eWallBugOrientation.Right : (int)eWallBugOrientation.Left));
                                 wb.LocationX = Vertical ? X + tmap.TileSet.TileWidth / 2 
                                     : (tmap.Map[x, y].HorzFlip ? X : X + tmap.TileSet.TileWidth - 1);
                                 wb.LocationY = Vertical ? (tmap.Map[x, y].VertFlip ? Y : Y + tmap.TileSet.TileHeight - 1)
@@ -514,7 +514,7 @@ namespace AstroMan
                                 cp.TileY = (ushort)y;
 
                                 foreach (SpentItem item in PlayerStats.SpentItemList)
-                                    if (item.Type == SpentItem.eSpentItemType.CheckPoint &&
+                                    if (item.Type == eSpentItemType.CheckPoint &&
                                         item.LevelIndex == CurrentLevelIndex && item.X == x && item.Y == y)
                                     {
                                         cp.Activated = true;
@@ -1071,10 +1071,10 @@ namespace AstroMan
             if (CurrentLevelIndex == 0 && PlayerStats.CurrentLevelIndex != 0 && !PlayerStats.Rocket)
             {
                 ShowIntroMessageTime = 30f;
-                FadeFromBlack(3);
+                FadeFromBlack(3, null);
             }
             else
-                FadeFromBlack(1);
+                FadeFromBlack(1, null);
 
             PlayerStats.Energy = Math.Max(30, PlayerStats.Energy);
 

@@ -9,7 +9,6 @@ namespace AstroMan {
 	using Microsoft.Xna.Framework.Input;
 	using Microsoft.Xna.Framework.Media;
 	using Quail2D;
-	using Quail2D.Motion;
 	using System;
 	using System.Collections.Generic;
 	using System.IO;
@@ -231,8 +230,8 @@ namespace AstroMan {
 										 ? ( PlayerStats.Energy < 10 ? 50 : 0 )
 										 - ( PlayerStats.QuarterHealth <= 8 ? 25 * ( 2 - ( PlayerStats.QuarterHealth - 1 ) / 4 ) : 0 )
 										 : 0 ) ) || BossDrop
-						? ( Big ? ePowerUp.FullHealth : ePowerUp.PartHealth )
-						: ( Big ? ePowerUp.FullEnergy : ePowerUp.PartEnergy ),
+						? ( Big ? ePowerUp.Health : ePowerUp.SmallHealth )
+						: ( Big ? ePowerUp.Energy : ePowerUp.SmallEnergy ),
 				TileX = UInt16.MaxValue,
 				TileY = UInt16.MaxValue,
 				Location = Location,

@@ -197,13 +197,13 @@ namespace AstroMan
 
             if (LightSourceTexture == null)
             {
-                LightSourceTexture = new Texture2D(Display.Device, 1, 1, 1, TextureUsage.None, SurfaceFormat.Color);
-                LightSourceTexture.SetData(new Color[] { Color.TransparentBlack });
+                LightSourceTexture = new Texture2D(Display.Device, 1, 1, false, SurfaceFormat.Color);
+                LightSourceTexture.SetData(new Color[] { Color.Transparent });
             }
 
-            RenderTarget2D OldRenderTarget = Display.Device.GetRenderTarget(0) as RenderTarget2D;
+            RenderTarget2D OldRenderTarget = Display.Device.GetRenderTargets().Length > 0 ? Display.Device.GetRenderTargets()[0].RenderTarget as RenderTarget2D : null;
             Display.EndDrawing();
-            Display.Device.SetRenderTarget(0, Display.SecondRenderTarget);
+            Display.Device.SetRenderTarget(Display.SecondRenderTarget);
             Display.Device.Clear(Color.Black);
             Display.BeginDrawing();
 
@@ -330,11 +330,11 @@ namespace AstroMan
             }
 
             Display.EndDrawing();
-            Display.Device.SetRenderTarget(0, OldRenderTarget);
+            Display.Device.SetRenderTarget(OldRenderTarget);
             Display.BeginDrawing();
             Display.Transform = cTransform.Default;
             Display.BlendMode = SpriteBlendMode.AlphaBlend;
-            Display.DrawQuad(cTransform.Default, false, false, new Color(1f, 1f, 1f, NightDarknessAmount), Display.SecondRenderTarget.GetTexture(), new Rectangle(0, 0, Display.SecondRenderTarget.Width, Display.SecondRenderTarget.Height), BrightnessOpacityEffect);
+            Display.DrawQuad(cTransform.Default, false, false, new Color(1f, 1f, 1f, NightDarknessAmount), Display.SecondRenderTarget, new Rectangle(0, 0, Display.SecondRenderTarget.Width, Display.SecondRenderTarget.Height), BrightnessOpacityEffect);
         }
         protected void DrawBeforeFireAtmosphere(cTransform Transform, object Item)
         {

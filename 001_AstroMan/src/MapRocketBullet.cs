@@ -178,10 +178,10 @@ namespace AstroMan
                     {
                         int TileX = Core.TilesToCheck[i].X;
                         int TileY = Core.TilesToCheck[i].Y;
-                        if (TileMap.Map[TileX, TileY].TileID != TileMap.NullTile)   /* Null Tile ID has no tile. */
+                        if (TileMap.Map[TileX, TileY].TileID != ushort.MaxValue)   /* Null Tile ID has no tile. */
                         {
                             eTileSolidity TileSolidity = TileSet.TileList[TileMap.Map[TileX, TileY].TileID].Solidity;
-                            if (TileSolidity == eTileSolidity.Normal)
+                            if (TileSolidity == eTileSolidity.Solid)
                             {
                                 float OverlapX;
                                 if (CollisionStepMovement.X > 0) { OverlapX = -(CollisionBoxCopy.X2 - TileX * TileWidth); }
@@ -196,18 +196,18 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.Y > 0)
                                     {
-                                        if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != TileMap.NullTile)
+                                        if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity TileSolidityCheck = TileSet.TileList[TileMap.Map[TileX, TileY - 1].TileID].Solidity;
-                                            if (TileSolidityCheck == eTileSolidity.Normal) { TimeToCollideY = float.MaxValue; }
+                                            if (TileSolidityCheck == eTileSolidity.Solid) { TimeToCollideY = float.MaxValue; }
                                         }
                                     }
                                     else if (CollisionStepMovement.Y < 0)
                                     {
-                                        if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != TileMap.NullTile)
+                                        if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity TileSolidityCheck = TileSet.TileList[TileMap.Map[TileX, TileY + 1].TileID].Solidity;
-                                            if (TileSolidityCheck == eTileSolidity.Normal) { TimeToCollideY = float.MaxValue; }
+                                            if (TileSolidityCheck == eTileSolidity.Solid) { TimeToCollideY = float.MaxValue; }
                                         }
                                     }
                                 }
@@ -215,18 +215,18 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.X > 0)
                                     {
-                                        if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != TileMap.NullTile)
+                                        if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity TileSolidityCheck = TileSet.TileList[TileMap.Map[TileX - 1, TileY].TileID].Solidity;
-                                            if (TileSolidityCheck == eTileSolidity.Normal) { TimeToCollideX = float.MaxValue; }
+                                            if (TileSolidityCheck == eTileSolidity.Solid) { TimeToCollideX = float.MaxValue; }
                                         }
                                     }
                                     else if (CollisionStepMovement.X < 0)
                                     {
-                                        if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != TileMap.NullTile)
+                                        if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity TileSolidityCheck = TileSet.TileList[TileMap.Map[TileX + 1, TileY].TileID].Solidity;
-                                            if (TileSolidityCheck == eTileSolidity.Normal) { TimeToCollideX = float.MaxValue; }
+                                            if (TileSolidityCheck == eTileSolidity.Solid) { TimeToCollideX = float.MaxValue; }
                                         }
                                     }
                                 }
@@ -234,7 +234,7 @@ namespace AstroMan
                                 else { Location.Y += OverlapY + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f); }
                                 QuailCollisionResponseLoop = false; break;
                             }
-                            else if (TileSolidity == eTileSolidity.Platform)
+                            else if (TileSolidity == eTileSolidity.OneWayTop)
                             {
                                 if (CollisionStepMovement.Y > 0 && TileY == MaxY &&
                                     (CollisionBoxCopy.Y2 - CollisionStepMovement.Y) <= TileY * TileHeight)

@@ -419,7 +419,7 @@ namespace AstroMan
 
 							break;
 						}
-						else if (TileSolidity == eTileSolidity.Platform)
+						else if (TileSolidity == eTileSolidity.OneWayTop)
 						{
 							//if we're moving down AND we're checking the last tile showing in the direction we're moving AND the last edge of our bounding box was not below the top of the platform tile
 							if (CollisionStepMovement.Y > 0 && Y == Y_LastTile && !(ColBox.Y2 - CollisionStepMovement.Y > Y * TileHeight))

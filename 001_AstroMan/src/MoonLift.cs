@@ -143,11 +143,11 @@ namespace AstroMan
                         int      x = Core.TilesToCheck[i].X,
                                  y = Core.TilesToCheck[i].Y;
 
-                        if (TileMap.Map[x, y].TileID != cTileMapTile.EmptyTile)
+                        if (TileMap.Map[x, y].TileID != ushort.MaxValue)
                         {
                             eTileSolidity   Solidity = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
 
-                            if (Solidity == eTileSolidity.Fully)
+                            if (Solidity == eTileSolidity.Solid)
                             {
                                 float   HorzDistanceToMove, VertDistanceToMove;
 
@@ -164,11 +164,11 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.Y > 0)
                                     {
-                                        if (y - 1 >= 0 && TileMap.Map[x, y - 1].TileID != cTileMapTile.EmptyTile)
+                                        if (y - 1 >= 0 && TileMap.Map[x, y - 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity   Solidity2 = TileSet.TileList[TileMap.Map[x, y - 1].TileID].Solidity;
 
-                                            if (Solidity2 == eTileSolidity.Fully)
+                                            if (Solidity2 == eTileSolidity.Solid)
                                             {
                                                 VertDistanceToMove2 = float.MaxValue;
                                             }
@@ -176,11 +176,11 @@ namespace AstroMan
                                     }
                                     else if (CollisionStepMovement.Y < 0)
                                     {
-                                        if (y + 1 < TileMap.Height && TileMap.Map[x, y + 1].TileID != cTileMapTile.EmptyTile)
+                                        if (y + 1 < TileMap.Height && TileMap.Map[x, y + 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity   Solidity2 = TileSet.TileList[TileMap.Map[x, y + 1].TileID].Solidity;
 
-                                            if (Solidity2 == eTileSolidity.Fully)
+                                            if (Solidity2 == eTileSolidity.Solid)
                                             {
                                                 VertDistanceToMove2 = float.MaxValue;
                                             }
@@ -192,11 +192,11 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.X > 0)
                                     {
-                                        if (x - 1 >= 0 && TileMap.Map[x - 1, y].TileID != cTileMapTile.EmptyTile)
+                                        if (x - 1 >= 0 && TileMap.Map[x - 1, y].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity   Solidity2 = TileSet.TileList[TileMap.Map[x - 1, y].TileID].Solidity;
 
-                                            if (Solidity2 == eTileSolidity.Fully)
+                                            if (Solidity2 == eTileSolidity.Solid)
                                             {
                                                 HorzDistanceToMove2 = float.MaxValue;
                                             }
@@ -204,11 +204,11 @@ namespace AstroMan
                                     }
                                     else if (CollisionStepMovement.X < 0)
                                     {
-                                        if (x + 1 < TileMap.Width && TileMap.Map[x + 1, y].TileID != cTileMapTile.EmptyTile)
+                                        if (x + 1 < TileMap.Width && TileMap.Map[x + 1, y].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity   Solidity2 = TileSet.TileList[TileMap.Map[x + 1, y].TileID].Solidity;
 
-                                            if (Solidity2 == eTileSolidity.Fully)
+                                            if (Solidity2 == eTileSolidity.Solid)
                                             {
                                                 HorzDistanceToMove2 = float.MaxValue;
                                             }
@@ -228,7 +228,7 @@ namespace AstroMan
                                 CollisionFound = false;
                                 break;
                             }
-                            else if (Solidity == eTileSolidity.Top)
+                            else if (Solidity == eTileSolidity.OneWayTop)
                             {
                                 if (CollisionStepMovement.Y > 0 && y == MaxY && MyBounds.Y2 - CollisionStepMovement.Y <= y * TileHeight)
                                 {

@@ -399,11 +399,11 @@ namespace AstroMan
                     {
                         int lTileX = Core.TilesToCheck[CheckCounter].X, lTileY = Core.TilesToCheck[CheckCounter].Y;
 
-                        if (lMap.Map[lTileX, lTileY].TileID != TileMapTile.NONE_ID)
+                        if (lMap.Map[lTileX, lTileY].TileID != ushort.MaxValue)
                         {
                             eTileSolidity lTileSolidity = lTileSet.TileList[lMap.Map[lTileX, lTileY].TileID].Solidity;
 
-                            if (lTileSolidity == eTileSolidity.AlwaysSolid)
+                            if (lTileSolidity == eTileSolidity.Solid)
                             {
                                 /// Figured out where the collision was, and how much to move the
                                 /// player out of the way in each direction
@@ -432,10 +432,10 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.Y > 0)
                                     {
-                                        if (lTileY - 1 >= 0 && lMap.Map[lTileX, lTileY - 1].TileID != TileMapTile.NONE_ID)
+                                        if (lTileY - 1 >= 0 && lMap.Map[lTileX, lTileY - 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity TopTileSolidity = lTileSet.TileList[lMap.Map[lTileX, lTileY - 1].TileID].Solidity;
-                                            if (TopTileSolidity == eTileSolidity.AlwaysSolid)
+                                            if (TopTileSolidity == eTileSolidity.Solid)
                                             {
                                                 MoveTimeY = float.MaxValue;
                                             }
@@ -443,10 +443,10 @@ namespace AstroMan
                                     }
                                     else if (CollisionStepMovement.Y < 0)
                                     {
-                                        if (lTileY + 1 < lMap.Height && lMap.Map[lTileX, lTileY + 1].TileID != TileMapTile.NONE_ID)
+                                        if (lTileY + 1 < lMap.Height && lMap.Map[lTileX, lTileY + 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity TopTileSolidity = lTileSet.TileList[lMap.Map[lTileX, lTileY + 1].TileID].Solidity;
-                                            if (TopTileSolidity == eTileSolidity.AlwaysSolid)
+                                            if (TopTileSolidity == eTileSolidity.Solid)
                                             {
                                                 MoveTimeY = float.MaxValue;
                                             }
@@ -457,10 +457,10 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.X > 0)
                                     {
-                                        if (lTileX - 1 >= 0 && lMap.Map[lTileX - 1, lTileY].TileID != TileMapTile.NONE_ID)
+                                        if (lTileX - 1 >= 0 && lMap.Map[lTileX - 1, lTileY].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity BackTileSolidity = lTileSet.TileList[lMap.Map[lTileX - 1, lTileY].TileID].Solidity;
-                                            if (BackTileSolidity == eTileSolidity.AlwaysSolid)
+                                            if (BackTileSolidity == eTileSolidity.Solid)
                                             {
                                                 MoveTimeX = float.MaxValue;
                                             }
@@ -468,10 +468,10 @@ namespace AstroMan
                                     }
                                     else if (CollisionStepMovement.X < 0)
                                     {
-                                        if (lTileX + 1 < lMap.Width && lMap.Map[lTileX + 1, lTileY].TileID != TileMapTile.NONE_ID)
+                                        if (lTileX + 1 < lMap.Width && lMap.Map[lTileX + 1, lTileY].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity BackTileSolidity = lTileSet.TileList[lMap.Map[lTileX + 1, lTileY].TileID].Solidity;
-                                            if (BackTileSolidity == eTileSolidity.AlwaysSolid)
+                                            if (BackTileSolidity == eTileSolidity.Solid)
                                             {
                                                 MoveTimeX = float.MaxValue;
                                             }
@@ -494,7 +494,7 @@ namespace AstroMan
                                 lCollisionFound = false;
                                 break;
                             }
-                            else if (lTileSolidity == eTileSolidity.NorthwestHalf)
+                            else if (lTileSolidity == eTileSolidity.OneWayTop)
                             {
                                 /// Check that we moved down and that this object is above the tile
                                 /// in question after the move.

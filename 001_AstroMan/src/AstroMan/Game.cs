@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 using Quail2D;
 using EasyStorage;
 
@@ -144,7 +143,7 @@ namespace AstroMan {
                     DoneTileChecking = true;
                     for( int i = 0; i < TilesToCheckCount && DoneTileChecking != false; i++ ) {
                         int x = Core.TilesToCheck[ i ].X, y = Core.TilesToCheck[ i ].Y;
-                        if( Map.Map[ x, y ].TileID != cTileMap.TILEID_NULL ) {
+                        if( Map.Map[ x, y ].TileID != ushort.MaxValue ) {
                             eTileSolidity Solidity = TSet.TileList[ Map.Map[ x, y ].TileID ].Solidity;
 
                             if( Solidity == eTileSolidity.Solid ) { // Revert to the old X/Y coordinates!
@@ -168,14 +167,14 @@ namespace AstroMan {
                                 // If we're moving diagonally, make sure that the tile we've changed direction for is actually 'relevent'
                                 if( CollisionStepMovement.X != 0 ) {
                                     if( CollisionStepMovement.Y > 0 ) {
-                                        if( y - 1 >= 0 && Map.Map[ x, y - 1 ].TileID != cTileMap.TILEID_NULL ) {
+                                        if( y - 1 >= 0 && Map.Map[ x, y - 1 ].TileID != ushort.MaxValue ) {
                                             eTileSolidity NearbySolidity = TSet.TileList[ Map.Map[ x, y - 1 ].TileID ].Solidity;
                                             if( NearbySolidity == eTileSolidity.Solid ) {
                                                 YdifTime = float.MaxValue;
                                             }
                                         }
                                     } else if( CollisionStepMovement.Y < 0 ) {
-                                        if( y + 1 < Map.Height && Map.Map[ x, y + 1 ].TileID != cTileMap.TILEID_NULL ) {
+                                        if( y + 1 < Map.Height && Map.Map[ x, y + 1 ].TileID != ushort.MaxValue ) {
                                             eTileSolidity NearbySolidity = TSet.TileList[ Map.Map[ x, y + 1 ].TileID ].Solidity;
                                             if( NearbySolidity == eTileSolidity.Solid ) {
                                                 YdifTime = float.MaxValue;
@@ -185,14 +184,14 @@ namespace AstroMan {
                                 }
                                 if( CollisionStepMovement.Y != 0 ) {
                                     if( CollisionStepMovement.X > 0 ) {
-                                        if( x - 1 >= 0 && Map.Map[ x - 1, y ].TileID != cTileMap.TILEID_NULL ) {
+                                        if( x - 1 >= 0 && Map.Map[ x - 1, y ].TileID != ushort.MaxValue ) {
                                             eTileSolidity NearbySolidity = TSet.TileList[ Map.Map[ x - 1, y ].TileID ].Solidity;
                                             if( NearbySolidity == eTileSolidity.Solid ) {
                                                 XdifTime = float.MaxValue;
                                             }
                                         }
                                     } else if( CollisionStepMovement.X < 0 ) {
-                                        if( x + 1 < Map.Width && Map.Map[ x + 1, y ].TileID != cTileMap.TILEID_NULL ) {
+                                        if( x + 1 < Map.Width && Map.Map[ x + 1, y ].TileID != ushort.MaxValue ) {
                                             eTileSolidity NearbySolidity = TSet.TileList[ Map.Map[ x + 1, y ].TileID ].Solidity;
                                             if( NearbySolidity == eTileSolidity.Solid ) {
                                                 XdifTime = float.MaxValue;
@@ -209,7 +208,7 @@ namespace AstroMan {
 
                                 // We've hit a tile. Stop!
                                 DoneTileChecking = false; break;
-                            } else if( Solidity == eTileSolidity.Platform ) {
+                            } else if( Solidity == eTileSolidity.OneWayTop ) {
                                  if( CollisionStepMovement.Y > 0 && ( y == y2 ) && Box.Y2 - CollisionStepMovement.Y <= y * THeight ) {
                                     // It's a platform tile, we're moving down, the bottom (valid) edge of the bounding box,
                                     // and the bottom edge travelling down didn't already pass the top of the tile

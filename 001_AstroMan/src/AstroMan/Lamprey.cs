@@ -535,12 +535,12 @@ namespace AstroMan
                         int _TileY = Core.TilesToCheck[TileToCheck].Y;
 
                         // check for collision
-                        if (_TileMap.Map[_TileX, _TileY].TileID != cTileMap.NoTileID)
+                        if (_TileMap.Map[_TileX, _TileY].TileID != ushort.MaxValue)
                         {
                             eTileSolidity TileSolidity = _TileSet.TileList[_TileMap.Map[_TileX, _TileY].TileID].Solidity;
                             switch (TileSolidity)
                             {
-                                case eTileSolidity.solid:
+                                case eTileSolidity.Solid:
                                     // determine distance to move automatically horizontal direction
                                     float DistanceX;
                                     if (CollisionStepMovement.X > 0)
@@ -573,19 +573,19 @@ namespace AstroMan
                                         if (CollisionStepMovement.Y > 0)
                                         {
                                             // redirect the collision from the top to the left or right in succession
-                                            if (_TileY - 1 >= 0 && _TileMap.Map[_TileX, _TileY - 1].TileID != cTileMap.NoTileID)
+                                            if (_TileY - 1 >= 0 && _TileMap.Map[_TileX, _TileY - 1].TileID != ushort.MaxValue)
                                             {
                                                 eTileSolidity _Solidity = _TileSet.TileList[_TileMap.Map[_TileX, _TileY - 1].TileID].Solidity;
-                                                if (_Solidity == eTileSolidity.solid) TimeToMoveY = float.MaxValue; // redirect if the rectangle we're going to hit is also solid
+                                                if (_Solidity == eTileSolidity.Solid) TimeToMoveY = float.MaxValue; // redirect if the rectangle we're going to hit is also solid
                                             }
                                         }
                                         else if (CollisionStepMovement.Y < 0)
                                         {
                                             // redirect the collision from the bottom to the left or right in succession
-                                            if (_TileY + 1 < _TileMap.Height && _TileMap.Map[_TileX, _TileY + 1].TileID != cTileMap.NoTileID)
+                                            if (_TileY + 1 < _TileMap.Height && _TileMap.Map[_TileX, _TileY + 1].TileID != ushort.MaxValue)
                                             {
                                                 eTileSolidity _Solidity = _TileSet.TileList[_TileMap.Map[_TileX, _TileY + 1].TileID].Solidity;
-                                                if (_Solidity == eTileSolidity.solid) TimeToMoveY = float.MaxValue; // redirect if the rectangle we're going to hit is also solid
+                                                if (_Solidity == eTileSolidity.Solid) TimeToMoveY = float.MaxValue; // redirect if the rectangle we're going to hit is also solid
                                             }
                                         }
                                     }
@@ -594,19 +594,19 @@ namespace AstroMan
                                         if (CollisionStepMovement.X > 0)
                                         {
                                             // redirect the collision from the left to the top or bottom in succession
-                                            if (_TileX - 1 >= 0 && _TileMap.Map[_TileX - 1, _TileY].TileID != cTileMap.NoTileID)
+                                            if (_TileX - 1 >= 0 && _TileMap.Map[_TileX - 1, _TileY].TileID != ushort.MaxValue)
                                             {
                                                 eTileSolidity _Solidity = _TileSet.TileList[_TileMap.Map[_TileX - 1, _TileY].TileID].Solidity;
-                                                if (_Solidity == eTileSolidity.solid) TimeToMoveX = float.MaxValue; // redirect if the rectangle we're going to hit is also solid
+                                                if (_Solidity == eTileSolidity.Solid) TimeToMoveX = float.MaxValue; // redirect if the rectangle we're going to hit is also solid
                                             }
                                         }
                                         else if (CollisionStepMovement.X < 0)
                                         {
                                             // redirect the collision from the right to the top or bottom in succession
-                                            if (_TileX + 1 < _TileMap.Width && _TileMap.Map[_TileX + 1, _TileY].TileID != cTileMap.NoTileID)
+                                            if (_TileX + 1 < _TileMap.Width && _TileMap.Map[_TileX + 1, _TileY].TileID != ushort.MaxValue)
                                             {
                                                 eTileSolidity _Solidity = _TileSet.TileList[_TileMap.Map[_TileX + 1, _TileY].TileID].Solidity;
-                                                if (_Solidity == eTileSolidity.solid) TimeToMoveX = float.MaxValue; // redirect if the rectangle we're going to hit is also solid
+                                                if (_Solidity == eTileSolidity.Solid) TimeToMoveX = float.MaxValue; // redirect if the rectangle we're going to hit is also solid
                                             }
                                         }
                                     }
@@ -625,7 +625,7 @@ namespace AstroMan
                                     // we're finished updating this object
                                     CollisionRedirect = false;
                                     break;
-                                case eTileSolidity.ceiling:
+                                case eTileSolidity.OneWayTop:
                                     // check to see if we're moving down or to the side
                                     if (CollisionStepMovement.Y > 0 && _TileY == EndTileY && !(ObjectCollisionBox.Y2 - CollisionStepMovement.Y > _TileY * _TileHeight))
                                     {

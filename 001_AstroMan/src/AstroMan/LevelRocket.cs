@@ -275,7 +275,7 @@ namespace AstroMan
 								NeedToCheckForFloor = false;
 								break;
 							}
-							if ( Solidity == eTileSolidity.Semisolid )
+							if ( Solidity == eTileSolidity.OneWayTop )
 							{
 								// Only Semisolids on the bottom
 								if ( !( CollisionStepMovement.Y <= 0 || TileY != BottomTileToCheck || TempCollisionBox.Y2 - CollisionStepMovement.Y > TileY * TileHeight ) )

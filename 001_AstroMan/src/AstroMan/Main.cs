@@ -8,8 +8,6 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
-using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Storage;
 using Quail2D;
 using System.Xml.Serialization;
 using EasyStorage;
@@ -62,7 +60,7 @@ namespace AstroMan
 
         public static ISaveDevice SaveDevice;
         public static PlayerStats OldPlayerStats = null;
-        public static Player PlayerCopy = null;
+        public static Player PlayerCopy;
         public static bool GameSaveAvailable = false;
 
         cSpriteSheet PlayerStatsSheet;
@@ -618,7 +616,7 @@ namespace AstroMan
                     Colors[x + y * Size] = new Color(new Vector3(((float)Core.RandomNumberGenerator.Next(1000)) / 1000, ((float)Core.RandomNumberGenerator.Next(1000)) / 1000, ((float)Core.RandomNumberGenerator.Next(1000)) / 1000));
                 }
             }
-            Texture2D NewTexture = new Texture2D(Display.Device, Size, Size, 1, TextureUsage.None, SurfaceFormat.Color);
+            Texture2D NewTexture = new Texture2D(Display.Device, Size, Size, false, SurfaceFormat.Color);
             NewTexture.SetData<Color>(Colors);
 
             return NewTexture;

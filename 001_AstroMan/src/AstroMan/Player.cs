@@ -1547,7 +1547,7 @@ namespace AstroMan
                                 Test = false;
                                 break;
                             }
-                            else if (Solidity == eTileSolidity.TopSolid 
+                            else if (Solidity == eTileSolidity.OneWayTop 
                                 && CollisionStepMovement.Y > 0 // Moving Down
                                 && TileY == EndY // Check if the current tile we're testing is on the bottom
                                 && !(CollisionTest.Y2 - CollisionStepMovement.Y > TileY * TileHeight)) // Check that we didn't start our movement in the middle of a tile

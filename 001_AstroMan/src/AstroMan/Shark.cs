@@ -366,7 +366,7 @@ namespace AstroMan
                         if (TileMap.Map[X, Y].TileID != ushort.MaxValue)
                         {
                             eTileSolidity TileSolidity = TileSet.TileList[TileMap.Map[X, Y].TileID].Solidity;
-                            if (TileSolidity == eTileSolidity.Ground)
+                            if (TileSolidity == eTileSolidity.Solid)
                             {
                                 float LengthOfOneX;
 
@@ -397,7 +397,7 @@ namespace AstroMan
                                             {
                                                 eTileSolidity Solidity = TileSet.TileList[TileMap.Map[X, Y - 1].TileID].Solidity;
 
-                                                if (Solidity == eTileSolidity.Ground)
+                                                if (Solidity == eTileSolidity.Solid)
                                                 { 
                                                     TimeToTravelOneYLength = float.MaxValue;
                                                 }
@@ -412,7 +412,7 @@ namespace AstroMan
                                             {
                                                 eTileSolidity Solidity = TileSet.TileList[TileMap.Map[X, Y + 1].TileID].Solidity;
 
-                                                if (Solidity == eTileSolidity.Ground)
+                                                if (Solidity == eTileSolidity.Solid)
                                                 {
                                                     TimeToTravelOneYLength = float.MaxValue;
                                                 }
@@ -431,7 +431,7 @@ namespace AstroMan
                                             {
                                                 eTileSolidity Solidity = TileSet.TileList[TileMap.Map[X - 1, Y].TileID].Solidity;
 
-                                                if (Solidity == eTileSolidity.Ground)
+                                                if (Solidity == eTileSolidity.Solid)
                                                 {
                                                     TimeToTravelOneXLength = float.MaxValue;
                                                 }
@@ -446,7 +446,7 @@ namespace AstroMan
                                             {
                                                 eTileSolidity Solidity = TileSet.TileList[TileMap.Map[X + 1, Y].TileID].Solidity;
 
-                                                if (Solidity == eTileSolidity.Ground)
+                                                if (Solidity == eTileSolidity.Solid)
                                                 {
                                                     TimeToTravelOneXLength = float.MaxValue;
                                                 }
@@ -467,7 +467,7 @@ namespace AstroMan
                                 ContinueChecking = false;
                                 break;
                             }
-                            else if (TileSolidity == eTileSolidity.Platform &&
+                            else if (TileSolidity == eTileSolidity.OneWayTop &&
                                 CollisionStepMovement.Y > 0 &&
                                 Y == BottomTile &&
                                 !(TempCollisionBox.Y2 - CollisionStepMovement.Y > Y * TileHeight))

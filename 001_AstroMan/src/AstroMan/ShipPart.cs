@@ -273,7 +273,7 @@ namespace AstroMan
                         if (TileMap.Map[X, Y].TileID != ushort.MaxValue)
                         {
                             eTileSolidity TileSolidity = TileSet.TileList[TileMap.Map[X, Y].TileID].Solidity;
-                            if (TileSolidity == eTileSolidity.Ground)
+                            if (TileSolidity == eTileSolidity.Solid)
                             {
                                 float LengthOfOneX;
 
@@ -304,7 +304,7 @@ namespace AstroMan
                                             {
                                                 eTileSolidity Solidity = TileSet.TileList[TileMap.Map[X, Y - 1].TileID].Solidity;
 
-                                                if (Solidity == eTileSolidity.Ground)
+                                                if (Solidity == eTileSolidity.Solid)
                                                 { 
                                                     TimeToTravelOneYLength = float.MaxValue;
                                                 }
@@ -319,7 +319,7 @@ namespace AstroMan
                                             {
                                                 eTileSolidity Solidity = TileSet.TileList[TileMap.Map[X, Y + 1].TileID].Solidity;
 
-                                                if (Solidity == eTileSolidity.Ground)
+                                                if (Solidity == eTileSolidity.Solid)
                                                 {
                                                     TimeToTravelOneYLength = float.MaxValue;
                                                 }
@@ -338,7 +338,7 @@ namespace AstroMan
                                             {
                                                 eTileSolidity Solidity = TileSet.TileList[TileMap.Map[X - 1, Y].TileID].Solidity;
 
-                                                if (Solidity == eTileSolidity.Ground)
+                                                if (Solidity == eTileSolidity.Solid)
                                                 {
                                                     TimeToTravelOneXLength = float.MaxValue;
                                                 }
@@ -353,7 +353,7 @@ namespace AstroMan
                                             {
                                                 eTileSolidity Solidity = TileSet.TileList[TileMap.Map[X + 1, Y].TileID].Solidity;
 
-                                                if (Solidity == eTileSolidity.Ground)
+                                                if (Solidity == eTileSolidity.Solid)
                                                 {
                                                     TimeToTravelOneXLength = float.MaxValue;
                                                 }
@@ -374,7 +374,7 @@ namespace AstroMan
                                 ContinueChecking = false;
                                 break;
                             }
-                            else if (TileSolidity == eTileSolidity.Platform &&
+                            else if (TileSolidity == eTileSolidity.OneWayTop &&
                                 CollisionStepMovement.Y > 0 &&
                                 Y == BottomTile &&
                                 !(TempCollisionBox.Y2 - CollisionStepMovement.Y > Y * TileHeight))

@@ -321,7 +321,7 @@ namespace AstroMan
                                 TestedAllTiles = false; // If we were in motion, we collided with something.
                                 break;
                             }
-                            else if (solidity == eTileSolidity.Platform)
+                            else if (solidity == eTileSolidity.OneWayTop)
                             {
                                 if (CollisionStepMovement.Y > 0f &&
                                     tileY == maxTileY &&

@@ -50,7 +50,7 @@ namespace AstroMan
             SmokeParticleTime = 1;
             AllowInput = true;
             ResetUFOTime();
-            ThrustSound = Main.SoundEffects.PlayLooping(Main.SoundEffects.MapRocketThrust);
+            ThrustSound = Main.SoundEffects.PlayLooping(Main.SoundEffects.MapRocketThrust, 0);
         }
         void Kill()
         {
@@ -287,7 +287,7 @@ namespace AstroMan
                     float NozzleOffset = Quail2D.Core.RandomNumberGenerator.Next(-50, 50) / 10.0f;
                     var NewParticle = new GenericParticle();
                     NewParticle.ParticleAnimationIndex = 13;
-                    NewParticle.Tint = Microsoft.Xna.Framework.Graphics.Color.White;
+                    NewParticle.Tint = Microsoft.Xna.Framework.Color.White;
                     NewParticle.Scale = new Vector2(0.15f + 0.1f * (float)Quail2D.Core.RandomNumberGenerator.NextDouble());
                     NewParticle.Speed = Inertia - new Vector2(SpriteCos, SpriteSin) * MapRocket.ThrustStrength * ThrustAmount;
                     NewParticle.InitialParticleLifeTime = 0.25f + 0.1f * (float)Quail2D.Core.RandomNumberGenerator.NextDouble();
@@ -299,7 +299,7 @@ namespace AstroMan
                         NozzleOffset = -12 + Quail2D.Core.RandomNumberGenerator.Next(-3, 3) / 10.0f;                        
                         NewParticle = new GenericParticle();
                         NewParticle.ParticleAnimationIndex = 13;
-                        NewParticle.Tint = Microsoft.Xna.Framework.Graphics.Color.White;
+                        NewParticle.Tint = Microsoft.Xna.Framework.Color.White;
                         NewParticle.Scale = new Vector2(0.08f + 0.07f * (float)Quail2D.Core.RandomNumberGenerator.NextDouble());
                         NewParticle.Speed = Inertia - new Vector2(SpriteCos, SpriteSin) * MapRocket.ThrustStrength * ThrustAmount;
                         NewParticle.InitialParticleLifeTime = 0.15f + 0.05f * (float)Quail2D.Core.RandomNumberGenerator.NextDouble();
@@ -311,7 +311,7 @@ namespace AstroMan
                         NozzleOffset = 12 + Quail2D.Core.RandomNumberGenerator.Next(-3, 3) / 10.0f;
                         NewParticle = new GenericParticle();
                         NewParticle.ParticleAnimationIndex = 13;
-                        NewParticle.Tint = Microsoft.Xna.Framework.Graphics.Color.White;
+                        NewParticle.Tint = Microsoft.Xna.Framework.Color.White;
                         NewParticle.Scale = new Vector2(0.08f + 0.07f * (float)Quail2D.Core.RandomNumberGenerator.NextDouble());
                         NewParticle.Speed = Inertia - new Vector2(SpriteCos, SpriteSin) * MapRocket.ThrustStrength * ThrustAmount;
                         NewParticle.InitialParticleLifeTime = 0.15f + 0.05f * (float)Quail2D.Core.RandomNumberGenerator.NextDouble();
@@ -405,7 +405,7 @@ namespace AstroMan
         {      
             if (ExplodeTime == 0)
             {
-                Sprite.TintColor = FlashTime > 0 ? new Color(1, 1, 1, (float)Math.Abs(Math.Sin((2 - FlashTime) * 2 * Math.PI))) : Microsoft.Xna.Framework.Graphics.Color.White;
+                Sprite.TintColor = FlashTime > 0 ? new Color(1, 1, 1, (float)Math.Abs(Math.Sin((2 - FlashTime) * 2 * Math.PI))) : Microsoft.Xna.Framework.Color.White;
                 Sprite.CustomEffect = FlashTime > 0 ? Main.FlashEffect : null;
                 Sprite.Draw();
             }
@@ -552,9 +552,9 @@ namespace AstroMan
                              int CollisionX = Quail2D.Core.TilesToCheck[TilesToCheckIndex].X;
                              int CollisionY = Quail2D.Core.TilesToCheck[TilesToCheckIndex].Y;
 
-                             char TileID = TileMap.Map[CollisionX, CollisionY].TileID;
+                             ushort TileID = TileMap.Map[CollisionX, CollisionY].TileID;
 
-                             if (TileID != Quail2D.cMap.Tile.NO_TILE)
+                             if (TileID != ushort.MaxValue)
                              {
                                  Quail2D.eTileSolidity TileSolidity = TileSet.TileList[TileID].Solidity;
 
@@ -587,7 +587,7 @@ namespace AstroMan
                                      {
                                          if (CollisionStepMovement.Y > 0)
                                          {
-                                             if (CollisionY - 1 >= 0 && TileMap.Map[CollisionX, CollisionY - 1].TileID != Quail2D.cMap.Tile.NO_TILE)
+                                             if (CollisionY - 1 >= 0 && TileMap.Map[CollisionX, CollisionY - 1].TileID != ushort.MaxValue)
                                              {
                                                  Quail2D.eTileSolidity PerpendiculFaceSolidity = TileSet.TileList[TileMap.Map[CollisionX, CollisionY - 1].TileID].Solidity;
                                                  if (PerpendiculFaceSolidity == Quail2D.eTileSolidity.Solid) TimeUntilHitY = float.MaxValue;
@@ -595,7 +595,7 @@ namespace AstroMan
                                          }
                                          else if (CollisionStepMovement.Y < 0)
                                          {
-                                             if (CollisionY + 1 < TileMap.Height && TileMap.Map[CollisionX, CollisionY + 1].TileID != Quail2D.cMap.Tile.NO_TILE)
+                                             if (CollisionY + 1 < TileMap.Height && TileMap.Map[CollisionX, CollisionY + 1].TileID != ushort.MaxValue)
                                              {
                                                  Quail2D.eTileSolidity PerpendiculFaceSolidity = TileSet.TileList[TileMap.Map[CollisionX, CollisionY + 1].TileID].Solidity;
                                                  if (PerpendiculFaceSolidity == Quail2D.eTileSolidity.Solid) TimeUntilHitY = float.MaxValue;
@@ -607,7 +607,7 @@ namespace AstroMan
                                      {
                                          if (CollisionStepMovement.X > 0)
                                          {
-                                             if (CollisionX - 1 >= 0 && TileMap.Map[CollisionX - 1, CollisionY].TileID != Quail2D.cMap.Tile.NO_TILE)
+                                             if (CollisionX - 1 >= 0 && TileMap.Map[CollisionX - 1, CollisionY].TileID != ushort.MaxValue)
                                              {
                                                  Quail2D.eTileSolidity PerpendiculFaceSolidity = TileSet.TileList[TileMap.Map[CollisionX - 1, CollisionY].TileID].Solidity;
                                                  if (PerpendiculFaceSolidity == Quail2D.eTileSolidity.Solid) TimeUntilHitX = float.MaxValue;
@@ -615,7 +615,7 @@ namespace AstroMan
                                          }
                                          else if (CollisionStepMovement.X < 0)
                                          {
-                                             if (CollisionX + 1 < TileMap.Width && TileMap.Map[CollisionX + 1, CollisionY].TileID != Quail2D.cMap.Tile.NO_TILE)
+                                             if (CollisionX + 1 < TileMap.Width && TileMap.Map[CollisionX + 1, CollisionY].TileID != ushort.MaxValue)
                                              {
                                                  Quail2D.eTileSolidity PerpendiculFaceSolidity = TileSet.TileList[TileMap.Map[CollisionX + 1, CollisionY].TileID].Solidity;
                                                  if (PerpendiculFaceSolidity == Quail2D.eTileSolidity.Solid) TimeUntilHitX = float.MaxValue;
@@ -636,7 +636,7 @@ namespace AstroMan
                                      break;
                                  }
 
-                                 if (TileSolidity == Quail2D.eTileSolidity.PlatformUp)
+                                 if (TileSolidity == Quail2D.eTileSolidity.OneWayTop)
                                  {
                                      if (CollisionStepMovement.Y > 0 && CollisionY == Tile2Y)
                                      {

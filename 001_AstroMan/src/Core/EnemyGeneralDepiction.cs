@@ -79,7 +79,7 @@ namespace AstroMan
                     return;
                 }
             }
-            PlayerGeneral Player = Main.PlayerCollection.GameObjectsList[0];
+            Player Player = Main.PlayerCollection.GameObjectsList[0];
             float Movement = 0;
             if (ActionTimer > 0)
             {
@@ -414,7 +414,7 @@ namespace AstroMan
                             Resolved = false;
                             break;
                         }
-                        if (Solidity == eTileSolidity.Platform && CollisionStepMovement.Y > 0 && TileY == Bottom
+                        if (Solidity == eTileSolidity.OneWayTop && CollisionStepMovement.Y > 0 && TileY == Bottom
                             && WorldBox.Y2 - CollisionStepMovement.Y <= TileY * TileHeight)
                         {
                             float CrossingX = Location.X - CollisionStepMovement.X / CollisionStepMovement.Y * (WorldBox.Y2 - TileY * TileHeight);

@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Quail2D;
@@ -144,7 +143,7 @@ namespace AstroMan
                             for (int TileToCheckIndex = 0; TileToCheckIndex < Index && LoopNeedsToRepeat != false; TileToCheckIndex++)
                             {
                                 int TileX = Core.TilesToCheck[TileToCheckIndex].X, TileY = Core.TilesToCheck[TileToCheckIndex].Y;
-                                if (TileMap.Map[TileX, TileY].TileID != cTileMap.NoTileID)
+                                if (TileMap.Map[TileX, TileY].TileID != ushort.MaxValue)
                                 {
                                     eTileSolidity TileSolidity = TileSet.TileList[TileMap.Map[TileX, TileY].TileID].Solidity;
                                     if (TileSolidity == eTileSolidity.Solid)
@@ -173,7 +172,7 @@ namespace AstroMan
                                         {
                                             if (CollisionStepMovement.Y > 0.0f)
                                             {
-                                                if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != cTileMap.NoTileID)
+                                                if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity SecondYTileSolidity = TileSet.TileList[TileMap.Map[TileX, TileY - 1].TileID].Solidity;
                                                     if (SecondYTileSolidity == eTileSolidity.Solid)
@@ -184,7 +183,7 @@ namespace AstroMan
                                             }
                                             else if (CollisionStepMovement.Y < 0.0f)
                                             {
-                                                if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != cTileMap.NoTileID)
+                                                if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity SecondYTileSolidity = TileSet.TileList[TileMap.Map[TileX, TileY + 1].TileID].Solidity;
                                                     if (SecondYTileSolidity == eTileSolidity.Solid)
@@ -198,7 +197,7 @@ namespace AstroMan
                                         {
                                             if (CollisionStepMovement.X > 0.0f)
                                             {
-                                                if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != cTileMap.NoTileID)
+                                                if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity SecondXTileSolidity = TileSet.TileList[TileMap.Map[TileX - 1, TileY].TileID].Solidity;
                                                     if (SecondXTileSolidity == eTileSolidity.Solid)
@@ -209,7 +208,7 @@ namespace AstroMan
                                             }
                                             else if (CollisionStepMovement.X < 0.0f)
                                             {
-                                                if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != cTileMap.NoTileID)
+                                                if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity SecondXTileSolidity = TileSet.TileList[TileMap.Map[TileX + 1, TileY].TileID].Solidity;
                                                     if (SecondXTileSolidity == eTileSolidity.Solid)
@@ -230,7 +229,7 @@ namespace AstroMan
                                         LoopNeedsToRepeat = false;
                                         break;
                                     }
-                                    else if (TileSolidity == eTileSolidity.JumpThru)
+                                    else if (TileSolidity == eTileSolidity.OneWayTop)
                                     {
                                         if (CollisionStepMovement.Y > 0.0f && TileY == MaxY2 && TempCollisionBox.Y2 - CollisionStepMovement.Y <= TileY * TileHeight)
                                         {

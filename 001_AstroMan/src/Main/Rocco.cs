@@ -147,7 +147,7 @@ namespace AstroMan {
                     for (int j = 0; j < i && CollisionsAllDone != false; j++) {
                         int x = Core.TilesToCheck[j].X;
                         int y = Core.TilesToCheck[j].Y;
-                        if (TileMap.Map[x, y].TileID != cTileMap.NO_TILE) {
+                        if (TileMap.Map[x, y].TileID != ushort.MaxValue) {
                             eTileSolidity Tmp = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
                             if (Tmp == eTileSolidity.Solid) {
                                 float DistanceAvailableX;
@@ -168,14 +168,14 @@ namespace AstroMan {
                                 // Avoid corner collisions
                                 if (CollisionStepMovement.X != 0) {
                                     if (CollisionStepMovement.Y > 0) {
-                                        if (y - 1 >= 0 && TileMap.Map[x, y - 1].TileID != cTileMap.NO_TILE) {
+                                        if (y - 1 >= 0 && TileMap.Map[x, y - 1].TileID != ushort.MaxValue) {
                                             eTileSolidity TmpSolidity = TileSet.TileList[TileMap.Map[x, y - 1].TileID].Solidity;
                                             if (TmpSolidity == eTileSolidity.Solid) {
                                                 TimeY = float.MaxValue; // Don't allow this collision to occur.
                                             }
                                         }
                                     } else if (CollisionStepMovement.Y < 0) {
-                                        if (y + 1 < TileMap.Height && TileMap.Map[x, y + 1].TileID != cTileMap.NO_TILE) {
+                                        if (y + 1 < TileMap.Height && TileMap.Map[x, y + 1].TileID != ushort.MaxValue) {
                                             eTileSolidity TmpSolidity = TileSet.TileList[TileMap.Map[x, y + 1].TileID].Solidity;
                                             if (TmpSolidity == eTileSolidity.Solid) {
                                                 TimeY = float.MaxValue; // Don't allow this collision to occur.
@@ -186,14 +186,14 @@ namespace AstroMan {
 
                                 if (CollisionStepMovement.Y != 0) {
                                     if (CollisionStepMovement.X > 0) {
-                                        if (x - 1 >= 0 && TileMap.Map[x - 1, y].TileID != cTileMap.NO_TILE) {
+                                        if (x - 1 >= 0 && TileMap.Map[x - 1, y].TileID != ushort.MaxValue) {
                                             eTileSolidity TmpSolidity = TileSet.TileList[TileMap.Map[x - 1, y].TileID].Solidity;
                                             if (TmpSolidity == eTileSolidity.Solid) {
                                                 TimeX = float.MaxValue; // Don't allow this collision to occur.
                                             }
                                         }
                                     } else if (CollisionStepMovement.X < 0) {
-                                        if (x + 1 < TileMap.Width && TileMap.Map[x + 1, y].TileID != cTileMap.NO_TILE) {
+                                        if (x + 1 < TileMap.Width && TileMap.Map[x + 1, y].TileID != ushort.MaxValue) {
                                             eTileSolidity TmpSolidity = TileSet.TileList[TileMap.Map[x + 1, y].TileID].Solidity;
                                             if (TmpSolidity == eTileSolidity.Solid) {
                                                 TimeX = float.MaxValue; // Don't allow this collision to occur.
@@ -211,7 +211,7 @@ namespace AstroMan {
 
                                 CollisionsAllDone = false;
                                 break;
-                            } else if (Tmp == eTileSolidity.JumpThrough) {
+                            } else if (Tmp == eTileSolidity.OneWayTop) {
 
                                 // Piton JumpThrough
                                 if (CollisionStepMovement.Y > 0 && y == TileY2 && (Box.Y2 - CollisionStepMovement.Y <= y * TileHeight)) {

@@ -7,16 +7,6 @@ using Microsoft.Xna.Framework.Input;
 
 namespace AstroMan
 {
-    public enum eCrabAction
-    {
-        CeilingHang,
-        CeilingShoot,
-        CeilingWait,
-        Fall,
-        Walk,
-        WalkShoot
-    }
-
     public struct Crab : IGameObject<Crab>
     {
         const float WalkSpeed = 90;
@@ -167,10 +157,10 @@ namespace AstroMan
                     for (int i = 0; i < TilesToCheckCount && NoMoreCollisions != false; i++)
                     {
                         int x = Core.TilesToCheck[i].X, y = Core.TilesToCheck[i].Y;
-                        if (CurrentTileMap.Map[x, y].TileID != cTileMap.NullTileID)
+                        if (CurrentTileMap.Map[x, y].TileID != ushort.MaxValue)
                         {
                             eTileSolidity CollidingTileSolidity = CurrentTileSet.TileList[CurrentTileMap.Map[x, y].TileID].Solidity;
-                            if (CollidingTileSolidity == eTileSolidity.SolidAllSides)
+                            if (CollidingTileSolidity == eTileSolidity.Solid)
                             {
                                 float XDistance;
                                 if (CollisionStepMovement.X > 0) XDistance = -(LocatedCollisionBox.X2 - x * TileWidth);
@@ -188,8 +178,8 @@ namespace AstroMan
                                     if (CollisionStepMovement.Y > 0)
                                     {
                                         if (y - 1 >= 0 &&
-                                             CurrentTileMap.Map[x, y - 1].TileID != cTileMap.NullTileID &&
-                                             CurrentTileSet.TileList[CurrentTileMap.Map[x, y - 1].TileID].Solidity == eTileSolidity.SolidAllSides)
+                                             CurrentTileMap.Map[x, y - 1].TileID != ushort.MaxValue &&
+                                             CurrentTileSet.TileList[CurrentTileMap.Map[x, y - 1].TileID].Solidity == eTileSolidity.Solid)
                                         {
                                             TimeToYCollide = float.MaxValue;
                                         }
@@ -197,8 +187,8 @@ namespace AstroMan
                                     else if (CollisionStepMovement.Y < 0)
                                     {
                                         if (y + 1 < CurrentTileMap.Height &&
-                                             CurrentTileMap.Map[x, y + 1].TileID != cTileMap.NullTileID &&
-                                             CurrentTileSet.TileList[CurrentTileMap.Map[x, y + 1].TileID].Solidity == eTileSolidity.SolidAllSides)
+                                             CurrentTileMap.Map[x, y + 1].TileID != ushort.MaxValue &&
+                                             CurrentTileSet.TileList[CurrentTileMap.Map[x, y + 1].TileID].Solidity == eTileSolidity.Solid)
                                         {
                                             TimeToYCollide = float.MaxValue;
                                         }
@@ -210,8 +200,8 @@ namespace AstroMan
                                     if (CollisionStepMovement.X > 0)
                                     {
                                         if (x - 1 >= 0 &&
-                                             CurrentTileMap.Map[x - 1, y].TileID != cTileMap.NullTileID &&
-                                             CurrentTileSet.TileList[CurrentTileMap.Map[x - 1, y].TileID].Solidity == eTileSolidity.SolidAllSides)
+                                             CurrentTileMap.Map[x - 1, y].TileID != ushort.MaxValue &&
+                                             CurrentTileSet.TileList[CurrentTileMap.Map[x - 1, y].TileID].Solidity == eTileSolidity.Solid)
                                         {
                                             TimeToXCollide = float.MaxValue;
                                         }
@@ -219,8 +209,8 @@ namespace AstroMan
                                     else if (CollisionStepMovement.X < 0)
                                     {
                                         if (x + 1 < CurrentTileMap.Width &&
-                                             CurrentTileMap.Map[x + 1, y].TileID != cTileMap.NullTileID &&
-                                             CurrentTileSet.TileList[CurrentTileMap.Map[x + 1, y].TileID].Solidity == eTileSolidity.SolidAllSides)
+                                             CurrentTileMap.Map[x + 1, y].TileID != ushort.MaxValue &&
+                                             CurrentTileSet.TileList[CurrentTileMap.Map[x + 1, y].TileID].Solidity == eTileSolidity.Solid)
                                         {
                                             TimeToXCollide = float.MaxValue;
                                         }
@@ -228,14 +218,14 @@ namespace AstroMan
                                 }
 
                                 if (TimeToXCollide < TimeToYCollide)
-                                    Location.X += XDistance + (CollisionStepMovement.X > 0 ? -Core.PositionTolerance : Core.PositionTolerance);
+                                    Location.X += XDistance + (CollisionStepMovement.X > 0 ? -0.1f : 0.1f);
                                 else
-                                    Location.Y += YDistance + (CollisionStepMovement.Y > 0 ? -Core.PositionTolerance : Core.PositionTolerance);
+                                    Location.Y += YDistance + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f);
 
                                 NoMoreCollisions = false;
                                 break;
                             }
-                            else if (CollisionStepMovement.Y > 0 && y == TileY2 && CollidingTileSolidity == eTileSolidity.PlatformFromTop)
+                            else if (CollisionStepMovement.Y > 0 && y == TileY2 && CollidingTileSolidity == eTileSolidity.OneWayTop)
                             {
                                 if (LocatedCollisionBox.Y2 - CollisionStepMovement.Y <= y * TileHeight)
                                 {
@@ -243,7 +233,7 @@ namespace AstroMan
 
                                     if (LocationX + CollisionBox.X1 < (x + 1) * TileWidth && LocationX + CollisionBox.X2 > x * TileWidth)
                                     {
-                                        Location.Y = y * TileHeight - CollisionBox.Y2 - Core.PositionTolerance;
+                                        Location.Y = y * TileHeight - CollisionBox.Y2 - 0.1f;
 
                                         NoMoreCollisions = false;
                                     }
@@ -378,7 +368,7 @@ namespace AstroMan
                 if (Layer.AreOverlappedTilesSolid(Location.X + CollisionBox.X1, Location_Y - 20,
                                                    Location.X + CollisionBox.X2, Location_Y, true))
                 {
-                    Location.Y = Layer.WhatTileRow(Location_Y) * Layer.TileMap.TileSet.TileHeight - Core.PositionTolerance;
+                    Location.Y = Layer.WhatTileRow(Location_Y) * Layer.TileMap.TileSet.TileHeight - 0.1f;
                     CurrentAction = eCrabAction.Walk;
                     ActionTimer = 0.5f + (float)Core.RandomNumberGenerator.NextDouble() * 0.5f;
 

@@ -232,7 +232,7 @@ namespace AstroMan
                                 CollisionCheckDone = false;
                                 break;
                             }
-                            else if (Solidity == eTileSolidity.JumpThru)
+                            else if (Solidity == eTileSolidity.OneWayTop)
                             {
                                 if (this.CollisionStepMovement.Y > 0 && y == CollisionAreaMaxY && CurrentCollisionBox.Y2 - this.CollisionStepMovement.Y <= y * TileHeight)
                                 {
@@ -254,7 +254,7 @@ namespace AstroMan
 
             if (this.ParentCollection.CollideWithObjectTypes != null)
             {
-                for (Int32 i = 0; i < this.ParentCollection.CollideWithObjectTypes.Length; i++)
+                for (Int32 i = 0; i < this.ParentCollection.CollideWithObjectTypes.Count; i++)
                 {
                     Core.GameObjects.GameObjectCollections[this.ParentCollection.CollideWithObjectTypes[i]].CollisionCheckOnLayer<EndingShip>(ref this, ObjectIndex, LayerIndex);
                 }
@@ -352,7 +352,7 @@ namespace AstroMan
 
         private void Draw()
         {
-            this.Sprite.TintColor = this.ActionTime >= 7 ? new Microsoft.Xna.Framework.Graphics.Color(1, 1, 1, (this.ActionTime - 7f) / 2f) : Microsoft.Xna.Framework.Graphics.Color.White;
+            this.Sprite.TintColor = this.ActionTime >= 7 ? new Microsoft.Xna.Framework.Color(1, 1, 1, (this.ActionTime - 7f) / 2f) : Microsoft.Xna.Framework.Color.White;
             this.Sprite.CustomEffect = (this.ActionTime >= 7 ? Main.FlashEffect : null);
 
             if (this.ActionTime <= 9)

@@ -233,7 +233,7 @@ namespace AstroMan
                                 CollisionCheckDone = false;
                                 break;
                             }
-                            else if (Solidity == eTileSolidity.JumpThru)
+                            else if (Solidity == eTileSolidity.OneWayTop)
                             {
                                 if (this.CollisionStepMovement.Y > 0 && y == CollisionAreaMaxY && CurrentCollisionBox.Y2 - this.CollisionStepMovement.Y <= y * TileHeight)
                                 {
@@ -255,7 +255,7 @@ namespace AstroMan
 
             if (this.ParentCollection.CollideWithObjectTypes != null)
             {
-                for (Int32 i = 0; i < this.ParentCollection.CollideWithObjectTypes.Length; i++)
+                for (Int32 i = 0; i < this.ParentCollection.CollideWithObjectTypes.Count; i++)
                 {
                     Core.GameObjects.GameObjectCollections[this.ParentCollection.CollideWithObjectTypes[i]].CollisionCheckOnLayer<JumboFloaterBulletParticle>(ref this, ObjectIndex, LayerIndex);
                 }
@@ -325,7 +325,7 @@ namespace AstroMan
         {
             cSpriteSection Frame = ParticleSheet.SpriteSectionList[ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
 
-            Display.DrawQuad(cTransform.Default.Move(-Frame.Origin), false, false, new Microsoft.Xna.Framework.Graphics.Color(1, 1, 1, this.ParticleLifeTime / this.InitialParticleLifeTime), ParticleSheet.SheetTexture, Frame.SourceRect, null);
+            Display.DrawQuad(cTransform.Default.Move(-Frame.Origin), false, false, new Microsoft.Xna.Framework.Color(1, 1, 1, this.ParticleLifeTime / this.InitialParticleLifeTime), ParticleSheet.SheetTexture, Frame.SourceRect, null);
         }
     }
 }

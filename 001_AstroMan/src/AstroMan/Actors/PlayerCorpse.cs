@@ -221,7 +221,7 @@ namespace AstroMan
                         int x = Core.TilesToCheck[i].X,
                             y = Core.TilesToCheck[i].Y;
 
-                        if (TileMap.Map[x, y].TileID != cTileMap.NO_VALUE)
+                        if (TileMap.Map[x, y].TileID != ushort.MaxValue)
                         {
                             eTileSolidity solidity = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
                             if (solidity == eTileSolidity.Solid)
@@ -244,7 +244,7 @@ namespace AstroMan
                                     if (CollisionStepMovement.Y > 0)
                                     {
                                         if (y - 1 >= 0
-                                            && TileMap.Map[x, y - 1].TileID != cTileMap.NO_VALUE)
+                                            && TileMap.Map[x, y - 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity adjacentSolidity = TileSet.TileList[TileMap.Map[x, y - 1].TileID].Solidity;
                                             if (adjacentSolidity == eTileSolidity.Solid)
@@ -254,7 +254,7 @@ namespace AstroMan
                                     else if (CollisionStepMovement.Y < 0)
                                     {
                                         if (y + 1 < TileMap.Height
-                                            && TileMap.Map[x, y + 1].TileID != cTileMap.NO_VALUE)
+                                            && TileMap.Map[x, y + 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity adjacentSolidity = TileSet.TileList[TileMap.Map[x, y + 1].TileID].Solidity;
                                             if (adjacentSolidity == eTileSolidity.Solid)
@@ -267,7 +267,7 @@ namespace AstroMan
                                     if (CollisionStepMovement.X > 0)
                                     {
                                         if (x - 1 >= 0
-                                            && TileMap.Map[x - 1, y].TileID != cTileMap.NO_VALUE)
+                                            && TileMap.Map[x - 1, y].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity adjacentSolidity = TileSet.TileList[TileMap.Map[x - 1, y].TileID].Solidity;
                                             if (adjacentSolidity == eTileSolidity.Solid)
@@ -277,7 +277,7 @@ namespace AstroMan
                                     else if (CollisionStepMovement.X < 0)
                                     {
                                         if (x + 1 < TileMap.Width
-                                            && TileMap.Map[x + 1, y].TileID != cTileMap.NO_VALUE)
+                                            && TileMap.Map[x + 1, y].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity adjacentSolidity = TileSet.TileList[TileMap.Map[x + 1, y].TileID].Solidity;
                                             if (adjacentSolidity == eTileSolidity.Solid)
@@ -293,7 +293,7 @@ namespace AstroMan
                                 Done = false;
                                 break;
                             }
-                            else if (solidity == eTileSolidity.PlatformUp
+                            else if (solidity == eTileSolidity.OneWayTop
                                 && CollisionStepMovement.Y > 0 && y == Bottom
                                 && CBoundingBox.Y2 - CollisionStepMovement.Y <= y * TileHeight)
                             {

@@ -208,7 +208,7 @@ namespace AstroMan
                                     break;
                                 }
 
-                                else if (Solidity == eTileSolidity.Soft)
+                                else if (Solidity == eTileSolidity.OneWayTop)
                                 {
                                     // A soft tile allows movement up, but not down
                                     if (CollisionStepMovement.Y > 0 && Y == EndY && CollisionBox.Y2 - CollisionStepMovement.Y <= Y * TileHeight)

@@ -162,7 +162,7 @@ namespace AstroMan
                     {
 						int X = Core.TilesToCheck[i].X, Y = Core.TilesToCheck[i].Y;
 					
-						if (Map.Map[X, Y].TileID == cTileMap.NullTile) continue;
+						if (Map.Map[X, Y].TileID == ushort.MaxValue) continue;
 
 						eTileSolidity Solidity = TS.TileList[(int)Map.Map[X, Y].TileID].Solidity;
 						
@@ -187,7 +187,7 @@ namespace AstroMan
                             {
 								if (CollisionStepMovement.Y > 0)
                                 {
-									if (Y - 1 >= 0 && Map.Map[X, Y - 1].TileID != cTileMap.NullTile)
+									if (Y - 1 >= 0 && Map.Map[X, Y - 1].TileID != ushort.MaxValue)
                                     {
                                         eTileSolidity TS1 = TS.TileList[(int)Map.Map[X, Y - 1].TileID].Solidity;
 
@@ -199,7 +199,7 @@ namespace AstroMan
 								}
 								else if (CollisionStepMovement.Y < 0)
                                 {
-									if (Y + 1 < Map.Height && Map.Map[X, Y + 1].TileID != cTileMap.NullTile)
+									if (Y + 1 < Map.Height && Map.Map[X, Y + 1].TileID != ushort.MaxValue)
                                     {
                                         eTileSolidity TS1 = TS.TileList[(int)Map.Map[X, Y + 1].TileID].Solidity;
 
@@ -215,7 +215,7 @@ namespace AstroMan
                             {
 								if (CollisionStepMovement.X > 0)
                                 {
-									if (X - 1 >= 0 && Map.Map[X - 1, Y].TileID != cTileMap.NullTile)
+									if (X - 1 >= 0 && Map.Map[X - 1, Y].TileID != ushort.MaxValue)
                                     {
                                         eTileSolidity TS1 = TS.TileList[(int)Map.Map[X - 1, Y].TileID].Solidity;
 
@@ -227,7 +227,7 @@ namespace AstroMan
 								}
 								else if (CollisionStepMovement.X < 0)
                                 {
-									if (X + 1 < Map.Width && Map.Map[X + 1, Y].TileID != cTileMap.NullTile)
+									if (X + 1 < Map.Width && Map.Map[X + 1, Y].TileID != ushort.MaxValue)
                                     {
                                         eTileSolidity TS1 = TS.TileList[(int)Map.Map[X + 1, Y].TileID].Solidity;
 
@@ -247,7 +247,7 @@ namespace AstroMan
 							NoTileCollision = false;
 							break;
 						}
-						else if (Solidity == eTileSolidity.Platform && CollisionStepMovement.Y > 0
+						else if (Solidity == eTileSolidity.OneWayTop && CollisionStepMovement.Y > 0
 							&& Y == ToTileY && B.Y2 - CollisionStepMovement.Y <= Y * TileHeight)
 						{
 							float X_Temp = Location.X - CollisionStepMovement.X / CollisionStepMovement.Y * (B.Y2 - Y * TileHeight);

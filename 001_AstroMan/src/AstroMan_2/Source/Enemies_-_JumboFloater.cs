@@ -463,7 +463,7 @@ namespace AstroMan
 								Done = false;
 								break;
 							}
-							else if (TileSolidity == eTileSolidity.Platform &&
+							else if (TileSolidity == eTileSolidity.OneWayTop &&
 								CollisionStepMovement.Y > 0f &&
 								TileY == EndTileY &&
 								!(TestCollisionBox.Y2 - CollisionStepMovement.Y > TileY * TileHeight))

@@ -70,7 +70,7 @@ namespace AstroMan
             LaserSprite4.Init(EndBossSheet, 0, 0, 4);
             DestinationIndex = 4;
             CurrentAction = eEndBossAction.None;
-            HitPoints = Main.PlayerStats.GameDifficulty == GameDifficulty.Normal ? 300 : 150;
+            HitPoints = Main.PlayerStats.GameDifficulty == eGameDifficulty.Normal ? 300 : 150;
             LaserHitPoints1 = 50;
             LaserHitPoints2 = 50;
             LaserHitPoints3 = 50;
@@ -805,7 +805,7 @@ namespace AstroMan
                                     Continue = false;
                                     break;
                                 }
-                                else if (Solidity == eTileSolidity.Platform)
+                                else if (Solidity == eTileSolidity.OneWayTop)
                                 {
                                     if (CollisionStepMovement.Y > 0)
                                     {

@@ -182,11 +182,11 @@ namespace AstroMan
                         int TileX = Core.TilesToCheck[i].X;
                         int TileY = Core.TilesToCheck[i].Y;
 
-                        if (TileMap.Map[TileX, TileY].TileID != cTileSet.INVALID_TILE)
+                        if (TileMap.Map[TileX, TileY].TileID != ushort.MaxValue)
                         {
                             cTile Tile = TileSet.TileList[TileMap.Map[TileX, TileY].TileID];
                             eTileSolidity Solidity = Tile.Solidity;
-                            if (Solidity == eTileSolidity.SOLID)
+                            if (Solidity == eTileSolidity.Solid)
                             {
                                 float PositionCorrectionX;
                                 float PositionCorrectionY;
@@ -216,20 +216,20 @@ namespace AstroMan
                                 {
                                     if (this.CollisionStepMovement.Y > 0.0f)
                                     {
-                                        if (((TileY - 1) >= 0) && (TileMap.Map[TileX, TileY - 1].TileID != cTileSet.INVALID_TILE))
+                                        if (((TileY - 1) >= 0) && (TileMap.Map[TileX, TileY - 1].TileID != ushort.MaxValue))
                                         {
                                             cTile TopTile = TileSet.TileList[TileMap.Map[TileX, TileY - 1].TileID];
                                             eTileSolidity TopTileSolidity = TopTile.Solidity;
-                                            if (TopTileSolidity == eTileSolidity.SOLID) DistanceToTravelInYForFullCorrectionInY = float.MaxValue;
+                                            if (TopTileSolidity == eTileSolidity.Solid) DistanceToTravelInYForFullCorrectionInY = float.MaxValue;
                                         }
                                     }
                                     else if (this.CollisionStepMovement.Y < 0.0f)
                                     {
-                                        if (((TileY + 1) < TileMap.Height) && (TileMap.Map[TileX, TileY + 1].TileID != cTileSet.INVALID_TILE))
+                                        if (((TileY + 1) < TileMap.Height) && (TileMap.Map[TileX, TileY + 1].TileID != ushort.MaxValue))
                                         {
                                             cTile BottomTile = TileSet.TileList[TileMap.Map[TileX, TileY + 1].TileID];
                                             eTileSolidity BottomTileSolidity = BottomTile.Solidity;
-                                            if (BottomTileSolidity == eTileSolidity.SOLID) DistanceToTravelInYForFullCorrectionInY = float.MaxValue;
+                                            if (BottomTileSolidity == eTileSolidity.Solid) DistanceToTravelInYForFullCorrectionInY = float.MaxValue;
                                         }
                                     }
                                 }
@@ -238,20 +238,20 @@ namespace AstroMan
                                 {
                                     if (this.CollisionStepMovement.X > 0.0f)
                                     {
-                                        if (((TileX - 1) >= 0) && (TileMap.Map[TileX - 1, TileY].TileID != cTileSet.INVALID_TILE))
+                                        if (((TileX - 1) >= 0) && (TileMap.Map[TileX - 1, TileY].TileID != ushort.MaxValue))
                                         {
                                             cTile LeftTile = TileSet.TileList[TileMap.Map[TileX - 1, TileY].TileID];
                                             eTileSolidity LeftTileSolidity = LeftTile.Solidity;
-                                            if (LeftTileSolidity == eTileSolidity.SOLID) DistanceToTravelInXForFullCorrectionInX = float.MaxValue;
+                                            if (LeftTileSolidity == eTileSolidity.Solid) DistanceToTravelInXForFullCorrectionInX = float.MaxValue;
                                         }
                                     }
                                     else if (this.CollisionStepMovement.X < 0.0f)
                                     {
-                                        if (((TileX + 1) < TileMap.Width) && (TileMap.Map[TileX + 1, TileY].TileID != cTileSet.INVALID_TILE))
+                                        if (((TileX + 1) < TileMap.Width) && (TileMap.Map[TileX + 1, TileY].TileID != ushort.MaxValue))
                                         {
                                             cTile RightTile = TileSet.TileList[TileMap.Map[TileX + 1, TileY].TileID];
                                             eTileSolidity RightTileSolidity = RightTile.Solidity;
-                                            if (RightTileSolidity == eTileSolidity.SOLID) DistanceToTravelInXForFullCorrectionInX = float.MaxValue;
+                                            if (RightTileSolidity == eTileSolidity.Solid) DistanceToTravelInXForFullCorrectionInX = float.MaxValue;
                                         }
                                     }
                                 }
@@ -268,7 +268,7 @@ namespace AstroMan
                                 ShouldBeDone = false;
                                 break;
                             }
-                            else if ((Solidity == eTileSolidity.PLATFORM) &&
+                            else if ((Solidity == eTileSolidity.OneWayTop) &&
                                 (this.CollisionStepMovement.Y > 0.0f) &&
                                 (TileY == EndY) &&
                                 ((CollisionBox.Y2 - this.CollisionStepMovement.Y) <= (TileY * TileHeight)))

@@ -174,9 +174,9 @@ namespace AstroMan
                     heartSprite.SpriteTransform.Origin = new Vector2(33+i*22,-9);
                     int heartAnim;
                     if(i>=PlayerStats.Health)
-                        heartAnim = (i==PlayerStats.Health && PlayerStats.QuarterHealth%4!=0 && (i>0 || (Core.DrawTime.TotalRealTime.TotalSeconds%0.5)<0.25)) ? 60+PlayerStats.QuarterHealth%4 : 6;
+                        heartAnim = (i==PlayerStats.Health && PlayerStats.QuarterHealth%4!=0 && (i>0 || (Core.DrawTime.TotalGameTime.TotalSeconds%0.5)<0.25)) ? 60+PlayerStats.QuarterHealth%4 : 6;
                     else
-                        heartAnim = (PlayerStats.QuarterHealth==4 && !((Core.DrawTime.TotalRealTime.TotalSeconds%0.5)<0.25)) ? 6 : 7;
+                        heartAnim = (PlayerStats.QuarterHealth==4 && !((Core.DrawTime.TotalGameTime.TotalSeconds%0.5)<0.25)) ? 6 : 7;
                     heartSprite.RunAnimation(heartAnim);
                     heartSprite.Draw();
                 }
@@ -199,7 +199,7 @@ namespace AstroMan
                 string energyText = PlayerStats.Energy>0 ? "x"+PlayerStats.Energy : "NONE";
                 Vector2 energyTextLocation = new Vector2(40,2);
                 Display.SpriteBatch.DrawString(PlayerStatsFont,energyText,energyTextLocation+Vector2.One,Color.Black);
-                Display.SpriteBatch.DrawString(PlayerStatsFont,energyText,energyTextLocation,PlayerStats.Energy>0 ? PlayerStats.Energy>=10 ? Color.White : Color.Lerp(Color.White, Color.Yellow, (float)Math.Abs(Math.Cos(Core.DrawTime.TotalRealTime.TotalSeconds*2*Math.PI))) : Color.Lerp(Color.Yellow, Color.Red, (float)Math.Abs(Math.Cos(Core.DrawTime.TotalRealTime.TotalSeconds*2*Math.PI))));
+                Display.SpriteBatch.DrawString(PlayerStatsFont,energyText,energyTextLocation,PlayerStats.Energy>0 ? PlayerStats.Energy>=10 ? Color.White : Color.Lerp(Color.White, Color.Yellow, (float)Math.Abs(Math.Cos(Core.DrawTime.TotalGameTime.TotalSeconds*2*Math.PI))) : Color.Lerp(Color.Yellow, Color.Red, (float)Math.Abs(Math.Cos(Core.DrawTime.TotalGameTime.TotalSeconds*2*Math.PI))));
                 capBar.Draw();
                 capBarGreen.Draw();
                 spriteObjTemp.Draw();
@@ -245,7 +245,7 @@ namespace AstroMan
                 Display.DrawSolidRectangle(0,0,MainCamera.ScreenRect.Width,MainCamera.ScreenRect.Height, new Color(0f,0f,0f,FadeToBlackAlpha));
             }
 
-            if(CurrentLevelIndex==-4 && (Core.GameObjects.GameObjectCollections[typeof(EndBoss)] as cGameObjectCollection<EndBoss>).GameObjectsList[0].CurrentAction==EndBoss.eActions.Npc)
+            if(CurrentLevelIndex==-4 && (Core.GameObjects.GameObjectCollections[typeof(EndBoss)] as cGameObjectCollection<EndBoss>).GameObjectsList[0].CurrentAction==eEndBossAction.None)
             {
                 float alphaTime = Math.Min((Core.GameObjects.GameObjectCollections[typeof(EndBoss)] as cGameObjectCollection<EndBoss>).GameObjectsList[0].ActionTime,4);
                 if(alphaTime<4)

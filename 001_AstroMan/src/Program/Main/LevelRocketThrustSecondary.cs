@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Quail2D;
-using UsefulMethods;
 
 namespace AstroMan
 {
@@ -210,7 +209,7 @@ namespace AstroMan
                                 Done = false;
                                 break;
                             }
-                            else if (Solidity == eTileSolidity.Platform)
+                            else if (Solidity == eTileSolidity.OneWayTop)
                             {
                                 if (CollisionStepMovement.Y > 0)
                                 {

@@ -206,7 +206,7 @@ namespace AstroMan
                                 Done = false;
                                 break;
                             }
-                            else if (Solidity == eTileSolidity.Platform)
+                            else if (Solidity == eTileSolidity.OneWayTop)
                             {
                                 if (CollisionStepMovement.Y > 0)
                                 {

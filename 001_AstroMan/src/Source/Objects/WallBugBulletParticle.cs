@@ -303,7 +303,7 @@ namespace AstroMan
               Finished = false;
               break;
             }
-            else if(Solidity == eTileSolidity.OneWayUp)
+            else if(Solidity == eTileSolidity.OneWayTop)
             {
               if(CollisionStepMovement.Y > 0 && y == y2 &&
                  !(CollisionBox.Y2 - CollisionStepMovement.Y > y*Height))

@@ -311,7 +311,7 @@ namespace AstroMan
                                 break;
                             }
                             // Collision with a platform
-                            else if (TileSolidity == eTileSolidity.Platform)
+                            else if (TileSolidity == eTileSolidity.OneWayTop)
                             {
                                 if (CollisionStepMovement.Y > 0)
                                 {

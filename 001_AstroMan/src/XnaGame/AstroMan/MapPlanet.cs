@@ -411,7 +411,7 @@ namespace AstroMan
                                 NoCollision = false;
                                 break;
                             }
-                            else if (TileSolidity == eTileSolidity.Platform)
+                            else if (TileSolidity == eTileSolidity.OneWayTop)
                             {
                                 if (CollisionStepMovement.Y > 0 && y == BottomTile && !(CollisionAABB.Y2 - CollisionStepMovement.Y > y * TileHeight))
                                 {

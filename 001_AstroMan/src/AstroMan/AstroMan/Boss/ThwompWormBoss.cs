@@ -550,7 +550,7 @@ namespace AstroMan
                                 done = false;
                                 break;
                             }
-                            else if (tileSolidity == eTileSolidity.Platform)
+                            else if (tileSolidity == eTileSolidity.OneWayTop)
                                 if (CollisionStepMovement.Y > 0 && tileY == tileMapRectangleLower && CollisionBox.Y2 - CollisionStepMovement.Y <= tileY * tileHeight)
                                 {
                                     float adjustedLocationX = Location.X - CollisionStepMovement.X / CollisionStepMovement.Y * (CollisionBox.Y2 - tileY * tileHeight);

@@ -132,7 +132,7 @@ namespace AstroMan
 						if (TileMap.Map[X, Y].TileID != ushort.MaxValue)
 						{
 							eTileSolidity Solidity = TileSet.TileList[TileMap.Map[X, Y].TileID].Solidity;
-							if (Solidity == eTileSolidity.Normal)
+							if (Solidity == eTileSolidity.Solid)
 							{
 								float ClosestX;
 								if (this.CollisionStepMovement.X > 0)
@@ -165,7 +165,7 @@ namespace AstroMan
 										if (Y - 1 >= 0 && TileMap.Map[X, Y - 1].TileID != ushort.MaxValue)
 										{
 											eTileSolidity OtherSolidity = TileSet.TileList[TileMap.Map[X, Y - 1].TileID].Solidity;
-											if (OtherSolidity == eTileSolidity.Normal)
+											if (OtherSolidity == eTileSolidity.Solid)
 												TimeToCollisionY = float.MaxValue;
 										}
 									}
@@ -174,7 +174,7 @@ namespace AstroMan
 										if (Y + 1 < TileMap.Height && TileMap.Map[X, Y + 1].TileID != ushort.MaxValue)
 										{
 											eTileSolidity OtherSolidity = TileSet.TileList[TileMap.Map[X, Y + 1].TileID].Solidity;
-											if (OtherSolidity == eTileSolidity.Normal)
+											if (OtherSolidity == eTileSolidity.Solid)
 												TimeToCollisionY = float.MaxValue;
 										}
 									}
@@ -186,7 +186,7 @@ namespace AstroMan
 										if (X - 1 >= 0 && TileMap.Map[X - 1, Y].TileID != ushort.MaxValue)
 										{
 											eTileSolidity OtherSolidity = TileSet.TileList[TileMap.Map[X - 1, Y].TileID].Solidity;
-											if (OtherSolidity == eTileSolidity.Normal)
+											if (OtherSolidity == eTileSolidity.Solid)
 												TimeToCollisionX = float.MaxValue;
 										}
 									}
@@ -195,7 +195,7 @@ namespace AstroMan
 										if (X + 1 < TileMap.Width && TileMap.Map[X + 1, Y].TileID != ushort.MaxValue)
 										{
 											eTileSolidity OtherSolidity = TileSet.TileList[TileMap.Map[X + 1, Y].TileID].Solidity;
-											if (OtherSolidity == eTileSolidity.Normal)
+											if (OtherSolidity == eTileSolidity.Solid)
 												TimeToCollisionX = float.MaxValue;
 										}
 									}
@@ -211,7 +211,7 @@ namespace AstroMan
 								Done = false;
 								break;
 							}
-							else if (Solidity == eTileSolidity.JumpThru)
+							else if (Solidity == eTileSolidity.OneWayTop)
 							{
 								if (this.CollisionStepMovement.Y > 0 && Y == EndY
 									&& NewBoundingBox.Y2 - this.CollisionStepMovement.Y <= Y * TileHeight)

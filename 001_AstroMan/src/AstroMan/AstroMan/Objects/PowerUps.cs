@@ -322,7 +322,7 @@ namespace AstroMan
 						if (TileMap.Map[X, Y].TileID != ushort.MaxValue)
 						{
 							eTileSolidity Solidity = TileSet.TileList[TileMap.Map[X, Y].TileID].Solidity;
-							if (Solidity == eTileSolidity.Normal)
+							if (Solidity == eTileSolidity.Solid)
 							{
 								float ClosestX;
 								if (this.CollisionStepMovement.X > 0)
@@ -355,7 +355,7 @@ namespace AstroMan
 										if (Y - 1 >= 0 && TileMap.Map[X, Y - 1].TileID != ushort.MaxValue)
 										{
 											eTileSolidity OtherSolidity = TileSet.TileList[TileMap.Map[X, Y - 1].TileID].Solidity;
-											if (OtherSolidity == eTileSolidity.Normal)
+											if (OtherSolidity == eTileSolidity.Solid)
 												TimeToCollisionY = float.MaxValue;
 										}
 									}
@@ -364,7 +364,7 @@ namespace AstroMan
 										if (Y + 1 < TileMap.Height && TileMap.Map[X, Y + 1].TileID != ushort.MaxValue)
 										{
 											eTileSolidity OtherSolidity = TileSet.TileList[TileMap.Map[X, Y + 1].TileID].Solidity;
-											if (OtherSolidity == eTileSolidity.Normal)
+											if (OtherSolidity == eTileSolidity.Solid)
 												TimeToCollisionY = float.MaxValue;
 										}
 									}
@@ -376,7 +376,7 @@ namespace AstroMan
 										if (X - 1 >= 0 && TileMap.Map[X - 1, Y].TileID != ushort.MaxValue)
 										{
 											eTileSolidity OtherSolidity = TileSet.TileList[TileMap.Map[X - 1, Y].TileID].Solidity;
-											if (OtherSolidity == eTileSolidity.Normal)
+											if (OtherSolidity == eTileSolidity.Solid)
 												TimeToCollisionX = float.MaxValue;
 										}
 									}
@@ -385,7 +385,7 @@ namespace AstroMan
 										if (X + 1 < TileMap.Width && TileMap.Map[X + 1, Y].TileID != ushort.MaxValue)
 										{
 											eTileSolidity OtherSolidity = TileSet.TileList[TileMap.Map[X + 1, Y].TileID].Solidity;
-											if (OtherSolidity == eTileSolidity.Normal)
+											if (OtherSolidity == eTileSolidity.Solid)
 												TimeToCollisionX = float.MaxValue;
 										}
 									}
@@ -401,7 +401,7 @@ namespace AstroMan
 								Done = false;
 								break;
 							}
-							else if (Solidity == eTileSolidity.JumpThru)
+							else if (Solidity == eTileSolidity.OneWayTop)
 							{
 								if (this.CollisionStepMovement.Y > 0 && Y == EndY
 									&& NewBoundingBox.Y2 - this.CollisionStepMovement.Y <= Y * TileHeight)

@@ -544,7 +544,7 @@ namespace AstroMan
                                 Done = false;
                                 break;
                             }
-                            else if (Solidity == Quail2D.eTileSolidity.SolidOnBottomOfJump && CollisionStepMovement.Y > 0.0f && jj == BottomTile && BoundBox.Y2 - CollisionStepMovement.Y <= jj * TileHeight)
+                            else if (Solidity == Quail2D.eTileSolidity.OneWayTop && CollisionStepMovement.Y > 0.0f && jj == BottomTile && BoundBox.Y2 - CollisionStepMovement.Y <= jj * TileHeight)
                             {
                                 float FloatX = Location.X - (CollisionStepMovement.X / CollisionStepMovement.Y) * (BoundBox.Y2 - (jj * TileHeight));
                                 if (FloatX + CollisionBox.X1 < (ii + 1) * TileWidth && FloatX + CollisionBox.X2 > ii * TileWidth)

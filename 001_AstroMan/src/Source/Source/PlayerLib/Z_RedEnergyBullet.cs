@@ -125,7 +125,7 @@ namespace AstroMan
                         {
                             int x = Core.TilesToCheck[i2].X;
                             int y = Core.TilesToCheck[i2].Y;
-                            if (tileMap.Map[x, y].TileID != Core.EmptyTile)
+                            if (tileMap.Map[x, y].TileID != ushort.MaxValue)
                             {
                                 var solidity = tileSet.TileList[tileMap.Map[x, y].TileID].Solidity;
                                 if (solidity == eTileSolidity.Solid)
@@ -148,7 +148,7 @@ namespace AstroMan
                                     {
                                         if (CollisionStepMovement.Y > 0)
                                         {
-                                            if (y - 1 >= 0 && tileMap.Map[x, y - 1].TileID != Core.EmptyTile)
+                                            if (y - 1 >= 0 && tileMap.Map[x, y - 1].TileID != ushort.MaxValue)
                                             {
                                                 var checkSolidity = tileSet.TileList[tileMap.Map[x, y - 1].TileID].Solidity;
                                                 if (checkSolidity == eTileSolidity.Solid)
@@ -157,7 +157,7 @@ namespace AstroMan
                                         }
                                         else if (CollisionStepMovement.Y < 0)
                                         {
-                                            if (y + 1 < tileMap.Height && tileMap.Map[x, y + 1].TileID != Core.EmptyTile)
+                                            if (y + 1 < tileMap.Height && tileMap.Map[x, y + 1].TileID != ushort.MaxValue)
                                             {
                                                 var checkSolidity = tileSet.TileList[tileMap.Map[x, y + 1].TileID].Solidity;
                                                 if (checkSolidity == eTileSolidity.Solid)
@@ -169,7 +169,7 @@ namespace AstroMan
                                     {
                                         if (CollisionStepMovement.X > 0)
                                         {
-                                            if (x - 1 >= 0 && tileMap.Map[x - 1, y].TileID != Core.EmptyTile)
+                                            if (x - 1 >= 0 && tileMap.Map[x - 1, y].TileID != ushort.MaxValue)
                                             {
                                                 var checkSolidity = tileSet.TileList[tileMap.Map[x - 1, y].TileID].Solidity;
                                                 if (checkSolidity == eTileSolidity.Solid)
@@ -178,7 +178,7 @@ namespace AstroMan
                                         }
                                         else if (CollisionStepMovement.X < 0)
                                         {
-                                            if (x + 1 < tileMap.Width && tileMap.Map[x + 1, y].TileID != Core.EmptyTile)
+                                            if (x + 1 < tileMap.Width && tileMap.Map[x + 1, y].TileID != ushort.MaxValue)
                                             {
                                                 var checkSolidity = tileSet.TileList[tileMap.Map[x + 1, y].TileID].Solidity;
                                                 if (checkSolidity == eTileSolidity.Solid)
@@ -194,7 +194,7 @@ namespace AstroMan
                                     collision = false;
                                     break;
                                 }
-                                else if (solidity == eTileSolidity.SolidTop && CollisionStepMovement.Y > 0 &&
+                                else if (solidity == eTileSolidity.OneWayTop && CollisionStepMovement.Y > 0 &&
                                     y == endY && CurrentBox.Y2 - CollisionStepMovement.Y <= (y * tileHeight))
                                 {
                                     var xLoc = Location.X - (CollisionStepMovement.X / CollisionStepMovement.Y) * (CurrentBox.Y2 - (y * tileHeight));

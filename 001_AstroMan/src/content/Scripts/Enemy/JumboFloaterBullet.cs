@@ -260,7 +260,7 @@ namespace AstroMan
 								DoneCollidingWithTheseTiles=false;
 								break;
 							}else if(
-								Solidity==eTileSolidity.Platform&&
+								Solidity==eTileSolidity.OneWayTop&&
 								!(CollisionStepMovement.Y<=0)&&
 								y==Bottom&&
 								!(BoundingBox.Y2-CollisionStepMovement.Y>y*TileHeight)

@@ -233,12 +233,12 @@ namespace AstroMan
                         int x = Core.TilesToCheck[i].X;
                         int y = Core.TilesToCheck[i].Y;
 
-                        if (TileMap.Map[x, y].TileID == cTileSet.NullTile) continue;
+                        if (TileMap.Map[x, y].TileID == ushort.MaxValue) continue;
 
 
                         //check for collision
                         eTileSolidity Solidity = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
-                        if (Solidity == eTileSolidity.SOLID)
+                        if (Solidity == eTileSolidity.Solid)
                         {
                             float XMovement;
                             if (CollisionStepMovement.X > 0) XMovement = -(ColBox.X2 - x * TileWidth);
@@ -259,19 +259,19 @@ namespace AstroMan
                                 //down
                                 if (CollisionStepMovement.Y > 0f)
                                 {
-                                    if (y - 1 >= 0 && TileMap.Map[x, y - 1].TileID != cTileSet.NullTile)
+                                    if (y - 1 >= 0 && TileMap.Map[x, y - 1].TileID != ushort.MaxValue)
                                     {
                                         eTileSolidity tileSolidity = TileSet.TileList[TileMap.Map[x, y - 1].TileID].Solidity;
-                                        if (tileSolidity == eTileSolidity.SOLID)
+                                        if (tileSolidity == eTileSolidity.Solid)
                                             YCollisionStepLength = float.MaxValue;
                                     }
                                 }
 
                                 //up
-                                else if (CollisionStepMovement.Y < 0f && y + 1 < TileMap.Height && TileMap.Map[x, y + 1].TileID != cTileSet.NullTile)
+                                else if (CollisionStepMovement.Y < 0f && y + 1 < TileMap.Height && TileMap.Map[x, y + 1].TileID != ushort.MaxValue)
                                 {
                                     eTileSolidity tileSolidity = TileSet.TileList[TileMap.Map[x, y + 1].TileID].Solidity;
-                                    if (tileSolidity == eTileSolidity.SOLID)
+                                    if (tileSolidity == eTileSolidity.Solid)
                                         YCollisionStepLength = float.MaxValue;
                                 }
                             }
@@ -281,19 +281,19 @@ namespace AstroMan
                                 //right
                                 if (CollisionStepMovement.X > 0f)
                                 {
-                                    if (x - 1 >= 0 && TileMap.Map[x - 1, y].TileID != cTileSet.NullTile)
+                                    if (x - 1 >= 0 && TileMap.Map[x - 1, y].TileID != ushort.MaxValue)
                                     {
                                         eTileSolidity tileSolidity = TileSet.TileList[TileMap.Map[x - 1, y].TileID].Solidity;
-                                        if (tileSolidity == eTileSolidity.SOLID)
+                                        if (tileSolidity == eTileSolidity.Solid)
                                             XCollisionStepLength = float.MaxValue;
                                     }
                                 }
 
                                 //left
-                                else if (CollisionStepMovement.X < 0f && x + 1 < TileMap.Width && TileMap.Map[x + 1, y].TileID != cTileSet.NullTile)
+                                else if (CollisionStepMovement.X < 0f && x + 1 < TileMap.Width && TileMap.Map[x + 1, y].TileID != ushort.MaxValue)
                                 {
                                     eTileSolidity tileSolidity = TileSet.TileList[TileMap.Map[x + 1, y].TileID].Solidity;
-                                    if (tileSolidity == eTileSolidity.SOLID)
+                                    if (tileSolidity == eTileSolidity.Solid)
                                         XCollisionStepLength = float.MaxValue;
                                 }
                             }
@@ -310,7 +310,7 @@ namespace AstroMan
                             break;
                         }
 
-                        else if (Solidity == eTileSolidity.PLATFORM)
+                        else if (Solidity == eTileSolidity.OneWayTop)
                         {
                             //check platform collision
                             if (CollisionStepMovement.Y <= 0) continue;

@@ -400,11 +400,11 @@ namespace AstroMan
                         int TileX = Core.TilesToCheck[TilesToCheckNumber].X;
                         int TileY = Core.TilesToCheck[TilesToCheckNumber].Y;
 
-                        if (TileMap.Map[TileX, TileY].TileID != cTile.NoTileID)
+                        if (TileMap.Map[TileX, TileY].TileID != ushort.MaxValue)
                         {
                             eTileSolidity Solidity = TileSet.TileList[TileMap.Map[TileX, TileY].TileID].Solidity;
 
-                            if (Solidity == eTileSolidity.Block)
+                            if (Solidity == eTileSolidity.Solid)
                             {
                                 float TempOverlapX;
 
@@ -435,10 +435,10 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.Y > 0)
                                     {
-                                        if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != cTile.NoTileID)
+                                        if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity TempSolidity = TileSet.TileList[TileMap.Map[TileX, TileY - 1].TileID].Solidity;
-                                            if (TempSolidity == eTileSolidity.Block)
+                                            if (TempSolidity == eTileSolidity.Solid)
                                             {
                                                 TempTimeOverlapY = float.MaxValue;
                                             }
@@ -446,10 +446,10 @@ namespace AstroMan
                                     }
                                     else if (CollisionStepMovement.Y < 0)
                                     {
-                                        if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != cTile.NoTileID)
+                                        if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity TempSolidity = TileSet.TileList[TileMap.Map[TileX, TileY + 1].TileID].Solidity;
-                                            if (TempSolidity == eTileSolidity.Block)
+                                            if (TempSolidity == eTileSolidity.Solid)
                                             {
                                                 TempTimeOverlapY = float.MaxValue;
                                             }
@@ -460,10 +460,10 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.X > 0)
                                     {
-                                        if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != cTile.NoTileID)
+                                        if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity TempSolidity = TileSet.TileList[TileMap.Map[TileX - 1, TileY].TileID].Solidity;
-                                            if (TempSolidity == eTileSolidity.Block)
+                                            if (TempSolidity == eTileSolidity.Solid)
                                             {
                                                 TempTimeOverlapX = float.MaxValue;
                                             }
@@ -471,10 +471,10 @@ namespace AstroMan
                                     }
                                     else if (CollisionStepMovement.X < 0)
                                     {
-                                        if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != cTile.NoTileID)
+                                        if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity TempSolidity = TileSet.TileList[TileMap.Map[TileX + 1, TileY].TileID].Solidity;
-                                            if (TempSolidity == eTileSolidity.Block)
+                                            if (TempSolidity == eTileSolidity.Solid)
                                             {
                                                 TempTimeOverlapX = float.MaxValue;
                                             }
@@ -494,7 +494,7 @@ namespace AstroMan
                                 CollisionStepMovementPossible = false;
                                 break;
                             }
-                            else if (Solidity == eTileSolidity.FallThrough)
+                            else if (Solidity == eTileSolidity.OneWayTop)
                             {
                                 if (CollisionStepMovement.Y > 0 && TileY == Y2 && !(TempCollisionBox.Y2 - CollisionStepMovement.Y > TileY * TileHeight))
                                 {

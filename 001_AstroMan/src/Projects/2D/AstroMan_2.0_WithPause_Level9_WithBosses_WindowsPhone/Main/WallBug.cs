@@ -466,7 +466,7 @@ namespace AstroMan
         }
         private void Draw()
         {
-            Sprite.TintColor = FlashTime > 0 ? new Microsoft.Xna.Framework.Graphics.Color(1, 1, 1, Die ? (float)Math.Abs(Math.Sin(FlashTime / 0.4 * Math.PI / 2 + Math.PI / 2)) : (float)Math.Abs(Math.Sin(FlashTime / 0.2 * Math.PI)) * 0.75F) : Microsoft.Xna.Framework.Graphics.Color.White;
+            Sprite.TintColor = FlashTime > 0 ? new Microsoft.Xna.Framework.Color(1, 1, 1, Die ? (float)Math.Abs(Math.Sin(FlashTime / 0.4 * Math.PI / 2 + Math.PI / 2)) : (float)Math.Abs(Math.Sin(FlashTime / 0.2 * Math.PI)) * 0.75F) : Microsoft.Xna.Framework.Color.White;
             Sprite.CustomEffect = FlashTime > 0 ? Main.FlashEffect : null;
             Sprite.Draw();
         }
@@ -594,7 +594,7 @@ namespace AstroMan
                         int TY = Core.TilesToCheck[X1].Y;
 
                         // Check to see if this tile exists on the current layer
-                        if (TileMap.Map[TX, TY].TileID != cTileSet.NoTileID)
+                        if (TileMap.Map[TX, TY].TileID != ushort.MaxValue)
                         {
                             // The tile exists, check its solidity
                             eTileSolidity ts = TileSet.TileList[(int)TileMap.Map[TX, TY].TileID].Solidity;
@@ -621,7 +621,7 @@ namespace AstroMan
                                 // Hitting the top or the bottom of the tile
                                 if (CollisionStepMovement.X != 0 && CollisionStepMovement.Y > 0)
                                 {
-                                    if (TY - 1 >= 0 && TileMap.Map[TX, TY - 1].TileID != cTileSet.NoTileID)
+                                    if (TY - 1 >= 0 && TileMap.Map[TX, TY - 1].TileID != ushort.MaxValue)
                                     {
                                         eTileSolidity border = TileSet.TileList[(int)TileMap.Map[TX, TY - 1].TileID].Solidity;
                                         if (border == eTileSolidity.Solid)
@@ -630,7 +630,7 @@ namespace AstroMan
                                 }
                                 else if (CollisionStepMovement.X != 0 && CollisionStepMovement.Y < 0)
                                 {
-                                    if (TY + 1 < TileMap.Height && TileMap.Map[TX, TY + 1].TileID != cTileSet.NoTileID)
+                                    if (TY + 1 < TileMap.Height && TileMap.Map[TX, TY + 1].TileID != ushort.MaxValue)
                                     {
                                         eTileSolidity border = TileSet.TileList[(int)TileMap.Map[TX, TY + 1].TileID].Solidity;
                                         if (border == eTileSolidity.Solid)
@@ -643,7 +643,7 @@ namespace AstroMan
                                 // Hitting the left or the right of the tile
                                 if (CollisionStepMovement.Y != 0 && CollisionStepMovement.X > 0)
                                 {
-                                    if (TX - 1 >= 0 && TileMap.Map[TX - 1, TY].TileID != cTileSet.NoTileID)
+                                    if (TX - 1 >= 0 && TileMap.Map[TX - 1, TY].TileID != ushort.MaxValue)
                                     {
                                         eTileSolidity border = TileSet.TileList[(int)TileMap.Map[TX - 1, TY].TileID].Solidity;
                                         if (border == eTileSolidity.Solid)
@@ -652,7 +652,7 @@ namespace AstroMan
                                 }
                                 else if (CollisionStepMovement.Y != 0 && CollisionStepMovement.X < 0)
                                 {
-                                    if (TX + 1 < TileMap.Width && TileMap.Map[TX + 1, TY].TileID != cTileSet.NoTileID)
+                                    if (TX + 1 < TileMap.Width && TileMap.Map[TX + 1, TY].TileID != ushort.MaxValue)
                                     {
                                         eTileSolidity border = TileSet.TileList[(int)TileMap.Map[TX + 1, TY].TileID].Solidity;
                                         if (border == eTileSolidity.Solid)
@@ -672,7 +672,7 @@ namespace AstroMan
                                 // Break from the for loop (the collision step must be repeated)
                                 break;
                             }
-                            else if (ts == eTileSolidity.PartialSolid)
+                            else if (ts == eTileSolidity.OneWayTop)
                             {
                                 // Only solid when the object is moving down and is coming from above
                                 if (CollisionStepMovement.Y > 0 && TY == TileY2 && StepBox.Y2 - CollisionStepMovement.Y <= TY * TH)

@@ -297,7 +297,7 @@ namespace AstroMan
             {
                 if (!Core.Paused)
                 {
-                    PlayerStats.TotalTimeSpent += Core.UpdateTime.ElapsedRealTime.TotalSeconds;
+                    PlayerStats.TotalTimeSpent += Core.UpdateTime.ElapsedGameTime.TotalSeconds;
                 }
             }
 
