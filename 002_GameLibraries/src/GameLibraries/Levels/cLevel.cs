@@ -63,6 +63,8 @@ namespace Quail2D
                 return null;
 
             cTileSet TileSet = Core.TileSets.Load(TileSetName);
+            if (TileSet == null)
+                return null;
             fTileSetNames.Add(TileSetName);
 
             cLayer Layer = new cLayer();

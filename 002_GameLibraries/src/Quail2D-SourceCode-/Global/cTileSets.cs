@@ -73,7 +73,8 @@ namespace Quail2D {
     public class cTileSets : EncapsulateResourceDictionary<cTileSet> {
         public override cTileSet Load( string ResourceName ) {
             cTileSet TileSet = Load(ResourceName, "Resources/TileSets/" + ResourceName + ".xml");
-            TileSet.ReferenceCounter++;
+            if (TileSet != null)
+                TileSet.ReferenceCounter++;
             return TileSet;
         }
     }
