@@ -22,5 +22,13 @@ namespace Tests
             fGame = new AstroMan.Main();
             fGame.RunOneFrame();
         }
+
+        // Steps the game as it runs, frame by frame, until its game time has gone on by Seconds
+        public static void Run(float Seconds)
+        {
+            double End = Core.UpdateTime.TotalGameTime.TotalSeconds + Seconds;
+            while (Core.UpdateTime.TotalGameTime.TotalSeconds < End)
+                fGame.RunOneFrame();
+        }
     }
 }
