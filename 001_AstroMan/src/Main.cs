@@ -69,7 +69,7 @@ namespace AstroMan
         protected void NewGame()
         {
             MainMenuActive = false;
-            if (Gamer.SignedInGamers[ActivePlayerIndex.Value] == null)
+            if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] == null)
             {
                 Guide.ShowSignIn(1, false);
                 WantToShowGuide = true;
@@ -83,11 +83,11 @@ namespace AstroMan
         protected void NewSaveGame(bool NewGame)
         {
             EasyStorage.PlayerSaveDevice PlayerSaveDevice;
-            if (Gamer.SignedInGamers[ActivePlayerIndex.Value] != null)
+            if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] != null)
             {
-                ActiveGamer = Gamer.SignedInGamers[ActivePlayerIndex.Value];
+                ActiveGamer = Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One];
                 // create a player specific save device
-                PlayerSaveDevice = new EasyStorage.PlayerSaveDevice(ActivePlayerIndex.Value);
+                PlayerSaveDevice = new EasyStorage.PlayerSaveDevice(ActivePlayerIndex ?? PlayerIndex.One);
                 Components.Add(PlayerSaveDevice);
                 if (NewGame)
                     PlayerSaveDevice.DeviceSelected += new EventHandler(SharedSaveDeviceNew_DeviceSelected);
@@ -321,7 +321,7 @@ namespace AstroMan
         protected void ContinueGame()
         {
             MainMenuActive = false;
-            if (Gamer.SignedInGamers[ActivePlayerIndex.Value] == null)
+            if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] == null)
             {
                 Guide.ShowSignIn(1, false);
                 WantToShowGuide = true;
@@ -332,11 +332,11 @@ namespace AstroMan
         protected void ContinueSavedGame()
         {
             EasyStorage.PlayerSaveDevice PlayerSaveDevice;
-            if (Gamer.SignedInGamers[ActivePlayerIndex.Value] != null)
+            if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] != null)
             {
-                ActiveGamer = Gamer.SignedInGamers[ActivePlayerIndex.Value];
+                ActiveGamer = Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One];
                 // create a player specific save device
-                PlayerSaveDevice = new EasyStorage.PlayerSaveDevice(ActivePlayerIndex.Value);
+                PlayerSaveDevice = new EasyStorage.PlayerSaveDevice(ActivePlayerIndex ?? PlayerIndex.One);
                 Components.Add(PlayerSaveDevice);
                 PlayerSaveDevice.DeviceSelected += new EventHandler(SharedSaveDeviceContinue_DeviceSelected);
                 PlayerSaveDevice.DeviceSelectorCanceled +=
@@ -467,7 +467,7 @@ namespace AstroMan
         {
             try
             {
-                Guide.ShowMarketplace(ActivePlayerIndex.Value);
+                Guide.ShowMarketplace(ActivePlayerIndex ?? PlayerIndex.One);
             }
             catch { }
         }
@@ -625,7 +625,7 @@ namespace AstroMan
             if (WantToCreateNewGame && !Guide.IsVisible && !WantToShowGuide)
             {
                 WantToCreateNewGame = false;
-                if (Gamer.SignedInGamers[ActivePlayerIndex.Value] != null)
+                if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] != null)
                     NewSaveGame(true);//starts a new game
                 else
                 {
@@ -636,7 +636,7 @@ namespace AstroMan
             if (WantToContinueGame && !Guide.IsVisible && !WantToShowGuide)
             {
                 WantToContinueGame = false;
-                if (Gamer.SignedInGamers[ActivePlayerIndex.Value] != null)
+                if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] != null)
                     ContinueSavedGame();//displays files, then returns to map if chosen
                 else MainMenuActive = true;
             }

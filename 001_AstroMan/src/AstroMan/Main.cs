@@ -750,7 +750,7 @@ namespace AstroMan
                 MainMenu[i].Enabled = true;
             }
 
-            bool CanPurchase = (ActivePlayerIndex.HasValue) && (SignedInGamer.SignedInGamers[ActivePlayerIndex.Value] != null) && (SignedInGamer.SignedInGamers[ActivePlayerIndex.Value].Privileges.AllowPurchaseContent);
+            bool CanPurchase = (SignedInGamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] != null) && (SignedInGamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One].Privileges.AllowPurchaseContent);
             bool IsTrialMode = Guide.IsTrialMode;
             MainMenu[3].Visible = (IsTrialMode) && (CanPurchase);
             if ((CurrentLevelIndex < 0) && (CurrentLevelIndex != -4))

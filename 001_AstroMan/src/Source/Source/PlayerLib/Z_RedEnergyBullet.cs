@@ -306,8 +306,8 @@ namespace AstroMan
                 gameObject.InitialParticleLifeTime = 0.15f + (float)(Core.RandomNumberGenerator.NextDouble() * 0.1);
                 gameObject.Location = new Vector2(Location.X - horDir * ParticleCreateTime + (Core.RandomNumberGenerator.Next(-50, 50) / 10.0f),
                     Location.Y - vertDir * ParticleCreateTime + (Core.RandomNumberGenerator.Next(-50, 50) / 10.0f));
-                Core.GameObjects.AddGameObject<PlayerBulletParticle>(ref gameObject, Layer);
-                (Core.GameObjects.GameObjectCollections[typeof(PlayerBulletParticle)] as cGameObjectCollection<PlayerBulletParticle>).GameObjectsList[0].Speed = 0.0f;
+                int ParticleIndex = Core.GameObjects.AddGameObject<PlayerBulletParticle>(ref gameObject, Layer);
+                if (ParticleIndex >= 0) (Core.GameObjects.GameObjectCollections[typeof(PlayerBulletParticle)] as cGameObjectCollection<PlayerBulletParticle>).GameObjectsList[ParticleIndex].Speed = 0.0f;
                 ParticleCreateTime -= TimeBetweenParticles;
             }
 

@@ -347,8 +347,8 @@ namespace AstroMan{
 					void Collide<U>(ref U GameObject,int ObjectIndex) where U:struct,IGameObject<U>{
 			if(HitSomething)return;
 			
-			FieldInfo Die=typeof(U).GetField("Die",BindingFlags.Public|BindingFlags.Instance);
-			FieldInfo IFC=typeof(U).GetField("InvulnerabilityFrameCounter",BindingFlags.Public|BindingFlags.Instance);
+			FieldInfo Die=typeof(U).GetField("Die",BindingFlags.NonPublic|BindingFlags.Instance);
+			FieldInfo IFC=typeof(U).GetField("InvulnerabilityFrameCounter",BindingFlags.NonPublic|BindingFlags.Instance);
 			
 			if(Die!=null&&IFC!=null&&(bool)Die.GetValue(GameObject)&&((int)IFC.GetValue(GameObject))!=2)return;
 			if(typeof(U)!=typeof(Lamprey)&&typeof(U)!=typeof(LiftPowerSwitch))Hit();
