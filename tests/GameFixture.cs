@@ -1,4 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Quail2D;
 using Xunit;
 
@@ -14,13 +19,18 @@ namespace Tests
     public class GameFixture
     {
         static Game fGame;
+        // The keys held down, as the game reads them through Keyboard.GetState
+        static readonly List<Keys> fKeys = new List<Keys>();
+        public static readonly string SaveRoot = Path.Combine(Path.GetTempPath(), "AstroManTests" + Environment.ProcessId);
 
         public GameFixture()
         {
             if (fGame != null)
                 return;
+            EasyStorage.SaveDevice.SaveRoot = SaveRoot;
             fGame = new AstroMan.Main();
             fGame.RunOneFrame();
+            typeof(Keyboard).GetMethod("SetKeys", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { fKeys });
         }
 
         // Steps the game as it runs, frame by frame, until its game time has gone on by Seconds
@@ -29,6 +39,22 @@ namespace Tests
             double End = Core.UpdateTime.TotalGameTime.TotalSeconds + Seconds;
             while (Core.UpdateTime.TotalGameTime.TotalSeconds < End)
                 fGame.RunOneFrame();
+        }
+        // Runs until the condition holds, for at most Seconds of game time
+        public static bool RunUntil(Func<bool> Condition, float Seconds)
+        {
+            double End = Core.UpdateTime.TotalGameTime.TotalSeconds + Seconds;
+            while (!Condition() && Core.UpdateTime.TotalGameTime.TotalSeconds < End)
+                fGame.RunOneFrame();
+            return Condition();
+        }
+        // Holds a key down for Seconds, then lets it go
+        public static void Press(Keys Key, float Seconds = 0.1f)
+        {
+            fKeys.Add(Key);
+            Run(Seconds);
+            fKeys.Remove(Key);
+            Run(0.1f);
         }
     }
 }
