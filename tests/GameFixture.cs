@@ -29,22 +29,29 @@ namespace Tests
                 return;
             EasyStorage.SaveDevice.SaveRoot = SaveRoot;
             fGame = new AstroMan.Main();
+            fGame.Components.Add(new Clock(fGame));
             fGame.RunOneFrame();
             typeof(Keyboard).GetMethod("SetKeys", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { fKeys });
+        }
+
+        // The game's time, which goes on while the game is paused
+        class Clock : GameComponent
+        {
+            public static double Seconds;
+            public Clock(Game Game) : base(Game) { }
+            public override void Update(GameTime Time) { Seconds = Time.TotalGameTime.TotalSeconds; }
         }
 
         // Steps the game as it runs, frame by frame, until its game time has gone on by Seconds
         public static void Run(float Seconds)
         {
-            double End = Core.UpdateTime.TotalGameTime.TotalSeconds + Seconds;
-            while (Core.UpdateTime.TotalGameTime.TotalSeconds < End)
-                fGame.RunOneFrame();
+            RunUntil(() => false, Seconds);
         }
         // Runs until the condition holds, for at most Seconds of game time
         public static bool RunUntil(Func<bool> Condition, float Seconds)
         {
-            double End = Core.UpdateTime.TotalGameTime.TotalSeconds + Seconds;
-            while (!Condition() && Core.UpdateTime.TotalGameTime.TotalSeconds < End)
+            double End = Clock.Seconds + Seconds;
+            while (!Condition() && Clock.Seconds < End)
                 fGame.RunOneFrame();
             return Condition();
         }
