@@ -316,8 +316,8 @@ namespace AstroMan
 
                                 WallBug wb = new WallBug();
                                 wb.Direction = (eWallBugOrientation)(Vertical ? (tmap.Map[x, y].HorzFlip ? (int)eWallBugOrientation.Left : (int)eWallBugOrientation.Right) 
-                                    : (tmap.Map[x, y].VertFlip ? (int)eWallBugOrientation.Up : (int)eWallBugOrientation.Down));
-                                wb.Facing = (eWallBugOrientation)(Vertical ? (tmap.Map[x, y].VertFlip ? (int)eWallBugOrientation.Up : (int)eWallBugOrientation.Down) 
+                                    : (tmap.Map[x, y].VertFlip ? (int)eWallBugOrientation.Down : (int)eWallBugOrientation.Up));
+                                wb.Facing = (eWallBugOrientation)(Vertical ? (tmap.Map[x, y].VertFlip ? (int)eWallBugOrientation.Down : (int)eWallBugOrientation.Up) 
                                     : (tmap.Map[x, y].HorzFlip ? (int)eWallBugOrientation.Right : (int)eWallBugOrientation.Left));
                                 wb.LocationX = Vertical ? X + tmap.TileSet.TileWidth / 2 
                                     : (tmap.Map[x, y].HorzFlip ? X : X + tmap.TileSet.TileWidth - 1);
