@@ -355,7 +355,7 @@ namespace AstroMan
                         {
                             Main.PlayerBulletCollection.GameObjectsList[ObjectIndex].Hit();
                             InvulnerabilityFrameCounter = 2;
-                            FlashTime = 0.2f;
+                            FlashTime = Die ? 0.4f : 0.2f;
                         }
                         else // must be a player
                         {
