@@ -222,7 +222,7 @@ namespace AstroMan
                         }
 
                         // Needle on ceiling depends on a special tile map layer of pure black tiles
-                        if (TileX - 1 < Layer.TileMap.Width && TileY - 1 < Layer.TileMap.Height)
+                        if (TileX - 1 >= 0 && TileY - 1 >= 0 && TileX - 1 < Layer.TileMap.Width && TileY - 1 < Layer.TileMap.Height)
                         {
                             Tile = Layer.LayerCollection.Items[4].TileMap.Map[TileX - 1, TileY - 1];
                             if (Tile.TileID >= 204 && Tile.TileID <= 211)
