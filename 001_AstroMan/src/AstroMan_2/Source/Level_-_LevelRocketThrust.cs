@@ -65,7 +65,7 @@ namespace AstroMan
         private void Draw()
         {
             cSpriteSection SpriteSection = ParticleSheet.SpriteSectionList[ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
-            Display.DrawQuad(cTransform.Default.Move(-SpriteSection.Origin).Resize(this.Scale, this.Scale * 2), false, false, new Color((float)this.Tint.R, (float)this.Tint.G, (float)this.Tint.B, this.ParticleLifeTime / this.InitialParticleLifeTime), ParticleSheet.SheetTexture, SpriteSection.SourceRect, (Effect)null);
+            Display.DrawQuad(cTransform.Default.Move(-SpriteSection.Origin).Resize(this.Scale, this.Scale * 2), false, false, new Color(this.Tint.R / 255f, this.Tint.G / 255f, this.Tint.B / 255f, this.ParticleLifeTime / this.InitialParticleLifeTime), ParticleSheet.SheetTexture, SpriteSection.SourceRect, (Effect)null);
         }
 
 		#region IGameObject Members
