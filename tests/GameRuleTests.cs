@@ -60,6 +60,27 @@ namespace Tests
         }
 
         [Fact]
+        public void DropsGiveEnergyWhenEnergyRunsLowAndHealthWhenHealthRunsLow()
+        {
+            Main.PlayerStats = new PlayerStats();
+            Main.PlayerStats.GameDifficulty = eGameDifficulty.Easy;
+            Main.Instance.LoadNewLevel(0);
+            GameFixture.Run(0.5f);
+            Vector2 Away = Main.PlayerCollection.GameObjectsList[0].Location + new Vector2(400, -200);
+
+            Main.PlayerStats.Energy = 0;
+            Main.DropPowerup(Away, false);
+            ePowerUp Dropped = Main.PowerUpCollection.GameObjectsList[Main.PowerUpCollection.LastObjectOnLayer[0].Value].PowerUpType;
+            Assert.True(Dropped == ePowerUp.Energy || Dropped == ePowerUp.SmallEnergy);
+
+            Main.PlayerStats.Energy = 30;
+            Main.PlayerStats.QuarterHealth = 1;
+            Main.DropPowerup(Away, false);
+            Dropped = Main.PowerUpCollection.GameObjectsList[Main.PowerUpCollection.LastObjectOnLayer[0].Value].PowerUpType;
+            Assert.True(Dropped == ePowerUp.Health || Dropped == ePowerUp.SmallHealth);
+        }
+
+        [Fact]
         public void ShipPartsUpgradeTheMapRocketAndItsGuns()
         {
             int[,] Upgrades = { { 0, 0, 0 }, { 1, 0, 1 }, { 1, 1, 2 }, { 2, 1, 3 }, { 2, 2, 4 } };

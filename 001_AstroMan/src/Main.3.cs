@@ -227,8 +227,8 @@ namespace AstroMan {
 			PowerUp Powerup = new PowerUp {
 				PowerUpType
 					= Core.RandomChance( 50 + ( PlayerStats.GameDifficulty != eGameDifficulty.Hard
-										 ? ( PlayerStats.Energy < 10 ? 50 : 0 )
-										 - ( PlayerStats.QuarterHealth <= 8 ? 25 * ( 2 - ( PlayerStats.QuarterHealth - 1 ) / 4 ) : 0 )
+										 ? -( PlayerStats.Energy < 10 ? 50 : 0 )
+										 + ( PlayerStats.QuarterHealth <= 8 ? 25 * ( 2 - ( PlayerStats.QuarterHealth - 1 ) / 4 ) : 0 )
 										 : 0 ) ) || BossDrop
 						? ( Big ? ePowerUp.Health : ePowerUp.SmallHealth )
 						: ( Big ? ePowerUp.Energy : ePowerUp.SmallEnergy ),
