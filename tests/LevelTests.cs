@@ -57,6 +57,28 @@ namespace Tests
         }
 
         [Fact]
+        public void LevelFinishedWithNoSaveDeviceAsksForOneThenSavesAndOverwrites()
+        {
+            if (Directory.Exists(GameFixture.SaveRoot))
+                Directory.Delete(GameFixture.SaveRoot, true);
+            string SaveFile = Path.Combine(GameFixture.SaveRoot, "AstroMan", "Save.xml");
+            System.DateTime Saved = System.DateTime.MinValue;
+            for (int Attempt = 0; Attempt < 2; Attempt++)
+            {
+                Main.PlayerStats = new PlayerStats();
+                Main.SaveDevice = null;
+                Main.Instance.LoadNewLevel(0);
+                GameFixture.Run(0.5f);
+                Main.PlayerCollection.GameObjectsList[0].Location = Objects<CrashedRocketCollider>().GameObjectsList[0].Location;
+
+                // the second time the new device holds a save, and the prompt's Yes overwrites it
+                Assert.True(GameFixture.RunUntil(() => Main.CurrentLevelIndex == -2, 5));
+                Assert.True(File.Exists(SaveFile) && File.GetLastWriteTimeUtc(SaveFile) > Saved);
+                Saved = File.GetLastWriteTimeUtc(SaveFile);
+            }
+        }
+
+        [Fact]
         public void LaterLevelIsFinishedByTheBeaconTheRocketAndItsLift()
         {
             ChooseSaveDevice();

@@ -234,11 +234,13 @@ namespace AstroMan
                     "IMPORTANT! Choosing \"Abort\" will terminate the current game.",
                     MessageBoxIcon.Alert, OverwriteSave, ChooseAnotherDevice, AbortGame);
             }
+            else if (CurrentLevelIndex == -9) WantToSave = true;//the level was unloaded to save
         }
         void OverwriteSave()
         {
             //when the user says yes, continue on as normal
             //and the save will overwrite
+            if (CurrentLevelIndex == -9) WantToSave = true;
         }
         void ChooseAnotherDevice()
         {
