@@ -126,6 +126,11 @@ namespace AstroMan {
                         TileY2 = TileMap.Height - 1;
                     }
 
+                    if (TileX1 > TileX2 || TileY1 > TileY2) {
+                        // Box lies wholly outside the tile map, nothing to collide with.
+                        break;
+                    }
+
                     int NumToCheck = (TileY2 - TileY1 + 1) + (TileX2 - TileX1 + 1);
                     if (Core.TilesToCheck.Length < NumToCheck) {
                         Core.TilesToCheck = new Point[NumToCheck];
