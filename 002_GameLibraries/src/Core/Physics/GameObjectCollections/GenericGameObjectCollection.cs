@@ -33,6 +33,7 @@ namespace Quail2D
             if (ObjectCapacity == 0)
             {
                 fEmptyObjectIndex = -1;
+                fLastObjectOnLayer = new KeyValuePair<cLayer, int>[0];
                 return;
             }
 
