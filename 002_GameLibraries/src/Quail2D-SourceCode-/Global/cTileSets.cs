@@ -153,6 +153,7 @@ namespace Quail2D {
                 TileV += FullTileVHeight;
             }
 
+            int TileIndex = 0;
             for (int i = 0; i < TileList.Children.Elements.Count; i++) {
                 cXMLElement Element = TileList.Children.Elements[i];
                 if (Element.Name != "Tile")
@@ -165,7 +166,7 @@ namespace Quail2D {
                     if (SolidityString.Equals("OneWayTop", StringComparison.OrdinalIgnoreCase))
                         Solidity = eTileSolidity.OneWayTop;
                 }
-                this.TileList[i].Solidity = Solidity;
+                this.TileList[TileIndex++].Solidity = Solidity;
             }
 
             return true;
