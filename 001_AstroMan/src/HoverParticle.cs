@@ -99,6 +99,7 @@ namespace AstroMan
 							if (MinTileY < 0) MinTileY = 0;
 							if (MaxTileX >= TileMap.Width) MaxTileX = TileMap.Width - 1;
 							if (MaxTileY >= TileMap.Height) MaxTileY = TileMap.Height - 1;
+							if (MinTileX > MaxTileX || MinTileY > MaxTileY) break;
 
 							int NumberOfTiles = (MaxTileY - MinTileY + 1) + (MaxTileX - MinTileX + 1);
 							if (Core.TilesToCheck.Length < NumberOfTiles)

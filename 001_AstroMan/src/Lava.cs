@@ -220,6 +220,7 @@ namespace AstroMan
 
                     if (RightIndex >= TileMap.Width) { RightIndex = TileMap.Width - 1; }
                     if (BottomIndex >= TileMap.Height) { BottomIndex = TileMap.Height - 1; }
+                    if (LeftIndex > RightIndex || TopIndex > BottomIndex) break;
 
                     int TilesToCheckSize = BottomIndex - TopIndex + 1 + (RightIndex - LeftIndex + 1);
                     if (Core.TilesToCheck.Length < TilesToCheckSize)

@@ -123,6 +123,7 @@ namespace AstroMan
                             if (IndexY1 < 0) IndexY1 = 0;
                             if (IndexX2 >= TileMap.Width) IndexX2 = TileMap.Width - 1;
                             if (IndexY2 >= TileMap.Height) IndexY2 = TileMap.Height - 1;
+                            if (IndexX1 > IndexX2 || IndexY1 > IndexY2) break;
 
                             #region Add Tiles To List
 

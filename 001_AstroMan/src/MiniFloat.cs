@@ -303,6 +303,7 @@ namespace AstroMan
 					if (Y_FirstTile < 0) Y_FirstTile = 0;
 					if (X_LastTile >= TileMap.Width) X_LastTile = TileMap.Width - 1;
 					if (Y_LastTile >= TileMap.Height) Y_LastTile = TileMap.Height - 1;
+					if (X_FirstTile > X_LastTile || Y_FirstTile > Y_LastTile) break;
 
 					int TilesToCheckIndex = (Y_LastTile - Y_FirstTile + 1) + (X_LastTile - X_FirstTile + 1);
 					if (Core.TilesToCheck.Length < TilesToCheckIndex)

@@ -87,6 +87,7 @@ namespace AstroMan
                     if (MinY < 0) { MinY = 0; }
                     if (MaxX >= TileMap.Width) { MaxX = TileMap.Width - 1; }
                     if (MaxY >= TileMap.Height) { MaxY = TileMap.Height - 1; }
+                    if (MinX > MaxX || MinY > MaxY) break;
 
                     int          NumberOfTilesToCheck = (MaxY - MinY + 1) + (MaxX - MinX + 1);
 

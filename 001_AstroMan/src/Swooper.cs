@@ -339,6 +339,7 @@ namespace AstroMan
                     int MaxX = (int)(CollisionBoxCopy.X2 / TileWidth), MaxY = (int)(CollisionBoxCopy.Y2 / TileHeight);
                     if (MinX < 0) MinX = 0; if (MinY < 0) MinY = 0;
                     if (MaxX >= TileMap.Width) MaxX = TileMap.Width - 1; if (MaxY >= TileMap.Height) MaxY = TileMap.Height - 1;
+                    if (MinX > MaxX || MinY > MaxY) break;
                     int NumTilesToCheck = (MaxY - MinY + 1) + (MaxX - MinX + 1);
                     if (Core.TilesToCheck.Length < NumTilesToCheck) Core.TilesToCheck = new Point[NumTilesToCheck];
                     int TileCount = 0;

@@ -344,6 +344,7 @@ namespace AstroMan
                     if (lBottomTile >= lMap.Height)
                     { lBottomTile = lMap.Height - 1; }
 
+                    if (lLeftTile > lRightTile || lTopTile > lBottomTile) break;
                     int lCollisionTestsCount =
                         (lBottomTile - lTopTile + 1) /* Left column tiles */ + (lRightTile - lLeftTile + 1) /* Bottom row tiles */;
 

@@ -114,6 +114,7 @@ namespace AstroMan {
                     if( x1 < 0 ) x1 = 0; if( y1 < 0 ) y1 = 0;
                     if( x2 >= Map.Width ) x2 = Map.Width - 1;
                     if( y2 >= Map.Height ) y2 = Map.Height - 1;
+                    if( x1 > x2 || y1 > y2 ) break;
 
                     int TotalTiles = ( ( y2 - y1 + 1 ) + ( x2 - x1 + 1 ) );
                     if( Core.TilesToCheck.Length < TotalTiles )

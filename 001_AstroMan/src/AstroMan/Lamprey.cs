@@ -495,6 +495,7 @@ namespace AstroMan
                     if (StartTileY < 0) StartTileY = 0;
                     if (EndTileX >= _TileMap.Width) EndTileX = _TileMap.Width - 1;
                     if (EndTileY >= _TileMap.Height) EndTileY = _TileMap.Height - 1;
+                    if (StartTileX > EndTileX || StartTileY > EndTileY) break;
                     int MaximumArraySize = (EndTileY - StartTileY + 1) + (EndTileX - StartTileX + 1); // it's two complete lengths, but corners are counted in both lengths
                     if (Core.TilesToCheck.Length < MaximumArraySize) Core.TilesToCheck = new Point[MaximumArraySize];
                     int NumberOfTilesToCheck = 0;

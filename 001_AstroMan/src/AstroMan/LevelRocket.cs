@@ -124,6 +124,7 @@ namespace AstroMan
 					if ( TopTileToCheck < 0 ) TopTileToCheck = 0;
 					if ( RightTileToCheck >= TileMap.Width ) RightTileToCheck = TileMap.Width - 1;
 					if ( BottomTileToCheck >= TileMap.Height ) BottomTileToCheck = TileMap.Height - 1;
+					if ( LeftTileToCheck > RightTileToCheck || TopTileToCheck > BottomTileToCheck ) break;
 					Int32 NumberOfTilesToCheck = ( BottomTileToCheck - TopTileToCheck + 1 ) + ( RightTileToCheck - LeftTileToCheck + 1 );
 					if ( Core.TilesToCheck.Length < NumberOfTilesToCheck )
 					{

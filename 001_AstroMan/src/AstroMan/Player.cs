@@ -1408,6 +1408,7 @@ namespace AstroMan
                     if (EndY >= TileMap.Height)
                         EndY = TileMap.Height - 1;
 
+                    if (StartX > EndX || StartY > EndY) break;
                     // Determine our list of tests to do
                     if ((EndY - StartY) + 1 + (EndX - StartX) + 1 > Core.TilesToCheck.Length)
                         Core.TilesToCheck = new Point[(EndY - StartY) + 1 + (EndX - StartX) + 1];

@@ -230,6 +230,7 @@ namespace AstroMan
                     if (BottomTile >= TileMap.Height)
                         BottomTile = TileMap.Height - 1;
 
+                    if (LeftTile > RightTile || TopTile > BottomTile) break;
                     int TilesToCheckLength = (BottomTile - TopTile + 1) + (RightTile - LeftTile + 1);
 
                     if (Core.TilesToCheck.Length < (BottomTile - TopTile + 1) + (RightTile - LeftTile + 1))

@@ -132,6 +132,7 @@ namespace AstroMan
 
                     if (maxTileY >= tileMap.Height)
                         maxTileY = tileMap.Height - 1;
+                    if (minTileX > maxTileX || minTileY > maxTileY) break;
 
                     // We then do a different number of checks depending on our movement.
                     int tx;

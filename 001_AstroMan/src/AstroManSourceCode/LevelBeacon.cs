@@ -152,6 +152,7 @@ namespace AstroMan
 
                     if (maxTileY >= tileMap.Height)
                         maxTileY = tileMap.Height - 1;
+                    if (minTileX > maxTileX || minTileY > maxTileY) break;
 
                     // We then do a different number of checks depending on our movement.
                     int tx;

@@ -512,6 +512,7 @@ namespace AstroMan
                          if (Tile1Y < 0) Tile1Y = 0;
                          if (Tile2X >= TileMap.Width) Tile2X = TileMap.Width - 1;
                          if (Tile2Y >= TileMap.Height) Tile2Y = TileMap.Height - 1;
+                         if (Tile1X > Tile2X || Tile1Y > Tile2Y) break;
 
                          int MinTilesToCheck = (Tile2Y - Tile1Y + 1) + (Tile2X - Tile1X + 1);
                          if (Quail2D.Core.TilesToCheck.Length < MinTilesToCheck) Quail2D.Core.TilesToCheck = new Microsoft.Xna.Framework.Point[MinTilesToCheck];

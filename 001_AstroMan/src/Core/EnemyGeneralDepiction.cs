@@ -306,6 +306,7 @@ namespace AstroMan
                     {
                         Bottom = TileMap.Height - 1;
                     }
+                    if (Left > Right || Top > Bottom) break;
 
                     int MaxTiles = (Bottom - Top + 1) + (Right - Left + 1);
                     if (Core.TilesToCheck.Length < MaxTiles)

@@ -105,6 +105,7 @@ namespace AstroMan
                             {
                                 MaxY2 = TileMap.Height - 1;
                             }
+                            if (MaxX1 > MaxX2 || MaxY1 > MaxY2) break;
                             int TilesToCheckCount = MaxX2 - MaxX1 + 1 + MaxY2 - MaxY1 + 1;
                             if (Core.TilesToCheck.Length < TilesToCheckCount)
                             {

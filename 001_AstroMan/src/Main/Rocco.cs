@@ -112,6 +112,7 @@ namespace AstroMan {
                     if (TileY2 >= TileMap.Height) {
                         TileY2 = TileMap.Height - 1;
                     }
+                    if (TileX1 > TileX2 || TileY1 > TileY2) break;
 
                     int NumToCheck = (TileY2 - TileY1 + 1) + (TileX2 - TileX1 + 1);
                     if (Core.TilesToCheck.Length < NumToCheck) {

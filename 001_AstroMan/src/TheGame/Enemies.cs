@@ -134,6 +134,7 @@ namespace AstroMan
                     if (TileY1 < 0) TileY1 = 0;
                     if (TileX2 >= CurrentTileMap.Width) TileX2 = CurrentTileMap.Width - 1;
                     if (TileY2 >= CurrentTileMap.Height) TileY2 = CurrentTileMap.Height - 1;
+                    if (TileX1 > TileX2 || TileY1 > TileY2) break;
 
                     int NumberOfTilesToCheck = (TileY2 - TileY1 + 1) + (TileX2 - TileX1 + 1);
                     if (Core.TilesToCheck.Length < NumberOfTilesToCheck)

@@ -82,6 +82,7 @@ namespace AstroMan
                     if (CollisionAreaMinY < 0) CollisionAreaMinY = 0;
                     if (CollisionAreaMaxX >= TileMap.Width) CollisionAreaMaxX = TileMap.Width - 1;
                     if (CollisionAreaMaxY >= TileMap.Height) CollisionAreaMaxY = TileMap.Height - 1;
+                    if (CollisionAreaMinX > CollisionAreaMaxX || CollisionAreaMinY > CollisionAreaMaxY) break;
 
                     Int32 CollisionArea = (CollisionAreaMaxY - CollisionAreaMinY + 1) + (CollisionAreaMaxX - CollisionAreaMinX + 1);
 

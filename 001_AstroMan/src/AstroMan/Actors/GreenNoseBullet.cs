@@ -140,6 +140,7 @@ namespace AstroMan
                         Right = TileMap.Width - 1;
                     if (Bottom >= TileMap.Height)
                         Bottom = TileMap.Height - 1;
+                    if (Left > Right || Top > Bottom) break;
 
                     int NumberOfTilesChecked = Bottom - Top + 1 + Right - Left + 1;
                     if (Core.TilesToCheck.Length < NumberOfTilesChecked)

@@ -311,6 +311,7 @@ namespace AstroMan
                         if (EndY >= TileMap.Height)
                             EndY = TileMap.Height - 1;
 
+                        if (StartX > EndX || StartY > EndY) break;
                         int ArraySize = (EndY - StartY + 1) + (EndX - StartX + 1);
 
                         if (Core.TilesToCheck.Length < ArraySize)

@@ -76,6 +76,7 @@ namespace AstroMan
                             EndX = TileMap.Width - 1;
                         if (EndY >= TileMap.Height)
                             EndY = TileMap.Height - 1;
+                        if (StartX > EndX || StartY > EndY) break;
 
                         int ArraySize = (EndY - StartY + 1) + (EndX - StartX + 1);
 

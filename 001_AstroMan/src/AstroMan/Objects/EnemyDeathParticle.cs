@@ -117,6 +117,7 @@ namespace AstroMan
 					if (FromTileY < 0) FromTileY = 0;
 					if (ToTileX >= Map.Width) ToTileX = Map.Width - 1;
 					if (ToTileY >= Map.Height) ToTileY = Map.Height - 1;
+					if (FromTileX > ToTileX || FromTileY > ToTileY) break;
 
                     int NumPotentialCollisions = (ToTileY - FromTileY + 1) + (ToTileX - FromTileX + 1);
                     

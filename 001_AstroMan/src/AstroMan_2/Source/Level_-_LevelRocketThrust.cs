@@ -160,6 +160,7 @@ namespace AstroMan
 					if (BeginTileY < 0) BeginTileY = 0;
 					if (EndTileX >= TileMap.Width) EndTileX = TileMap.Width - 1;
 					if (EndTileY >= TileMap.Height) EndTileY = TileMap.Height - 1;
+					if (BeginTileX > EndTileX || BeginTileY > EndTileY) break;
 
 					// Resize the TilesToCheck array if necessary
 					int NumberOfTilesToCheck = ((EndTileY - BeginTileY + 1) + (EndTileX - BeginTileX + 1));

@@ -685,6 +685,7 @@ namespace AstroMan
                         if (j2 >= TileMap.Height)
                             j2 = TileMap.Height - 1;
 
+                        if (i1 > i2 || j1 > j2) break;
                         TilesToCheckLength = ((j2 - j1) + 1) + ((i2 - i1) + 1);
 
                         if (Core.TilesToCheck.Length < TilesToCheckLength)

@@ -133,6 +133,7 @@ namespace AstroMan
                     {
                         EndY = TileMap.Height - 1;
                     }
+                    if (StartX > EndX || StartY > EndY) break;
 
                     int Num = (EndY - StartY + 1) + (EndX - StartX + 1);
                     if (Core.TilesToCheck.Length < Num)

@@ -95,6 +95,7 @@ namespace AstroMan
                     if (Y1 < 0) Y1 = 0;
                     if (X2 >= TileMap.Width) X2 = TileMap.Width - 1;
                     if (Y2 >= TileMap.Height) Y2 = TileMap.Height - 1;
+                    if (X1 > X2 || Y1 > Y2) break;
 
                     int NumberTotal = (Y2 - Y1 + 1) + (X2 - X1 + 1);
                     if (TilesToCheck.Length < NumberTotal)

@@ -238,6 +238,7 @@ namespace AstroMan
           if(y1 < 0) y1 = 0;
           if(x2 >= TileMap.Width) x2 = TileMap.Width - 1;
           if(y2 >= TileMap.Height) y2 = TileMap.Height - 1;
+          if(x1 > x2 || y1 > y2) break;
 
           int TileNum = ((y2 - y1 + 1) + (x2 - x1 + 1));
           if(Core.TilesToCheck.Length < TileNum)

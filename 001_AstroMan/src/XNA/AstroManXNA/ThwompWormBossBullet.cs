@@ -180,6 +180,7 @@ namespace AstroMan
                     if (BoundingBoxTop < 0) BoundingBoxTop = 0;
                     if (BoundingBoxRight >= TileMap.Width) BoundingBoxRight = TileMap.Width - 1;
                     if (BoundingBoxBottom >= TileMap.Height) BoundingBoxBottom = TileMap.Height - 1;
+                    if (BoundingBoxLeft > BoundingBoxRight || BoundingBoxTop > BoundingBoxBottom) break;
 
                     // Add the affected tiles into the array for checking
                     int ArrayIndex = 0;

@@ -266,6 +266,7 @@ namespace AstroMan
                     {
                         BottomTile = TileMap.Height - 1;
                     }
+                    if (LeftTile > RightTile || TopTile > BottomTile) break;
 
                     int TilesToCheckMaximum = (BottomTile - TopTile + 1) + (RightTile - LeftTile + 1);
                     if (Core.TilesToCheck.Length < TilesToCheckMaximum)

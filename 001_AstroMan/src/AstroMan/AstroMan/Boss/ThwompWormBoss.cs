@@ -435,6 +435,7 @@ namespace AstroMan
                         tileMapRectangleRight = tileMap.Width - 1;
                     if (tileMapRectangleLower >= tileMap.Height)
                         tileMapRectangleLower = tileMap.Height - 1;
+                    if (tileMapRectangleLeft > tileMapRectangleRight || tileMapRectangleUpper > tileMapRectangleLower) break;
                     #endregion
 
                     #region Determine Tiles To Check

@@ -92,6 +92,7 @@ namespace AstroMan
 					if (StartY < 0) StartY = 0;
 					if (EndX >= TileMap.Width) EndX = TileMap.Width - 1;
 					if (EndY >= TileMap.Height) EndY = TileMap.Height - 1;
+					if (StartX > EndX || StartY > EndY) break;
 
 					int TileArraySize = (((EndY - StartY) + 1) + ((EndX - StartX) + 1));
 

@@ -398,6 +398,7 @@ namespace AstroMan
                     if (TopTile < 0) { TopTile = 0; }
                     if (RightTile >= TileMap.Width) { RightTile = TileMap.Width - 1; }
                     if (BottomTile >= TileMap.Height) { BottomTile = TileMap.Height - 1; }
+                    if (LeftTile > RightTile || TopTile > BottomTile) break;
 
                     // Are there enough entries in our TilesToCheck array to hold the number of tiles we will check?  If not, expand the array.
                     int NumberOfTilesToCheck = ((BottomTile - TopTile) + 1) + ((RightTile - LeftTile) + 1);

@@ -92,6 +92,7 @@ namespace AstroMan
                             endX = tileMap.Width - 1;
                         if (endY >= tileMap.Height)
                             endY = tileMap.Height - 1;
+                        if (startX > endX || startY > endY) break;
 
                         int numOfTilesToCheck = (endY - startY + 1) + (endX - startX + 1);
                         if (Core.TilesToCheck.Length < numOfTilesToCheck)

@@ -172,6 +172,7 @@ namespace AstroMan
 					if(Top<0)Top=0;
 					if(Right>=TileMap.Width)Right=TileMap.Width-1;
 					if(Bottom>=TileMap.Height)Bottom=TileMap.Height-1;
+					if(Left>Right||Top>Bottom)break;
 					
 					int Tiles=(Bottom-Top+1)+(Right-Left+1);
 					

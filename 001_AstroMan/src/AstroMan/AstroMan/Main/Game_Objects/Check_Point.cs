@@ -178,6 +178,7 @@ namespace AstroMan
                     if (Left    < 0)                Left    = 0;
                     if (Right   >= TileMap.Width)   Right   = TileMap.Width - 1;
                     if (Bottom  >= TileMap.Height)  Bottom  = TileMap.Height - 1;
+                    if (Left > Right || Top > Bottom) break;
 
 
                     int NumberOfTilesToCheck = (Bottom - Top + 1) + (Right - Left + 1);

@@ -355,6 +355,7 @@ namespace AstroMan
                     {
                         Y2 = TileMap.Height - 1;
                     }
+                    if (X1 > X2 || Y1 > Y2) break;
 
                     int NumberOfTilesToCheck = (Y2 - Y1 + 1) + (X2 - X1 + 1) - 1;
                     if (Core.TilesToCheck.Length < NumberOfTilesToCheck)

@@ -564,6 +564,7 @@ namespace AstroMan
                     if (TileY1 < 0) TileY1 = 0;
                     if (TileX2 >= TileMap.Width) TileX2 = TileMap.Width - 1;
                     if (TileY2 >= TileMap.Height) TileY2 = TileMap.Height - 1;
+                    if (TileX1 > TileX2 || TileY1 > TileY2) break;
 
                     // Check all of the surrounding tiles
                     int MaxNumberToCheck = (TileY2 - TileY1 + 1) + (TileX2 - TileX1 + 1);
