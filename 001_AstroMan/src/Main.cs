@@ -1,4 +1,6 @@
+#region Using Statements
 using System;
+using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
@@ -7,684 +9,913 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Quail2D;
-using System.IO;
 using System.Xml.Serialization;
+using EasyStorage;
+#endregion
 
 namespace AstroMan
 {
+    /// <summary>
+    /// This is the main type for your game
+    /// </summary>
     public partial class Main : Game
     {
-        #region SharedSaveDevice
-        protected bool Save(string ContainerName, string FileName, EasyStorage.FileAction SaveAction)
-        {
-            try
-            {
-                return SaveDevice.Save(ContainerName, FileName, SaveAction);
-            }
-            catch { }
-            return false;
-        }
-        protected bool Load(string ContainerName, string FileName, EasyStorage.FileAction LoadAction)
-        {
-            try
-            {
-                return SaveDevice.Load(ContainerName, FileName, LoadAction);
-            }
-            catch { }
-            return false;
-        }
-        #endregion
-        #region MainMenu
-        protected void ShowTitleScreen()
-        {
-            DestroySaveDevice();
-            ActiveGamer = null;
-            GameSaveAvailable = true;
-            LoadNewLevel(-1);
+        public const float EnemyFlashLength = 200f / 1000f;
+        
+        public static Main Instance;
 
-            FadeFromBlack(1, null);
-        }
-        public void TitleDone()
+        bool NextLevelHeld = false;
+        bool GodModeHeld = false;
+        public static cCamera MainCamera;
+        public static cLevel CurrentLevel;
+
+        public static Effect FlashEffect;
+        public static Effect SpriteEchoEffect;
+
+        public static cGameObjectCollection<Player> PlayerCollection;
+        public static cGameObjectCollection<PlayerBullet> PlayerBulletCollection;
+        public static cGameObjectCollection<PowerUp> PowerUpCollection;
+        public static cGameObjectCollection<MoonLift> MoonLiftCollection;
+        public static cGameObjectCollection<CheckPoint> CheckPointCollection;
+        public static cGameObjectCollection<ShipPart> ShipPartCollection;
+        public static cGameObjectCollection<MapRocket> MapRocketCollection;
+        public static cGameObjectCollection<MapRocketBullet> MapRocketBulletCollection;
+        public static cGameObjectCollection<MapPlanet> MapPlanetCollection;
+        public static cGameObjectCollection<MapPlanetAsteroid> MapPlanetAsteroidCollection;
+        public static cGameObjectCollection<MapAsteroid> MapAsteroidCollection;
+        public static cGameObjectCollection<RedEnergyBullet> RedEnergyBulletCollection;
+        public static cGameObjectCollection<Crab> CrabCollection;
+        public static cGameObjectCollection<WallBug> WallBugCollection;
+        public static cGameObjectCollection<WallBugBullet> WallBugBulletCollection;
+        public static cGameObjectCollection<Caterpillar> CaterpillarCollection;
+        public static cGameObjectCollection<MiniFloat> MiniFloatCollection;
+        public static cGameObjectCollection<Swooper> SwooperCollection;
+        public static cGameObjectCollection<ThwompWorm> ThwompWormCollection;
+        public static cGameObjectCollection<Lamprey> LampreyCollection;
+        public static cGameObjectCollection<TurretBug> TurretBugCollection;
+        public static cGameObjectCollection<MapUfo> MapUFOCollection;
+        public static cGameObjectCollection<TitleScreenShip> TitleScreenShipCollection;
+        public static cGameObjectCollection<GreenNose> GreenNoseCollection;
+        public static cGameObjectCollection<GreenNoseBullet> GreenNoseBulletCollection;
+
+        public static ISaveDevice SaveDevice;
+        public static PlayerStats OldPlayerStats = null;
+        public static Player PlayerCopy;
+        public static bool GameSaveAvailable = false;
+
+        cSpriteSheet PlayerStatsSheet;
+        SpriteFont PlayerStatsFont;
+
+        Texture2D MainMenuTexture;
+        SpriteFont MainMenuFont;
+        
+        cSpriteSheet ShipStatusTitleSheet;
+        cSpriteSheet ShipStatusMainSheet;
+        cSpriteSheet ShipStatusItemsSheet;
+        cSpriteSheet ShipStatusPartsSheet;
+
+        cSpriteSheet PlayerAdviceSheet;
+
+        cSpriteSheet IntroMessageSheet;
+
+        cSpriteSheet SaveLoadSheet;
+
+        cSpriteSheet GameDifficultySheet;
+
+        cLayer PrimaryLayer;
+        cSpriteSheet QuailLogoSheet;
+
+        Texture2D TitleScreenAtmosphere;
+        Texture2D TitleScreenNebula;
+        Texture2D TitleScreenStarField;
+        Texture2D TitleScreenPlanet;
+        Texture2D TitleScreenTitle;
+        cSpriteSheet TitleScreenShipSheet;
+        Effect TitleScreenAtmosphereEffect;
+        Effect TitleScreenStarFieldEffect;
+
+        Texture2D MapStarField;
+        Texture2D MapNebula;
+        Effect MapStarFieldEffect;
+        Effect MapNebulaEffect;
+        Effect MapGravityFieldEffect;
+        Effect EndBossGravityFieldEffect;
+       
+        cSpriteSheet PlanetInfoSheet;
+
+        cSpriteSheet EndPicsSheet;
+
+        cSpriteSheet CreditsSheet;
+
+        cSpriteSheet MissionReportSheet;
+
+        Texture2D MoonStarFieldStatic;
+        Texture2D MoonStarField;
+        Effect MoonStarFieldEffect;
+        Effect MoonAtmosphereEffect;
+
+        Texture2D PurpleStarField;
+        Effect PurpleStarFieldEffect;
+
+        Texture2D LightSourceTexture;
+        Effect BrightnessOpacityEffect;
+
+        Texture2D FireStarField;
+        Effect FireAtmosphereEffect;
+        Effect FireStarFieldEffect;
+        Effect LavaEffect;
+
+
+        float[] LavaBubbleTime = new float[] { 0.75f, 0.25f, 0.6f, 0.35f, 0.9f, 0.5f, 0.1f, 0.8f, 0.4f, 0.67f, 0.15f, 0.85f, 0.3f };
+        float TimeBetweenLavaBubbles = 5;
+
+        public bool ShowMainMenu = false;
+        public bool MainMenuActive = false;
+        public bool SubMenuActive = false;
+        public float MainMenuOpacity = 1;
+        int SelectedMainMenuItem = 0;
+        int SelectedSubMenuItem = 0;
+        float SelectedMainMenuTime = 0;
+        float SelectedSubMenuTime = 0;
+        float MainMenuButtonTime = 0;
+        float SubMenuButtonTime = 0;
+        int MainMenuLastButton = -1;
+        int SubMenuLastButton = -1;
+        int MainMenuSubMenuMode = -1;
+
+
+        public int FadeToBlackMode = 0;
+        float FadeToBlackTime = 0;
+        float FadeToBlackLength = 1 / 3f;
+        float FadeToBlackAlpha = 0;
+        dEventComplete FadeToBlackOnComplete;
+        bool KeepMusicThroughFade = false;
+
+        float NightDarknessAmount = 0;
+
+
+        bool ExitedToMap = false;
+
+        bool WantToSave = false;
+        bool WantToLoad = false;
+        bool StorageDeviceDisconnected = false;
+        bool WantToShowGuide = false;
+        bool WantToCreateNewGame = false;
+        bool WantToContinueGame = false;
+        SignedInGamer ActiveGamer;
+        
+        bool NoSave = false;
+
+        public static bool IsActivePlayerAssigned()
         {
-            ShowSubMenu(-1);
-            FadeToBlack(1, StartGame);
-        }
-        protected void ShowSubMenu(int Mode)
-        {
-            MainMenuSubMenuMode = Mode;
-            if (Mode >= 0)
+            if (!ActivePlayerIndex.HasValue)
             {
-                SubMenuActive = true;
+                foreach (PlayerIndex playerIndex in PlayerIndexes)
+                {
+                    GamePadState playerState = GamePad.GetState(playerIndex);
+                    if (playerState.IsConnected)
+                    {
+                        foreach (Buttons button in GamePadButtons)
+                        {
+                            if (playerState.IsButtonDown(button))
+                            {
+                                ActivePlayerIndex = playerIndex;
+                                return true;
+                            }
+                        }
+                    }
+                }
+                return false;
+            }
+            else
+            {
+                if (!GamePad.GetState(ActivePlayerIndex.Value).IsConnected)
+                {
+                    return false;
+                }
+                return true;
+            }
+        }
+
+        public static bool IsStartHeld()
+        {
+            if (Keyboard.GetState().IsKeyDown(Keys.Enter))
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                if (GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.Start))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsBackHeld()
+        {
+            if (Keyboard.GetState().IsKeyDown(Keys.Escape))
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                if (GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.Back))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsLeftHeld()
+        {
+            if (Keyboard.GetState().IsKeyDown(Keys.Left))
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                GamePadState playerState = GamePad.GetState(ActivePlayerIndex.Value);
+                if (playerState.IsButtonDown(Buttons.DPadLeft) || GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.LeftThumbstickLeft))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsUpHeld()
+        {
+            return IsUpHeld(false,false);
+        }
+
+        public static bool IsUpHeld(bool LessSensitive, bool NoAnalog)
+        {
+            if (Keyboard.GetState().IsKeyDown(Keys.Up))
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                GamePadState playerState = GamePad.GetState(ActivePlayerIndex.Value);
+                if (playerState.IsButtonDown(Buttons.DPadUp) || (!NoAnalog && (LessSensitive ? GamePad.GetState(ActivePlayerIndex.Value).ThumbSticks.Left.Y >= 0.8f : GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.LeftThumbstickUp))))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsRightHeld()
+        {
+            if (Keyboard.GetState().IsKeyDown(Keys.Right))
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                GamePadState playerState = GamePad.GetState(ActivePlayerIndex.Value);
+                if (playerState.IsButtonDown(Buttons.DPadRight) || GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.LeftThumbstickRight))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsDownHeld()
+        {
+            return IsDownHeld(false);
+        }
+
+        public static bool IsDownHeld(bool LessSensitive)
+        {
+            if (Keyboard.GetState().IsKeyDown(Keys.Down))
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                GamePadState playerState = GamePad.GetState(ActivePlayerIndex.Value);
+                if (playerState.IsButtonDown(Buttons.DPadDown) || (LessSensitive ? GamePad.GetState(ActivePlayerIndex.Value).ThumbSticks.Left.Y <= -0.8f : GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.LeftThumbstickDown)))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsJumpHeld()
+        {
+            if (Keyboard.GetState().IsKeyDown(Keys.Z))
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                if (GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.A))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsFireHeld()
+        {
+            if (Keyboard.GetState().IsKeyDown(Keys.X))
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                GamePadState playerState = GamePad.GetState(ActivePlayerIndex.Value);
+                if (playerState.IsButtonDown(Buttons.B) || GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.X))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsShipThrustHeld()
+        {
+            if (IsUpHeld(true,true) || IsJumpHeld())
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                if (GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.RightTrigger))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsWarpHeld()
+        {
+            if (Keyboard.GetState().IsKeyDown(Keys.Y))
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                if (GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.Y))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsMenuSelectHeld()
+        {
+            KeyboardState keyboardState = Keyboard.GetState();
+            if (keyboardState.IsKeyDown(Keys.X) || Keyboard.GetState().IsKeyDown(Keys.Z))
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                GamePadState playerState = GamePad.GetState(ActivePlayerIndex.Value);
+                if (playerState.IsButtonDown(Buttons.X) || GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.A))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public static bool IsMenuAbortHeld()
+        {
+            if (IsBackHeld())
+            {
+                return true;
+            }
+            if (IsActivePlayerAssigned())
+            {
+                if (GamePad.GetState(ActivePlayerIndex.Value).IsButtonDown(Buttons.B))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        
+        protected int GuideMessageMultiOption = 0;
+        protected string GuideMessageTitle = "";
+        protected string GuideMessageText = "";
+        protected MessageBoxIcon GuideMessageIcon = MessageBoxIcon.Warning;
+        protected dEventComplete GuideMessageOnYes;
+        protected dEventComplete GuideMessageOnNo;
+        protected dEventComplete GuideMessageOnAbort;
+        protected bool GuideMessageShow = false;
+
+        float PlayerAdviceTime = 0;
+        int PlayerAdviceIndex = 0;
+
+        float ShowIntroMessageTime = 0;
+
+        float SplashScreenTime = 0;
+
+        public bool Respawn = false;
+        float DemoModeTextTime = 0;
+        bool SelectWasHeld = false;
+
+        Vector2 PlayerStartPosition = new Vector2(0, 0);
+
+        eGameDifficulty SelectedGameDifficulty = eGameDifficulty.Normal;
+
+        public static bool LevelBossDefeated = false;
+        public static int MapLevelToLoad = -1;
+
+        public static int ActiveMapPlanetIndex = 0;
+
+        public static int ChancesSinceLastDrop = 0;
+
+        protected Rect2D LightViewBounds;
+        protected Rectangle LightRect;
+        protected Point LightRectOffset = new Point(130, 130);
+        protected Vector2 LightRectScaleOffset = new Vector2(100, 100);
+        protected Vector2 LightScale = new Vector2(1, 1);
+        protected Vector2 OldLightScale = new Vector2(1, 1);
+
+        public Main()
+        {
+            Instance = this;
+
+            //Create the main game content directory.
+            Content.RootDirectory = "Content";
+
+            //Add the gamer services component.
+            Components.Add(new GamerServicesComponent(this));
+
+            //Trial mode
+            Guide.SimulateTrialMode = false;
+
+            //Initialize the default screen resolution.
+            Core.ScreenWidth = 1280;
+            Core.ScreenHeight = 720;
+
+            //Prepare the core for game initialization.
+            Core.Setup(this);
+            Core.BackgroundColor = Color.Black;
+        }
+
+        /// <summary>
+        /// Allows the game to perform any initialization it needs to before starting to run.
+        /// This is where it can query for any required services and load any non-graphic
+        /// related content.  Calling base.Initialize will enumerate through any components
+        /// and initialize them as well.
+        /// </summary>
+        protected override void Initialize()
+        {
+            Core.Initialize();
+            Core.OnDrawAfter = new dOnDrawAfter(DrawGUI);
+
+            base.Initialize();
+        }
+        
+        /// <summary>
+        /// LoadContent will be called once per game and is the place to load
+        /// all of your content.
+        /// </summary>
+        protected override void LoadContent()
+        {
+            Core.Load();
+
+            InitializeGameObjects();
+
+            MainCamera = new cCamera(Display.BackBufferRect, null);
+            Core.Cameras.Add(MainCamera);
+        }
+
+        /// <summary>
+        /// UnloadContent will be called once per game and is the place to unload
+        /// all content.
+        /// </summary>
+        protected override void UnloadContent()
+        {
+            Core.Unload();
+        }
+
+        /// <summary>
+        /// Allows the game to run logic such as updating the world,
+        /// checking for collisions, gathering input, and playing audio.
+        /// </summary>
+        /// <param name="gameTime">Provides a snapshot of timing values.</param>
+        protected override void Update(GameTime gameTime)
+        {
+            BeginningOfUpdate();
+
+            if (base.IsActive == true)
+            {
+                if (LevelToLoadIndex >= 0)
+                {
+                    LoadNewLevel(LevelToLoadIndex);
+                    LevelToLoadIndex = -1;
+                }
+
+                Core.Update(gameTime);
+                if (PlayerCollection.NumberOfObjects == 1)
+                {
+                    PlayerCopy = PlayerCollection.GameObjectsList[0];
+                }
+
+                EndOfUpdate();
+            }
+            
+            try
+            {
+                base.Update(gameTime);
+            }
+            catch
+            {
+            }
+        }
+
+        public void UnloadLevel()
+        {
+            if (CurrentLevelIndex >= 0)
+            {
+                Core.Levels.Unload(LevelNames[Main.CurrentLevelIndex]);
+            }
+            else if (CurrentLevelIndex == -1)
+            {
+                Core.Levels.Unload("Title");
+            }
+            else if (CurrentLevelIndex == -2)
+            {
+                Core.Levels.Unload("Map");
+            }
+            else if (CurrentLevelIndex == -4)
+            {
+                Core.Levels.Unload("EndBoss");
+            }
+            else if (CurrentLevelIndex == -5)
+            {
+                Core.Levels.Unload("End");
+            }
+            CurrentLevel = null;
+            CurrentLevelIndex = -9;
+        }
+
+        public void LoadNewLevel(int NewLevelIndex)
+        {
+            UnloadLevel();
+            if (NewLevelIndex >= 0)
+            {
+                int LevelsToCheck = LevelNames.Length;
+                CurrentLevelIndex = NewLevelIndex;
+                while ((CurrentLevel == null) && (LevelsToCheck > 0))
+                {
+                    CurrentLevel = Core.Levels.Load(LevelNames[CurrentLevelIndex]);
+
+                    if (CurrentLevel == null)
+                    {
+                        CurrentLevelIndex++;
+                        if (CurrentLevelIndex == Main.LevelNames.Length)
+                        {
+                            CurrentLevelIndex = 0;
+                        }
+                    }
+                    LevelsToCheck--;
+                }
+                if (CurrentLevel == null)
+                {
+                    CurrentLevelIndex = -1;
+                }
+            }
+            else
+            {
+                CurrentLevelIndex = NewLevelIndex;
+            }
+            ProcessNewLevel();
+            MainCamera.Level = CurrentLevel;
+            GC.Collect();
+        }
+
+        protected override void Draw(GameTime gameTime)
+        {
+            Core.Draw(gameTime);
+
+            base.Draw(gameTime);
+        }
+        
+        private Texture2D GenerateStaticMap(int Size)
+        {
+            Color[] Colors = new Color[Size * Size];
+            for (int x = 0; x < Size; x++)
+            {
+                for (int y = 0; y < Size; y++)
+                {
+                    Colors[x + y * Size] = new Color(new Vector3(((float)Core.RandomNumberGenerator.Next(1000)) / 1000, ((float)Core.RandomNumberGenerator.Next(1000)) / 1000, ((float)Core.RandomNumberGenerator.Next(1000)) / 1000));
+                }
+            }
+            Texture2D NewTexture = new Texture2D(Display.Device, Size, Size, false, SurfaceFormat.Color);
+            NewTexture.SetData<Color>(Colors);
+
+            return NewTexture;
+        }
+
+        protected void ProcessSubMenu()
+        {
+            SelectedSubMenuTime += Core.TimeElapsed;
+
+            if (!SubMenuActive)
+            {
+                return;
+            }
+            int OldSelectedSubMenuItem = SelectedSubMenuItem;
+            float MenuButtonWait = 0.5f;
+            
+            bool MovePrevious = IsUpHeld();
+            bool MoveNext = IsDownHeld();
+            bool Select = IsMenuSelectHeld();
+            bool Abort = IsMenuAbortHeld();
+            int ButtonCount = 0;
+            if (MainMenuSubMenuMode == 0)
+            {
+                ButtonCount = 3;
+            }
+            SubMenuButtonTime -= Core.TimeElapsed;
+
+            if (Abort)
+            {
+                ShowSubMenu(-1);
+            }
+            else if (MovePrevious)
+            {
+                if (SubMenuLastButton != 0)
+                {
+                    SubMenuLastButton = 0;
+                    SubMenuButtonTime = 0;
+                }
+                if (SubMenuButtonTime <= 0)
+                {
+                    SelectedSubMenuItem--;
+                    if (SelectedSubMenuItem < 0)
+                    {
+                        SelectedSubMenuItem = ButtonCount - 1;
+                    }
+                    SubMenuButtonTime = MenuButtonWait;
+                }
+            }
+            else if (MoveNext)
+            {
+                if (SubMenuLastButton != 1)
+                {
+                    SubMenuLastButton = 1;
+                    SubMenuButtonTime = 0;
+                }
+                if (SubMenuButtonTime <= 0)
+                {
+                    SelectedSubMenuItem++;
+                    if (SelectedSubMenuItem >= ButtonCount)
+                    {
+                        SelectedSubMenuItem = 0;
+                    }
+                    SubMenuButtonTime = MenuButtonWait;
+                }
+            }
+            else if ((Select) && (!SelectWasHeld))
+            {
+                if (SubMenuLastButton != 2)
+                {
+                    SubMenuLastButton = 2;
+                    SubMenuButtonTime = 0;
+                }
+                if (SubMenuButtonTime <= 0)
+                {
+                    if (MainMenuSubMenuMode == 0) // Start New Game
+                    {
+                        switch (SelectedSubMenuItem)
+                        {
+                            case 0:
+                                SelectedGameDifficulty = eGameDifficulty.Easy;
+                                break;
+                            case 1:
+                                SelectedGameDifficulty = eGameDifficulty.Normal;
+                                break;
+                            case 2:
+                                SelectedGameDifficulty = eGameDifficulty.Hard;
+                                break;
+                        }
+                        NewGame();
+                        SubMenuActive = false;
+                    }
+                    SubMenuButtonTime = MenuButtonWait;
+                }
+            }
+            else
+            {
                 SubMenuButtonTime = 0;
-                SelectedSubMenuTime = 0f;
-                SelectedMainMenuTime = 0f;
-                if (Mode == 0)
-                    SelectedSubMenuItem = 1;
             }
-        }
-        protected void SelectDifficultyLevel()
-        {
-            ShowSubMenu(0);
-        }
-        protected void NewGame()
-        {
-            MainMenuActive = false;
-            if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] == null)
-            {
-                Guide.ShowSignIn(1, false);
-                WantToShowGuide = true;
-                WantToCreateNewGame = true;
-            }
-            else
-            {
-                NewSaveGame(true);
-            }
-        }
-        protected void NewSaveGame(bool NewGame)
-        {
-            EasyStorage.PlayerSaveDevice PlayerSaveDevice;
-            if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] != null)
-            {
-                ActiveGamer = Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One];
-                // create a player specific save device
-                PlayerSaveDevice = new EasyStorage.PlayerSaveDevice(ActivePlayerIndex ?? PlayerIndex.One);
-                Components.Add(PlayerSaveDevice);
-                if (NewGame)
-                    PlayerSaveDevice.DeviceSelected += new EventHandler(SharedSaveDeviceNew_DeviceSelected);
-                else PlayerSaveDevice.DeviceSelected += new EventHandler(SharedSaveDeviceNewSave_DeviceSelected);
-                if (NewGame)
-                    PlayerSaveDevice.DeviceSelectorCanceled +=
-                        new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDeviceNew_DeviceSelectorCanceled);
-                else PlayerSaveDevice.DeviceSelectorCanceled +=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDeviceNewSave_DeviceSelectorCanceled);
-                PlayerSaveDevice.DeviceDisconnected +=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDevice_DeviceDisconnected);
-                PlayerSaveDevice.PromptForDevice();
-                SaveDevice = PlayerSaveDevice;
-            }
-            else
-            {
-                // create a shared save device
-                EasyStorage.SharedSaveDevice SharedSaveDevice = new EasyStorage.SharedSaveDevice();
+            SelectWasHeld = Select;
 
-                // Attach the device to the game
-                Components.Add(SharedSaveDevice);
-
-                // handle the events for the device
-                if (NewGame)
-                    SharedSaveDevice.DeviceSelected += new EventHandler(SharedSaveDeviceNew_DeviceSelected);
-                else SharedSaveDevice.DeviceSelected += new EventHandler(SharedSaveDeviceNewSave_DeviceSelected);
-                if (NewGame)
-                    SharedSaveDevice.DeviceSelectorCanceled +=
-                        new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDeviceNew_DeviceSelectorCanceled);
-                else SharedSaveDevice.DeviceSelectorCanceled +=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDeviceNewSave_DeviceSelectorCanceled);
-                SharedSaveDevice.DeviceDisconnected +=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDevice_DeviceDisconnected);
-
-                // Prompt the user to select a device
-                SharedSaveDevice.PromptForDevice();
-                SaveDevice = SharedSaveDevice;
+            if (SelectedSubMenuItem != OldSelectedSubMenuItem)
+            {
+                SelectedSubMenuTime = 0;
             }
-        }
-        #endregion
-        #region GuideMessages
-        public void ShowGuideMessage(string Title, string Text, MessageBoxIcon Icon,
-            dEventComplete OnYes, dEventComplete OnNo, dEventComplete OnAbort)
-        {
-            ShowGuideMessageInternal(2, Title, Text, Icon, OnYes, OnNo, OnAbort);
-        }
-        public void ShowGuideMessage(string Title, string Text, MessageBoxIcon Icon,
-           dEventComplete OnYes, dEventComplete OnNo)
-        {
-            ShowGuideMessageInternal(1, Title, Text, Icon, OnYes, OnNo, null);
-        }
-        public void ShowGuideMessageOkAbort(string Title, string Text, MessageBoxIcon Icon,
-           dEventComplete OnOk, dEventComplete OnAbort)
-        {
-            ShowGuideMessageInternal(0, Title, Text, Icon, OnOk, OnAbort, null);
-        }
-        public void ShowGuideMessage(string Title, string Text, MessageBoxIcon Icon,
-           dEventComplete OnDone)
-        {
-            ShowGuideMessageInternal(0, Title, Text, Icon, OnDone, null, null);
-        }
-        public void ShowGuideMessage(string Title, string Text, MessageBoxIcon Icon)
-        {
-            ShowGuideMessage(Title, Text, Icon, null);
         }
 
-        protected void ShowGuideMessageInternal(int MultiOption, string Title, string Text, MessageBoxIcon Icon,
-            dEventComplete OnYes, dEventComplete OnNo, dEventComplete OnAbort)
+        protected void ProcessMainMenu()
         {
-            GuideMessageMultiOption = MultiOption;
-            GuideMessageShow = true;
-            GuideMessageTitle = Title;
-            GuideMessageText = Text;
-            GuideMessageIcon = Icon;
-            GuideMessageOnYes = OnYes;
-            GuideMessageOnNo = OnNo;
-            GuideMessageOnAbort = OnAbort;
-            ShowGuideMessage();
-        }
-        protected void ShowGuideMessage()
-        {
-            if (!GuideMessageShow)
-                return;
-            try
+            if (MainMenuSubMenuMode != -1)
             {
-                Guide.BeginShowMessageBox(GuideMessageTitle, GuideMessageText,
-                     (GuideMessageMultiOption <= 0 ? new string[] { "Ok" } :
-                        (GuideMessageMultiOption == 2 ? new string[] { "Yes", "No", "Abort" } : new string[] { "Yes", "No" })),
-                        0, GuideMessageIcon, MessageBoxClosed, new dEventComplete[]{
-                    GuideMessageOnYes, GuideMessageOnNo, GuideMessageOnAbort});
-                GuideMessageShow = false;
-            }
-            catch { }
-        }
-        private void MessageBoxClosed(IAsyncResult Result)
-        {
-            int? Option = Guide.EndShowMessageBox(Result);
-            dEventComplete[] EventComplete = Result.AsyncState as dEventComplete[];
-
-            if (GuideMessageMultiOption > 0)
-            {
-                if (Option.HasValue && Option.Value == 0)
-                {
-                    if (EventComplete[0] != null)
-                        EventComplete[0]();
-                }
-                else if (Option.HasValue && Option.Value == 2)
-                {
-                    if (EventComplete[2] != null)
-                        EventComplete[2]();
-                }
-                else if (EventComplete[1] != null)
-                    EventComplete[1]();
-            }
-            else
-            {
-                if (Option.HasValue)
-                {
-                    if (EventComplete[0] != null)
-                        EventComplete[0]();
-                }
-                else
-                {
-                    if (EventComplete[1] != null)
-                        EventComplete[1]();
-                }
-            }
-        }
-        #endregion
-        #region SaveDevice
-        void SharedSaveDevice_DeviceDisconnected(object sender, EasyStorage.SaveDeviceEventArgs e)
-        {
-            DestroySaveDevice();
-            StorageDeviceDisconnected = true;
-            e.Response = EasyStorage.SaveDeviceEventResponse.Nothing;
-        }
-
-        void SharedSaveDeviceNewSave_DeviceSelected(object sender, EventArgs e)
-        {
-            if (FileExists("AstroMan", "Save.xml"))
-            {
-                ShowGuideMessage("Save Already Exists", "A saved game already exists on the selected device.\n\n" +
-                    "Do you wish to overwrite the existing game file?\n\n" +
-                    "IMPORTANT! Choosing \"Abort\" will terminate the current game.",
-                    MessageBoxIcon.Alert, OverwriteSave, ChooseAnotherDevice, AbortGame);
-            }
-            else if (CurrentLevelIndex == -9) WantToSave = true;//the level was unloaded to save
-        }
-        void OverwriteSave()
-        {
-            //when the user says yes, continue on as normal
-            //and the save will overwrite
-            if (CurrentLevelIndex == -9) WantToSave = true;
-        }
-        void ChooseAnotherDevice()
-        {
-            DestroySaveDevice();
-            NewSaveGame(false);
-        }
-        void SelectNewStorageDevice()
-        {
-            NewSaveGame(false);
-        }
-        void AbortGame()
-        {
-            FadeToBlack(1, ExitToMainMenu);
-        }
-        void SharedSaveDeviceNewSave_DeviceSelectorCanceled(object sender, EasyStorage.SaveDeviceEventArgs e)
-        {
-            e.Response = EasyStorage.SaveDeviceEventResponse.Force;
-        }
-
-        void SharedSaveDeviceNew_DeviceSelected(object sender, EventArgs e)
-        {
-            if (FileExists("AstroMan", "Save.xml"))
-            {
-                ShowGuideMessage("Save Already Exists", "A saved game already exists on the selected device.\n\n" +
-                    "Do you wish to overwrite the existing game file?",
-                    MessageBoxIcon.Alert, CreateNewGame, AbortNewGame);
-            }
-            else
-                CreateNewGame();
-        }
-        void CreateNewGame()
-        {
-            NoSave = false;
-            if (SaveDevice is EasyStorage.SaveDevice)
-            {
-                (SaveDevice as EasyStorage.SaveDevice).DeviceSelected -=
-                    new EventHandler(SharedSaveDeviceNew_DeviceSelected);
-                (SaveDevice as EasyStorage.SaveDevice).DeviceSelected -=
-                    new EventHandler(SharedSaveDeviceNewSave_DeviceSelected);
-                (SaveDevice as EasyStorage.SaveDevice).DeviceSelected +=
-                    new EventHandler(SharedSaveDeviceNewSave_DeviceSelected);
-            }
-            NewGameIntro();
-        }
-        void AbortNewGame()
-        {
-            DestroySaveDevice();
-            MainMenuActive = true;
-            SubMenuActive = true;
-        }
-        void SharedSaveDeviceNew_DeviceSelectorCanceled(object sender, EasyStorage.SaveDeviceEventArgs e)
-        {
-            AbortNewGame();
-            e.Response = EasyStorage.SaveDeviceEventResponse.Nothing;
-        }
-        protected void NoNewSaveDevice()
-        {
-            NoSave = true;
-            WantToSave = true;
-        }
-        protected void NoSaveDevice()
-        {
-            NoSave = true;
-            NewGameIntro();
-        }
-        protected void NewGameIntro()
-        {
-            TitleScreenShipCollection.GameObjectsList[0].CurrentAction = eTitleScreenShipAction.EnterOrbit;
-        }
-        protected void StartGame()
-        {
-            MainMenuOpacity = 1;
-            PlayerStats = new PlayerStats();
-            PlayerStats.GameDifficulty = SelectedGameDifficulty;
-            PlayerStats.QuarterHearts += ((int)SelectedGameDifficulty) * 4;
-            PlayerStats.QuarterHealth = PlayerStats.QuarterHearts;
-            Core.Paused = false;
-            LoadNewLevel(0);
-        }
-        protected void ContinueGame()
-        {
-            MainMenuActive = false;
-            if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] == null)
-            {
-                Guide.ShowSignIn(1, false);
-                WantToShowGuide = true;
-                WantToContinueGame = true;
-            }
-            else ContinueSavedGame();
-        }
-        protected void ContinueSavedGame()
-        {
-            EasyStorage.PlayerSaveDevice PlayerSaveDevice;
-            if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] != null)
-            {
-                ActiveGamer = Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One];
-                // create a player specific save device
-                PlayerSaveDevice = new EasyStorage.PlayerSaveDevice(ActivePlayerIndex ?? PlayerIndex.One);
-                Components.Add(PlayerSaveDevice);
-                PlayerSaveDevice.DeviceSelected += new EventHandler(SharedSaveDeviceContinue_DeviceSelected);
-                PlayerSaveDevice.DeviceSelectorCanceled +=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDeviceContinue_DeviceSelectorCanceled);
-                PlayerSaveDevice.DeviceDisconnected +=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDevice_DeviceDisconnected);
-                PlayerSaveDevice.PromptForDevice();
-                SaveDevice = PlayerSaveDevice;
-            }
-            else
-            {
-                // create a shared save device
-                EasyStorage.SharedSaveDevice SharedSaveDevice = new EasyStorage.SharedSaveDevice();
-
-                // Attach the device to the game
-                Components.Add(SharedSaveDevice);
-
-                // handle the events for the device
-                SharedSaveDevice.DeviceSelected += new EventHandler(SharedSaveDeviceContinue_DeviceSelected);
-                SharedSaveDevice.DeviceSelectorCanceled +=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDeviceContinue_DeviceSelectorCanceled);
-                SharedSaveDevice.DeviceDisconnected +=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDevice_DeviceDisconnected);
-
-                // Prompt the user to select a device
-                SharedSaveDevice.PromptForDevice();
-                SaveDevice = SharedSaveDevice;
-            }
-        }
-        void SharedSaveDeviceContinue_DeviceSelected(object sender, EventArgs e)
-        {
-            if (!FileExists("AstroMan", "Save.xml"))
-            {
-                MainMenuActive = true;
-                ShowGuideMessage("Save Not Found", "The selected storage device does not " +
-                    "contain a valid saved game.", MessageBoxIcon.Error);
-                AbortNewGame();
+                ProcessSubMenu();
                 return;
             }
-            if (SaveDevice is EasyStorage.SaveDevice)
+
+            SelectedMainMenuTime += Core.TimeElapsed;
+            
+            if (!MainMenuActive)
             {
-                (SaveDevice as EasyStorage.SaveDevice).DeviceSelectorCanceled -=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDeviceContinue_DeviceSelectorCanceled);
-                (SaveDevice as EasyStorage.SaveDevice).DeviceSelected -=
-                    new EventHandler(SharedSaveDeviceContinue_DeviceSelected);
-                (SaveDevice as EasyStorage.SaveDevice).DeviceSelectorCanceled -=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDeviceNew_DeviceSelectorCanceled);
-                (SaveDevice as EasyStorage.SaveDevice).DeviceSelectorCanceled +=
-                    new EventHandler<EasyStorage.SaveDeviceEventArgs>(SharedSaveDeviceNew_DeviceSelectorCanceled);
-                (SaveDevice as EasyStorage.SaveDevice).DeviceSelected -=
-                    new EventHandler(SharedSaveDeviceNewSave_DeviceSelected);
-                (SaveDevice as EasyStorage.SaveDevice).DeviceSelected +=
-                    new EventHandler(SharedSaveDeviceNewSave_DeviceSelected);
+                return;
             }
-            FadeToBlack(1, PreLoadGame);
-        }
-        void SharedSaveDeviceContinue_DeviceSelectorCanceled(object sender, EasyStorage.SaveDeviceEventArgs e)
-        {
-            AbortNewGame();
-            e.Response = EasyStorage.SaveDeviceEventResponse.Nothing;
-        }
-        protected void PreLoadGame()
-        {
-            UnloadLevel();
-            WantToLoad = true;
-        }
-        protected void LoadGame()
-        {
-            if (!Load("AstroMan", "Save.xml", LoadGameData))
+            int OldSelectedMainMenuItem = SelectedMainMenuItem;
+            float MenuButtonWait = 0.5f;
+            
+            bool MovePrevious = IsUpHeld();
+            bool MoveNext = IsDownHeld();
+            bool Select = IsMenuSelectHeld();
+
+            for (int i = 0; i < MainMenu.Length; i++)
             {
-                ShowGuideMessage("Game Not Loaded", "An error occured while loading the saved game.",
-                    MessageBoxIcon.Error, LoadGameFailure);
+                MainMenu[i].Visible = true;
+                MainMenu[i].Enabled = true;
+            }
+
+            bool CanPurchase = (SignedInGamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] != null) && (SignedInGamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One].Privileges.AllowPurchaseContent);
+            bool IsTrialMode = Guide.IsTrialMode;
+            MainMenu[3].Visible = (IsTrialMode) && (CanPurchase);
+            if ((CurrentLevelIndex < 0) && (CurrentLevelIndex != -4))
+            {
+                MainMenu[5].Visible = false;
             }
             else
             {
-                ExitedToMap = true;
-                LoadMap();
+                MainMenu[4].Visible = false;
             }
-        }
-        protected void LoadGameData(Stream DataStream)
-        {
-            PlayerStats = (PlayerStats)SaveSerializer.Deserialize(DataStream);
-        }
-        protected void PreSaveGame()
-        {
-            if (NoSave)
+            if (CurrentLevelIndex == -1)
             {
-                SaveGame();
-                return;
+                MainMenu[2].Visible = false;
+                MainMenu[1].Enabled = (GameSaveAvailable) && (!IsTrialMode);
             }
-            UnloadLevel();
-            if (SaveDevice == null)
-                NewSaveGame(false);
-            else WantToSave = true;
-        }
-        protected void SaveGame()
-        {
-            if (!NoSave)
+            else
             {
-                EasyStorage.SharedSaveDevice SharedSaveDevice = SaveDevice as EasyStorage.SharedSaveDevice;
-                EasyStorage.PlayerSaveDevice PlayerSaveDevice = SaveDevice as EasyStorage.PlayerSaveDevice;
-
-                if ((SharedSaveDevice != null && (!SharedSaveDevice.Enabled || !SharedSaveDevice.HasValidStorageDevice)) ||
-                    (PlayerSaveDevice != null && (!PlayerSaveDevice.Enabled || !PlayerSaveDevice.HasValidStorageDevice)) ||
-                    // Save the player's progress
-                    !Save("AstroMan", "Save.xml", SaveGameData))
+                MainMenu[0].Visible = false;
+                MainMenu[1].Visible = false;
+            }
+            MainMenuButtonTime -= Core.TimeElapsed;
+            if (MovePrevious)
+            {
+                if (MainMenuLastButton != 0)
                 {
-                    ShowGuideMessage("Game Not Saved", "An error occured while saving the game.",
-                        MessageBoxIcon.Error);
+                    MainMenuLastButton = 0;
+                    MainMenuButtonTime = 0;
+                }
+                if (MainMenuButtonTime <= 0)
+                {
+                    do
+                    {
+                        SelectedMainMenuItem--;
+                        if (SelectedMainMenuItem < 0)
+                        {
+                            SelectedMainMenuItem = MainMenu.Length - 1;
+                        }
+                    } while ((!MainMenu[SelectedMainMenuItem].Visible) || (!MainMenu[SelectedMainMenuItem].Enabled));
+                    MainMenuButtonTime = MenuButtonWait;
                 }
             }
+            else if (MoveNext)
+            {
+                if (MainMenuLastButton != 1)
+                {
+                    MainMenuLastButton = 1;
+                    MainMenuButtonTime = 0;
+                }
+                if (MainMenuButtonTime <= 0)
+                {
+                    do
+                    {
+                        SelectedMainMenuItem++;
+                        if (SelectedMainMenuItem >= MainMenu.Length)
+                        {
+                            SelectedMainMenuItem = 0;
+                        }
+                    } while ((!MainMenu[SelectedMainMenuItem].Visible) || (!MainMenu[SelectedMainMenuItem].Enabled));
+                    MainMenuButtonTime = MenuButtonWait;
+                }
+            }
+            else if ((Select) && (!SelectWasHeld))
+            {
+                if (MainMenuLastButton != 2)
+                {
+                    MainMenuLastButton = 2;
+                    MainMenuButtonTime = 0;
+                }
+                if (MainMenuButtonTime <= 0)
+                {
+                    switch (SelectedMainMenuItem)
+                    {
+                        case 0: // Start New Game
+                            SelectDifficultyLevel();
+                            break;
+                        case 1: // Continue Game
+                            ContinueGame();
+                            break;
+                        case 2: // Resume Game
+                            MainMenuActive = false;
+                            ShowMainMenu = false;
+                            Core.Paused = false;
+                            if (PlayerCollection.NumberOfObjects > 0)
+                            {
+                                PlayerCollection.GameObjectsList[0].JumpHeld = true;
+                                PlayerCollection.GameObjectsList[0].WasFireHeld = true;
+                            }
+                            break;
+                        case 3: // Buy Full Game
+                            BuyGame();
+                            break;
+                        case 4:
+                        case 5:
+                            if (CurrentLevelIndex == -1)
+                            {
+                                MainMenuActive = false;
+                                FadeToBlack(1, new dEventComplete(ExitGame));
+                            }
+                            else if (CurrentLevelIndex == -2)
+                            {
+                                FadeToBlack(1, new dEventComplete(ExitToMainMenu));
+                            }
+                            else if (CurrentLevelIndex == -4)
+                            {
+                                ExitedToMap = true;
+                                FadeToBlack(1, new dEventComplete(LoadMap));
+                            }
+                            else if (CurrentLevelIndex >= 0)
+                            {
+                                FadeToBlack(1, new dEventComplete(ExitToMap));
+                            }
+                            break;
+                    }
+                    MainMenuButtonTime = MenuButtonWait;
+                }
+            }
+            else
+            {
+                MainMenuButtonTime = 0;
+            }
+            SelectWasHeld = Select;
 
-            // load the map after trying to save
-            ExitedToMap = true;
-            LoadMap();
+            if (SelectedMainMenuItem != OldSelectedMainMenuItem)
+            {
+                SelectedMainMenuTime = 0;
+            }
         }
-        protected void SaveGameData(Stream DataStream)
+
+        protected void ExitGame()
         {
-            SaveSerializer.Serialize(DataStream, PlayerStats);
+            Exit();
         }
-        protected void LoadGameFailure()
+
+
+        protected void DestroySaveDevice()
         {
-            MainMenuActive = true;
-            FadeFromBlack(1, null);
+            if (SaveDevice != null)
+            {
+                if (SaveDevice is EasyStorage.SaveDevice)
+                {
+                    (SaveDevice as EasyStorage.SaveDevice).DisposeContainer();
+                }
+                if (SaveDevice is PlayerSaveDevice)
+                {
+                    Components.Remove(SaveDevice as PlayerSaveDevice);
+                }
+                else if (SaveDevice is SharedSaveDevice)
+                {
+                    Components.Remove(SaveDevice as SharedSaveDevice);
+                }
+                SaveDevice = null;
+            }
+
         }
-        #endregion
-        protected void BuyGame()
+
+        protected bool FileExists(string ContainerName, string FileName)
         {
             try
             {
-                Guide.ShowMarketplace(ActivePlayerIndex ?? PlayerIndex.One);
+                return (SaveDevice.FileExists(ContainerName, FileName));
             }
-            catch { }
-        }
-
-        public void ExitToMainMenu()
-        {
-            Core.Paused = false;
-            ShowTitleScreen();
-        }
-        public void LevelDone()
-        {
-            PlayerStats.LevelCleared[CurrentLevelIndex] = true;
-            PlayerStats.Rocket = true;
-            FadeToBlack(1, LoadMap);
-        }
-        public void ExitToMap()
-        {
-            if (!PlayerStats.Rocket)
+            catch
             {
-                ExitToMainMenu();
-                return;
             }
-            ExitedToMap = true;
-            Core.Paused = true;
-            //revert to last map PlayerStats
-            PlayerStats = OldPlayerStats.Copy();
-            LoadMap();
-        }
-
-        public void SkipLevel()
-        {
-            PlayerStats.LevelCleared[CurrentLevelIndex] = true;
-            PlayerStats.Rocket = true;
-            LoadMap();
-        }
-
-        #region LoadLevel
-        public void LoadMap()
-        {
-            if (!ExitedToMap)
-            {
-                PreSaveGame();
-                return;
-            }
-            ExitedToMap = false;
-            LoadNewLevel(-2);
-        }
-        public void ReloadLevel()
-        {
-            PlayerStats.QuarterHealth = PlayerStats.Hearts * 4;
-            PlayerStats.Energy = 30;
-            LevelToLoadIndex = CurrentLevelIndex;
-        }
-
-        public static void PlayerDied()
-        {
-            Instance.KeepMusicThroughFade = true;
-            Instance.Respawn = true;
-            Instance.FadeToBlack(1, Instance.ReloadLevel);
-        }
-        public static void MapRespawn()
-        {
-            Instance.KeepMusicThroughFade = true;
-            Instance.FadeToBlack(1, Instance.SpawnMapRocket);
-        }
-        public static void MapDone()
-        {
-            MapLevelToLoad = Main.MapPlanetCollection.GameObjectsList[ActiveMapPlanetIndex].PlanetNumber;
-            Instance.FadeToBlack(1, Instance.LoadNextLevel);
-        }
-        public void LoadNextLevel()
-        {
-            LoadNewLevel(MapLevelToLoad);
-        }
-        public void WarpFromMap()
-        {
-            if (PlayerStats.GameDifficulty == eGameDifficulty.Easy)
-            {
-                FadeToBlack(1, ShowGameEnding);
-                return;
-            }
-            //start the final battle
-            FadeToBlack(1, EndBossFight);
-        }
-        public void EndBossFight()
-        {
-            LoadNewLevel(-4);
-        }
-        public void StartEndBossFight()
-        {
-            (Core.GameObjects.GameObjectCollections[typeof(EndBoss)] as cGameObjectCollection<EndBoss>)
-                .GameObjectsList[0].CurrentAction = eEndBossAction.Move;
-        }
-        public void EndBossDead()
-        {
-            FadeToBlack(1, ShowGameEnding);
-        }
-        public void EndBossKilledYou()
-        {
-            ExitedToMap = true;
-            FadeToBlack(1, LoadMap);
-        }
-        public void ShowGameEnding()
-        {
-            LoadNewLevel(-5);
-        }
-        public void SpawnMapRocket()
-        {
-            Vector2 MapCenter = new Vector2(PrimaryLayer.Size.X / 2, PrimaryLayer.Size.Y / 2);
-            MapRocket NewMapRocket = new MapRocket()
-            {
-                MapCenter = MapCenter,
-                Location = MapCenter
-            };
-            if (PlayerStats.Guns > 0)
-                NewMapRocket.UpgradeState++;
-            if (PlayerStats.Thrusters > 0)
-                NewMapRocket.UpgradeState++;
-            if (PlayerStats.Guns > 1)
-                NewMapRocket.UpgradeState++;
-            if (PlayerStats.Thrusters > 1)
-                NewMapRocket.UpgradeState++;
-            MapPlanet? CurrentLevelPlanet = null;
-            if (CurrentLevelIndex == -2)
-                for (int i = 0; i < MapPlanetCollection.GameObjectsList.Length; i++)
-                {
-                    if (MapPlanetCollection.GameObjectsList[i].PlanetNumber == PlayerStats.CurrentLevelIndex)
-                        CurrentLevelPlanet = MapPlanetCollection.GameObjectsList[i];
-                }
-            if (CurrentLevelPlanet.HasValue)
-            {
-                float Angle = MathHelper.ToRadians(CurrentLevelPlanet.Value.OrbitDegrees -
-                    15f * (150f / CurrentLevelPlanet.Value.OrbitRadius));
-                NewMapRocket.Location = MapCenter + new Vector2((float)Math.Cos(Angle),
-                    (float)Math.Sin(Angle)) * CurrentLevelPlanet.Value.OrbitRadius;
-            }
-            else NewMapRocket.Location = MapCenter;
-            Core.GameObjects.AddGameObject(ref NewMapRocket, PrimaryLayer);
-            FadeFromBlack(1, null);
-        }
-        #endregion
-        public static void ShowPlayerAdvice(int PlayerAdviceIndex)
-        {
-            if (PlayerStats.AdviceGiven[PlayerAdviceIndex])
-                return;
-            PlayerStats.AdviceGiven[PlayerAdviceIndex] = true;
-            Instance.PlayerAdviceIndex = PlayerAdviceIndex;
-            Instance.PlayerAdviceTime = 7f;
-        }
-
-        protected void BeginningOfUpdate()
-        {
-            if (WantToShowGuide && Guide.IsVisible)
-                WantToShowGuide = false;
-            if (WantToCreateNewGame && !Guide.IsVisible && !WantToShowGuide)
-            {
-                WantToCreateNewGame = false;
-                if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] != null)
-                    NewSaveGame(true);//starts a new game
-                else
-                {
-                    MainMenuActive = true;
-                    SubMenuActive = true;
-                }
-            }
-            if (WantToContinueGame && !Guide.IsVisible && !WantToShowGuide)
-            {
-                WantToContinueGame = false;
-                if (Gamer.SignedInGamers[ActivePlayerIndex ?? PlayerIndex.One] != null)
-                    ContinueSavedGame();//displays files, then returns to map if chosen
-                else MainMenuActive = true;
-            }
-            if (!IsActive)
-            {
-                SelectWasHeld = true;
-                return;
-            }
-
-            if (CurrentLevelIndex == -10)
-            {
-                SplashScreenTime += Core.TimeElapsed;
-                if (SplashScreenTime >= 0.5f)
-                {
-                    SplashScreenTime = 0;
-                    LoadNewLevel(-3);//will start fading in
-                    FadeFromBlack(0.5f, null);
-                }
-            }
-            if (!(CurrentLevelIndex == -1 || CurrentLevelIndex == -10 ||
-                CurrentLevelIndex == -3) && ActivePlayerIndex.HasValue &&
-                Gamer.SignedInGamers[ActivePlayerIndex.Value] != ActiveGamer)
-            {
-                if (FadeToBlackMode != 1)
-                    FadeToBlack(1, ExitToMainMenu);//user signed out
-                else FadeToBlackOnComplete = ExitToMainMenu;
-            }
-            else if (!(CurrentLevelIndex == -1 || CurrentLevelIndex == -10 ||
-                CurrentLevelIndex == -3) && StorageDeviceDisconnected)
-            {
-                StorageDeviceDisconnected = false;
-                ShowGuideMessageOkAbort("Storage Device Required!", "The active storage device " +
-                    "has been removed.\n\nPlease choose another storage device, or abort the current game.",
-                    MessageBoxIcon.Alert, SelectNewStorageDevice, AbortGame);
-            }
-            if (WantToLoad)
-            {
-                LoadGame();
-                WantToLoad = false;
-            }
-            if (WantToSave)
-            {
-                SaveGame();
-                WantToSave = false;
-            }
-            ActiveMapPlanetIndex = -1;
+            return false;
         }
     }
 }
