@@ -28,10 +28,10 @@ namespace Quail2D {
 
         public static bool LineSegmentCircleIntersect( Vector2 LinePointA, Vector2 LinePointB, Vector2 CircleCenter, float CircleRadius ) {
             Vector2 LinePointDiff = LinePointB - LinePointA;
-            float t2 = Vector2.Dot(LinePointDiff, LinePointDiff);
-            float t = Vector2.Dot(CircleCenter - LinePointA, LinePointDiff);
-            float t1 = MathHelper.Clamp(t / t2, 0, 1);
-            Vector2 ClosestPoint = LinePointA + t1 * LinePointDiff;
+            float SegmentLengthSqd = Vector2.Dot(LinePointDiff, LinePointDiff);
+            float Projection = Vector2.Dot(CircleCenter - LinePointA, LinePointDiff);
+            float ClosestPointFraction = MathHelper.Clamp(Projection / SegmentLengthSqd, 0, 1);
+            Vector2 ClosestPoint = LinePointA + ClosestPointFraction * LinePointDiff;
             Vector2 Diff = ClosestPoint - CircleCenter;
             float DistanceSqd = Vector2.Dot(Diff, Diff);
             return DistanceSqd <= CircleRadius * CircleRadius;

@@ -80,8 +80,8 @@ namespace Quail2D {
 
         public void LevelUnloaded( cLevel Level ) {
             foreach (cLayer Layer in Level.Layers.Items) {
-                foreach (cGameObjectCollectionBase e in GameObjectCollections.Values) {
-                    e.RemoveAllOnLayer(Layer);
+                foreach (cGameObjectCollectionBase Collection in GameObjectCollections.Values) {
+                    Collection.RemoveAllOnLayer(Layer);
                 }
             }
         }

@@ -58,9 +58,9 @@ namespace Quail2D {
             float OriginX = Section.Origin.X;
             float OriginY = Section.Origin.Y;
             if (HorzFlip)
-                OriginX = (float)Section.SourceRect.Width - OriginX;
+                OriginX = Section.SourceRect.Width - OriginX;
             if (VertFlip)
-                OriginY = (float)Section.SourceRect.Height - OriginY;
+                OriginY = Section.SourceRect.Height - OriginY;
 
             // Getting the bounds of a rotated and scaled rectangle with known origin is tricky... it just gets longer as you analyze longer...
 

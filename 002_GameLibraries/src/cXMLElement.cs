@@ -87,7 +87,7 @@ namespace Quail2D
                     Rectangle Value = Rectangle.Empty;
                     if (Core.ParseInt(Values[0].Trim(), out Value.X) && Core.ParseInt(Values[1].Trim(), out Value.Y)
                         && Core.ParseInt(Values[2].Trim(), out Value.Width) && Core.ParseInt(Values[3].Trim(), out Value.Height))
-                        return EndInclusive ? new Rectangle(Value.X, Value.Y, Value.Width - Value.X + 1, Value.Height - Value.Y + 1) : (Rectangle?)Value;
+                        return EndInclusive ? new Rectangle(Value.X, Value.Y, Value.Width - Value.X + 1, Value.Height - Value.Y + 1) : Value;
                 }
             }
             return null;
