@@ -110,7 +110,7 @@ namespace AstroMan {
 					InitialParticleLifeTime = 0.6f + 0.15f * (float)Core.RandomNumberGenerator.NextDouble()
 				};
 				Particle.ParticleLifeTime = Particle.InitialParticleLifeTime
-										  * ( 0.8f + EnemyFlashLength * (float)Core.RandomNumberGenerator.NextDouble() );
+										  * ( 0.8f + 0.2f * (float)Core.RandomNumberGenerator.NextDouble() );
 				Particle.Location = Origin + Particle.Speed * 0.1f;
 
 				Core.GameObjects.AddGameObject<EnemyDeathParticle>( ref Particle, Layer );
@@ -120,12 +120,12 @@ namespace AstroMan {
 				float angle = MathHelper.ToRadians( (float) ( i + Core.RandomNumberGenerator.Next( -5, 5 ) ) );
 
 				EnemyDeathParticle Particle = new EnemyDeathParticle {
-					Size = 0.3f + EnemyFlashLength * (float)Core.RandomNumberGenerator.NextDouble(),
+					Size = 0.3f + 0.2f * (float)Core.RandomNumberGenerator.NextDouble(),
 					Speed = new Vector2( (float)Math.Cos( angle ), (float)Math.Sin( angle ) ) * (float)( 75 + Core.RandomNumberGenerator.Next( 25 ) ),
 					InitialParticleLifeTime = 0.6f + 0.15f * (float)Core.RandomNumberGenerator.NextDouble()
 				};
 				Particle.ParticleLifeTime = Particle.InitialParticleLifeTime
-										  * ( 0.8f + EnemyFlashLength * (float)Core.RandomNumberGenerator.NextDouble() );
+										  * ( 0.8f + 0.2f * (float)Core.RandomNumberGenerator.NextDouble() );
 				Particle.Location = Origin + Particle.Speed * 0.15f;
 
 				Core.GameObjects.AddGameObject<EnemyDeathParticle>( ref Particle, Layer );
@@ -176,7 +176,7 @@ namespace AstroMan {
 					InitialParticleLifeTime = 0.6f + 0.15f * (float)Core.RandomNumberGenerator.NextDouble()
 				};
 				Particle.ParticleLifeTime = Particle.InitialParticleLifeTime
-										  * ( 0.8f + EnemyFlashLength * (float)Core.RandomNumberGenerator.NextDouble() );
+										  * ( 0.8f + 0.2f * (float)Core.RandomNumberGenerator.NextDouble() );
 				Particle.Location = Origin + Particle.Speed * 0.1f;
 
 				Core.GameObjects.AddGameObject<EnemyDeathParticle>( ref Particle, Layer );
@@ -187,12 +187,12 @@ namespace AstroMan {
 
 				EnemyDeathParticle Particle = new EnemyDeathParticle {
 					EndBoss = true,
-					Size = 0.3f + EnemyFlashLength * (float)Core.RandomNumberGenerator.NextDouble(),
+					Size = 0.3f + 0.2f * (float)Core.RandomNumberGenerator.NextDouble(),
 					Speed = new Vector2( (float)Math.Cos( angle ), (float)Math.Sin( angle ) ) * (float)( 75 + Core.RandomNumberGenerator.Next( 25 ) ),
 					InitialParticleLifeTime = 0.6f + 0.15f * (float)Core.RandomNumberGenerator.NextDouble()
 				};
 				Particle.ParticleLifeTime = Particle.InitialParticleLifeTime
-										  * ( 0.8f + EnemyFlashLength * (float)Core.RandomNumberGenerator.NextDouble() );
+										  * ( 0.8f + 0.2f * (float)Core.RandomNumberGenerator.NextDouble() );
 				Particle.Location = Origin + Particle.Speed * 0.15f;
 
 				Core.GameObjects.AddGameObject<EnemyDeathParticle>( ref Particle, Layer );

@@ -254,7 +254,7 @@ namespace AstroMan
 
                         if (Map[Mapx, MapY].TileID == 211)
                         {
-                            if (((y == EndY) || (Map[Mapx, MapY + 1].TileID == 65535)) && (LavaBubbleTime[Mapx % LavaBubbleTime.Length] <= 0))
+                            if (((y == EndY) || (Map[Mapx, MapY + 1].TileID == ushort.MaxValue)) && (LavaBubbleTime[Mapx % LavaBubbleTime.Length] <= 0))
                             {
                                 LavaBubble NewLavaBubble = new LavaBubble();
                                 NewLavaBubble.Scale = Core.RandomFloatRange(0.5f, 0.5f + (0 * 0.05f));
@@ -286,7 +286,7 @@ namespace AstroMan
             }
 
             //start end boss fight
-            if (CurrentLevelIndex == -4 && FadeToBlackMode == 0 && (int)((Core.GameObjects.GameObjectCollections[typeof(EndBoss)] as cGameObjectCollection<EndBoss>).GameObjectsList[0].CurrentAction) == 0 && (Core.GameObjects.GameObjectCollections[typeof(EndBoss)] as cGameObjectCollection<EndBoss>).GameObjectsList[0].ActionTime >= 4)
+            if (CurrentLevelIndex == -4 && FadeToBlackMode == 0 && (Core.GameObjects.GameObjectCollections[typeof(EndBoss)] as cGameObjectCollection<EndBoss>).GameObjectsList[0].CurrentAction == eEndBossAction.None && (Core.GameObjects.GameObjectCollections[typeof(EndBoss)] as cGameObjectCollection<EndBoss>).GameObjectsList[0].ActionTime >= 4)
             {
                 MapRocketCollection.GameObjectsList[0].AllowInput = true;
                 FadeFromBlack(1.0f, StartEndBossFight);

@@ -387,15 +387,15 @@ namespace AstroMan
                 }
             }
 
-            int mitCount = 0;
+            int visibleItemCount = 0;
             for(int i=0;i<MainMenu.Length;++i)
             {
                 if(MainMenu[i].Visible)
-                    mitCount+=1;
+                    visibleItemCount+=1;
             }
             
             int itemHeight = 35;
-            int itemsHeight = mitCount*itemHeight;
+            int itemsHeight = visibleItemCount*itemHeight;
             int width = 250, height = 14+itemsHeight+14;
             int screenPosX = CurrentLevelIndex!=-1 ? 130 : (MainCamera.ScreenRect.Width-width)/2;
             int screenPosY = MainCamera.ScreenRect.Height - (CurrentLevelIndex!=-1 ? 88 : 72) - height;

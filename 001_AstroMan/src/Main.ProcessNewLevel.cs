@@ -315,10 +315,10 @@ namespace AstroMan
                                 bool Vertical = tmap.Map[x, y].TileID == 7 || tmap.Map[x, y].TileID == 17;
 
                                 WallBug wb = new WallBug();
-                                wb.Direction = (eWallBugOrientation)(Vertical ? (tmap.Map[x, y].HorzFlip ? (int)eWallBugOrientation.Left : (int)eWallBugOrientation.Right) 
-                                    : (tmap.Map[x, y].VertFlip ? (int)eWallBugOrientation.Down : (int)eWallBugOrientation.Up));
-                                wb.Facing = (eWallBugOrientation)(Vertical ? (tmap.Map[x, y].VertFlip ? (int)eWallBugOrientation.Down : (int)eWallBugOrientation.Up) 
-                                    : (tmap.Map[x, y].HorzFlip ? (int)eWallBugOrientation.Right : (int)eWallBugOrientation.Left));
+                                wb.Direction = Vertical ? (tmap.Map[x, y].HorzFlip ? eWallBugOrientation.Left : eWallBugOrientation.Right) 
+                                    : (tmap.Map[x, y].VertFlip ? eWallBugOrientation.Down : eWallBugOrientation.Up);
+                                wb.Facing = Vertical ? (tmap.Map[x, y].VertFlip ? eWallBugOrientation.Down : eWallBugOrientation.Up) 
+                                    : (tmap.Map[x, y].HorzFlip ? eWallBugOrientation.Right : eWallBugOrientation.Left);
                                 wb.LocationX = Vertical ? X + tmap.TileSet.TileWidth / 2 
                                     : (tmap.Map[x, y].HorzFlip ? X : X + tmap.TileSet.TileWidth - 1);
                                 wb.LocationY = Vertical ? (tmap.Map[x, y].VertFlip ? Y : Y + tmap.TileSet.TileHeight - 1)
@@ -452,9 +452,9 @@ namespace AstroMan
                                         ml.LocationX = X + tmap.TileSet.TileWidth / 2;
                                         ml.LocationY = Y + tmap.TileSet.TileHeight / 2;
                                         if ((W.TileID >= 108 && W.TileID <= 110) || (W.TileID >= 216 && W.TileID <= 218))
-                                            ml.Direction = (eLiftDirection)(tmap.Map[x, y].HorzFlip ? (int)eLiftDirection.Up : (int)eLiftDirection.Down);
+                                            ml.Direction = tmap.Map[x, y].HorzFlip ? eLiftDirection.Up : eLiftDirection.Down;
                                         else
-                                            ml.Direction = (eLiftDirection)(tmap.Map[x, y].HorzFlip ? (int)eLiftDirection.Right : (int)eLiftDirection.Left);
+                                            ml.Direction = tmap.Map[x, y].HorzFlip ? eLiftDirection.Right : eLiftDirection.Left;
                                         ml.Lava = fire;
                                         ml.Automated = !(tmap.Map[x, y].TileID == 33);
                                         ml.Long = tmap.Map[x, y].TileID == 36 || tmap.Map[x, y].TileID == 31;
@@ -755,7 +755,7 @@ namespace AstroMan
                 {
                     for (int x = 0; x < tmap.Width; x++)
                     {
-                        if (tmap.Map[x, y].TileID == 65535)
+                        if (tmap.Map[x, y].TileID == ushort.MaxValue)
                         {
                             ushort TileID;
 
@@ -855,7 +855,7 @@ namespace AstroMan
                 {
                     for (int x = 0; x < topTmap.Width; x++)
                     {
-                        if (topTmap.Map[x, y].TileID == 65535)
+                        if (topTmap.Map[x, y].TileID == ushort.MaxValue)
                         {
                             // skip it where the bottom tile is
                             // one of tiles 144-154 or 212-215
@@ -928,7 +928,7 @@ namespace AstroMan
                 {
                     for (int x = 0; x < botTmap.Width; x++)
                     {
-                        if (botTmap.Map[x, y].TileID == 65535)
+                        if (botTmap.Map[x, y].TileID == ushort.MaxValue)
                         {
                             ushort TileID;
 

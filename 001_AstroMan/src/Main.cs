@@ -141,7 +141,7 @@ namespace AstroMan
         float SubMenuButtonTime = 0;
         int MainMenuLastButton = -1;
         int SubMenuLastButton = -1;
-        int MainMenuSubMenuMode = -1;
+        int MainMenuSubMenuMode = SubMenuModes.None;
 
 
         public int FadeToBlackMode = 0;
@@ -638,7 +638,7 @@ namespace AstroMan
             bool Select = IsMenuSelectHeld();
             bool Abort = IsMenuAbortHeld();
             int ButtonCount = 0;
-            if (MainMenuSubMenuMode == 0)
+            if (MainMenuSubMenuMode == SubMenuModes.DifficultyLevel)
             {
                 ButtonCount = 3;
             }
@@ -646,7 +646,7 @@ namespace AstroMan
 
             if (Abort)
             {
-                ShowSubMenu(-1);
+                ShowSubMenu(SubMenuModes.None);
             }
             else if (MovePrevious)
             {
@@ -691,7 +691,7 @@ namespace AstroMan
                 }
                 if (SubMenuButtonTime <= 0)
                 {
-                    if (MainMenuSubMenuMode == 0) // Start New Game
+                    if (MainMenuSubMenuMode == SubMenuModes.DifficultyLevel) // Start New Game
                     {
                         switch (SelectedSubMenuItem)
                         {
@@ -725,7 +725,7 @@ namespace AstroMan
 
         protected void ProcessMainMenu()
         {
-            if (MainMenuSubMenuMode != -1)
+            if (MainMenuSubMenuMode != SubMenuModes.None)
             {
                 ProcessSubMenu();
                 return;
