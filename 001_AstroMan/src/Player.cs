@@ -157,15 +157,15 @@ namespace AstroMan
             }
 
             // Check for collisions with collectables
-            BoundingBox2D CollisionFireEntity = new BoundingBox2D(ref CollisionBox, ref Location);
-            CollisionFireEntity.X1 += 10;
-            CollisionFireEntity.X2 -= 10;
+            BoundingBox2D HazardCheckBox = new BoundingBox2D(ref CollisionBox, ref Location);
+            HazardCheckBox.X1 += 10;
+            HazardCheckBox.X2 -= 10;
 
             // Determine which tiles we're checking for collisions with
-            int StartCol = Layer.WhatTileColumn(CollisionFireEntity.X1); // The first column to check
-            int EndCol = Layer.WhatTileColumn(CollisionFireEntity.X2); // The last column to check
-            int StartRow = Layer.WhatTileRow(CollisionFireEntity.Y1); // The first row to check
-            int EndRow = Layer.WhatTileRow(CollisionFireEntity.Y2); // The last row to check
+            int StartCol = Layer.WhatTileColumn(HazardCheckBox.X1); // The first column to check
+            int EndCol = Layer.WhatTileColumn(HazardCheckBox.X2); // The last column to check
+            int StartRow = Layer.WhatTileRow(HazardCheckBox.Y1); // The first row to check
+            int EndRow = Layer.WhatTileRow(HazardCheckBox.Y2); // The last row to check
             int Width = Layer.TileMap.TileSet.TileWidth; // The width of each tile
             int Height = Layer.TileMap.TileSet.TileHeight; // The height of each tile
 
@@ -185,11 +185,10 @@ namespace AstroMan
                         if (ID >= 61 && ID <= 64) // Lava tiles 
                         {
                             BoundingBox2D LavaTile = new BoundingBox2D(TileX * Width, (VertFlip ? TileY * Height : TileY * Height + Height / 2), TileX * Width + Width, (VertFlip ? TileY * Height + Height / 2 : TileY * Height + Height));
-                            if (CollisionFireEntity.WithinBounds(ref LavaTile))
+                            if (HazardCheckBox.WithinBounds(ref LavaTile))
                             {
                                 GetHit = true;
-                                int Direction = FacingRight ? -1 : 1;
-                                GetHitDirection = Direction;
+                                GetHitDirection = FacingRight ? -1 : 1;
                             }
                         }
                     }
@@ -199,11 +198,10 @@ namespace AstroMan
                         if (ID >= 170 && ID <= 173) // Lava tiles 
                         {
                             BoundingBox2D LavaTile = new BoundingBox2D(TileX * Width, (VertFlip ? TileY * Height : TileY * Height + Height / 2), TileX * Width + Width, (VertFlip ? TileY * Height + Height / 2 : TileY * Height + Height));
-                            if (CollisionFireEntity.WithinBounds(ref LavaTile))
+                            if (HazardCheckBox.WithinBounds(ref LavaTile))
                             {
                                 GetHit = true;
-                                int Direction = FacingRight ? -1 : 1;
-                                GetHitDirection = Direction;
+                                GetHitDirection = FacingRight ? -1 : 1;
                             }
                         }
                     }
@@ -213,11 +211,10 @@ namespace AstroMan
                         if (ID >= 189 && ID <= 190) // Lava tiles 
                         {
                             BoundingBox2D LavaTile = new BoundingBox2D(TileX * Width, (VertFlip ? TileY * Height : TileY * Height + Height / 2), TileX * Width + Width, (VertFlip ? TileY * Height + Height / 2 : TileY * Height + Height));
-                            if (CollisionFireEntity.WithinBounds(ref LavaTile))
+                            if (HazardCheckBox.WithinBounds(ref LavaTile))
                             {
                                 GetHit = true;
-                                int Direction = FacingRight ? -1 : 1;
-                                GetHitDirection = Direction;
+                                GetHitDirection = FacingRight ? -1 : 1;
                             }
                         }
 
@@ -820,7 +817,7 @@ namespace AstroMan
             }
 
 
-            HoverSound.Volume = Math.Min((HoverThrust / (GravityRate * 0.168f) * HoverFuelRechargeRate), HoverFuelRechargeRate);
+            HoverSound.Volume = Math.Min((HoverThrust / (GravityRate * 0.168f) * 0.75f), 0.75f);
 
 
             // Update various jump variables
@@ -1338,7 +1335,7 @@ namespace AstroMan
                 }
 
                 // Draw the sprite
-                Sprite.TintColor = FlashTime >= 0 ? new Color((float)1, (float)1, (float)1, Math.Abs((float)Math.Cos(FlashTime * 2.5f * Math.PI)) * HoverFuelRechargeRate) : Color.White;
+                Sprite.TintColor = FlashTime >= 0 ? new Color((float)1, (float)1, (float)1, Math.Abs((float)Math.Cos(FlashTime * 2.5f * Math.PI)) * 0.75f) : Color.White;
                 Sprite.CustomEffect = (FlashTime >= 0) ? Main.FlashEffect : null;
                 Sprite.Draw();
             }
@@ -1390,8 +1387,8 @@ namespace AstroMan
                 int TileWidth = TileSet.TileWidth;
                 int TileHeight = TileSet.TileHeight;
 
-                bool Test = false;
-                while (!Test)
+                bool TestedAllTiles = false;
+                while (!TestedAllTiles)
                 {
                     int StartX = (int)CollisionTest.X1 / TileWidth;
                     int StartY = (int)CollisionTest.Y1 / TileHeight;
@@ -1438,10 +1435,10 @@ namespace AstroMan
                             Core.TilesToCheck[TileTestCount++] = new Point(TileX, StartY);
                     }
 
-                    Test = true;
+                    TestedAllTiles = true;
                     for (int Counter = 0; Counter < TileTestCount; Counter++)
                     {
-                        if (Test == false)
+                        if (TestedAllTiles == false)
                             break;
 
                         int TileX = Core.TilesToCheck[Counter].X;
@@ -1545,7 +1542,7 @@ namespace AstroMan
                                     Location.Y += DeltaY + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f); // Overlap slightly on either side
 
                                 // Re-test for collisions
-                                Test = false;
+                                TestedAllTiles = false;
                                 break;
                             }
                             else if (Solidity == eTileSolidity.OneWayTop 
@@ -1557,7 +1554,7 @@ namespace AstroMan
                                 if (XPosInTile + CollisionBox.X1 < (TileX + 1) * TileWidth && XPosInTile + CollisionBox.X2 > TileX * TileWidth)
                                 {
                                     Location.Y = TileY * TileHeight - CollisionBox.Y2 - 0.1f;
-                                    Test = false;
+                                    TestedAllTiles = false;
 
                                     break;
                                 }

@@ -299,7 +299,7 @@ namespace AstroMan{
 				
 				Particle.Location=new Vector2(
 					Location.X-this.Direction.X*192*ParticleCreateTime,
-					Location.Y+(float)(Core.RandomNumberGenerator.Next(-20,20)/10f)
+					Location.Y+(Core.RandomNumberGenerator.Next(-20,20)/10f)
 				);
 				
 				Core.GameObjects.AddGameObject(ref Particle,Layer);

@@ -328,7 +328,7 @@ namespace AstroMan
 
 			Display.DrawQuad(cTransform.Default.Move(-ParticleSection.Origin).Resize(Scale, Scale), false, false,
 				new Color(1, 1, 1, this.Direction != Vector2.Zero ? this.ParticleLifeTime / this.InitialParticleLifeTime : 1), 
-				ParticleSheet.SheetTexture, ParticleSection.SourceRect, (Effect)null);
+				ParticleSheet.SheetTexture, ParticleSection.SourceRect, null);
 		}
 	}
 }

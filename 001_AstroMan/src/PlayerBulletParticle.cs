@@ -142,7 +142,7 @@ namespace AstroMan
 
 			Display.DrawQuad(cTransform.Default.Move(-ParticleSection.Origin), false, false,
 				new Color(1, 1, 1, this.ParticleLifeTime / this.InitialParticleLifeTime),
-				ParticleSheet.SheetTexture, ParticleSection.SourceRect, (Effect)null);
+				ParticleSheet.SheetTexture, ParticleSection.SourceRect, null);
 		}
 	}
 }

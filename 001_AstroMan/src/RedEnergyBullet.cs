@@ -75,8 +75,8 @@ namespace AstroMan
                     var tileSet = tileMap.TileSet;
                     var tileWidth = tileSet.TileWidth;
                     var tileHeight = tileSet.TileHeight;
-                    var collision = false;
-                    while (collision == false)
+                    var collisionsResolved = false;
+                    while (collisionsResolved == false)
                     {
                         int startX = (int)CurrentBox.X1 / tileWidth;
                         int startY = (int)CurrentBox.Y1 / tileHeight;
@@ -121,8 +121,8 @@ namespace AstroMan
                                 Core.TilesToCheck[ttcIndex++] = new Point(i, startY);
                         }
 
-                        collision = true;
-                        for (int i2 = 0; i2 < ttcIndex && collision == true; i2++)
+                        collisionsResolved = true;
+                        for (int i2 = 0; i2 < ttcIndex && collisionsResolved == true; i2++)
                         {
                             int x = Core.TilesToCheck[i2].X;
                             int y = Core.TilesToCheck[i2].Y;
@@ -192,7 +192,7 @@ namespace AstroMan
                                         Location.X += overlapX + ((CollisionStepMovement.X > 0) ? -0.1f : 0.1f);
                                     else
                                         Location.Y += overlapY + ((CollisionStepMovement.Y > 0) ? -0.1f : 0.1f);
-                                    collision = false;
+                                    collisionsResolved = false;
                                     break;
                                 }
                                 else if (solidity == eTileSolidity.OneWayTop && CollisionStepMovement.Y > 0 &&
@@ -202,7 +202,7 @@ namespace AstroMan
                                     if (xLoc + CollisionBox.X1 < (x + 1) * tileWidth && xLoc + CollisionBox.X2 > (x) * tileWidth)
                                     {
                                         Location.Y = (y * tileHeight) - CollisionBox.Y2 - 0.1f;
-                                        collision = false;
+                                        collisionsResolved = false;
                                     }
                                 }
                             }
