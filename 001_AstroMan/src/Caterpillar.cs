@@ -210,8 +210,8 @@ namespace AstroMan
                                     PositionCorrectionY = ((TileY + 1) * TileHeight) - CollisionBox.Y1;
                                 }
 
-                                float DistanceToTravelInXForFullCorrectionInX = (this.CollisionStepMovement.X == 0.0f) ? float.MaxValue : (float)System.Math.Abs(PositionCorrectionX / CollisionStepMovement.X);
-                                float DistanceToTravelInYForFullCorrectionInY = (this.CollisionStepMovement.Y == 0.0f) ? float.MaxValue : (float)System.Math.Abs(PositionCorrectionY / CollisionStepMovement.Y);
+                                float DistanceToTravelInXForFullCorrectionInX = (this.CollisionStepMovement.X == 0.0f) ? float.MaxValue : System.Math.Abs(PositionCorrectionX / CollisionStepMovement.X);
+                                float DistanceToTravelInYForFullCorrectionInY = (this.CollisionStepMovement.Y == 0.0f) ? float.MaxValue : System.Math.Abs(PositionCorrectionY / CollisionStepMovement.Y);
                                 
                                 if (this.CollisionStepMovement.X != 0.0f)
                                 {
@@ -575,7 +575,7 @@ namespace AstroMan
                 if(this.InvulnerabilityFrameCounter == 0)
                 {
                     this.InvulnerabilityFrameCounter = 2;
-                    this.FlashTime = 0.2f;
+                    this.FlashTime = Main.EnemyFlashLength;
                     this.HitPoints -= 1;
                     if(this.HitPoints == 0)
                     {

@@ -171,8 +171,8 @@ namespace AstroMan
                                 if (CollisionStepMovement.Y > 0) YDistance = -(LocatedCollisionBox.Y2 - y * TileHeight);
                                 else YDistance = ((y + 1) * TileHeight) - LocatedCollisionBox.Y1;
 
-                                float TimeToXCollide = (CollisionStepMovement.X == 0) ? float.MaxValue : (float)Math.Abs(XDistance / CollisionStepMovement.X);
-                                float TimeToYCollide = (CollisionStepMovement.Y == 0) ? float.MaxValue : (float)Math.Abs(YDistance / CollisionStepMovement.Y);
+                                float TimeToXCollide = (CollisionStepMovement.X == 0) ? float.MaxValue : Math.Abs(XDistance / CollisionStepMovement.X);
+                                float TimeToYCollide = (CollisionStepMovement.Y == 0) ? float.MaxValue : Math.Abs(YDistance / CollisionStepMovement.Y);
 
                                 if (CollisionStepMovement.X != 0)
                                 {
@@ -563,7 +563,7 @@ namespace AstroMan
             {
                 // Invulnerability
                 InvulnerabilityFrameCounter = 2;
-                FlashTime = 0.2f;
+                FlashTime = Main.EnemyFlashLength;
 
                 if (FirstBlood)
                 {

@@ -661,9 +661,9 @@ namespace AstroMan
                     cTileSet TileSet = TileMap.TileSet;
                     int TileWidth = TileSet.TileWidth,
                         TileHeight = TileSet.TileHeight;
-                    bool Continue = false;
+                    bool Done = false;
 
-                    while (!Continue)
+                    while (!Done)
                     {
                         int i1, j1, i2, j2, TilesToCheckLength, j;
                         int TilesToCheckIndex;
@@ -715,9 +715,9 @@ namespace AstroMan
                                 Core.TilesToCheck[TilesToCheckIndex++] = new Point(i, j1);
                         }
 
-                        Continue = true;
+                        Done = true;
 
-                        for (int i = 0; i < TilesToCheckIndex && Continue != false; i++)
+                        for (int i = 0; i < TilesToCheckIndex && Done != false; i++)
                         {
                             int X = Core.TilesToCheck[i].X, Y = Core.TilesToCheck[i].Y;
 
@@ -803,7 +803,7 @@ namespace AstroMan
                                     else
                                         Location.Y += (OverlapY + (CollisionStepMovement.Y > 0 ? -.1f : .1f));
 
-                                    Continue = false;
+                                    Done = false;
                                     break;
                                 }
                                 else if (Solidity == eTileSolidity.OneWayTop)
@@ -817,7 +817,7 @@ namespace AstroMan
                                             if (IntersectionX + CollisionBox.X1 < (X + 1) * TileWidth && IntersectionX + CollisionBox.X2 > X * TileWidth)
                                             {
                                                 Location.Y = Y * TileHeight - CollisionBox.Y2 - .1f;
-                                                Continue = false;
+                                                Done = false;
                                             }
                                         }
                                     }

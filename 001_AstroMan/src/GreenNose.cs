@@ -105,14 +105,14 @@ namespace AstroMan
             Location.X += moveAmount;
             Sprite.HorzFlip = !FacingLeft;
 
-            cSpriteUpdateResult rs = Sprite.IncrementalUpdateInit();
+            cSpriteUpdateResult UpdateResult = Sprite.IncrementalUpdateInit();
             do
             {
-                Sprite.IncrementalUpdate(ref rs);
-                if (rs.AnimationSequenceEnded)
+                Sprite.IncrementalUpdate(ref UpdateResult);
+                if (UpdateResult.AnimationSequenceEnded)
                     AnimationSequenceEnded(Sprite.AnimationSequence);
             }
-            while (!rs.Done);
+            while (!UpdateResult.Done);
 
             // Update the collision box to match...
             CollisionBox.Y1 = (CurrentAction == eGreenNoseAction.Stand || CurrentAction == eGreenNoseAction.StandShoot) ? -80 : -48;
@@ -160,7 +160,7 @@ namespace AstroMan
                     {
                         Direction = new Vector2(FacingLeft ? -1 : 1, 0),
                     };
-                    if (AnimationSequenceIndex == 2)
+                    if (AnimationSequenceIndex == (int)eGreenNoseAnimation.StandShoot)
                     {
                         // Standing
                         newBullet.Location = new Vector2(Location.X + (FacingLeft ? -40 : 40), Location.Y - 65);
@@ -172,7 +172,7 @@ namespace AstroMan
                     }
                     Core.GameObjects.AddGameObject(ref newBullet, Layer);
 
-                    CurrentAction = (eGreenNoseAction)(AnimationSequenceIndex == 2 ? eGreenNoseAction.Stand : eGreenNoseAction.Crouch);
+                    CurrentAction = AnimationSequenceIndex == (int)eGreenNoseAnimation.StandShoot ? eGreenNoseAction.Stand : eGreenNoseAction.Crouch;
                     ActionTimer = 0.75f + (int)Main.PlayerStats.GameDifficulty * 0.25f;
                     ShotCounter++;
                     if(ShotCounter >= 3)
@@ -193,7 +193,7 @@ namespace AstroMan
             if (!(typeof(U) != typeof(PlayerBullet) || this.InvulnerabilityFrameCounter != 0))
             {
                 this.InvulnerabilityFrameCounter = 2;
-                FlashTime = 0.2f;
+                FlashTime = Main.EnemyFlashLength;
                 if(--this.HitPoints == 0)
                 {
                     this.Die = true;
@@ -292,8 +292,8 @@ namespace AstroMan
                     // Perform tile map collision detection:
 
                     // 1. Collect the tiles that need to be checked
-                    bool CollisionOccurred = false;
-                    while (!CollisionOccurred)
+                    bool CollisionsResolved = false;
+                    while (!CollisionsResolved)
                     {
                         int StartX = (int)CollisionBox.X1 / TileWidth;
                         int StartY = (int)CollisionBox.Y1 / TileHeight;
@@ -350,8 +350,8 @@ namespace AstroMan
                         }
 
                         // 2. Check tiles
-                        CollisionOccurred = true;
-                        for (int TileIndex = 0; TileIndex < Index && CollisionOccurred != false; TileIndex++)
+                        CollisionsResolved = true;
+                        for (int TileIndex = 0; TileIndex < Index && CollisionsResolved != false; TileIndex++)
                         {
                             int X = Core.TilesToCheck[TileIndex].X;
                             int Y = Core.TilesToCheck[TileIndex].Y;
@@ -439,7 +439,7 @@ namespace AstroMan
                                     else
                                         Location.Y += MoveY + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f);
 
-                                    CollisionOccurred = false;
+                                    CollisionsResolved = false;
                                     break;
                                 }
 
@@ -457,7 +457,7 @@ namespace AstroMan
                                         {
                                             // Resolve collision
                                             Location.Y = Y * TileHeight - this.CollisionBox.Y2 - 0.1f;
-                                            CollisionOccurred = false;
+                                            CollisionsResolved = false;
                                         }
                                     }
                                 }

@@ -89,8 +89,8 @@ namespace AstroMan
                         cTileMap TileMap = Layer.TileMap;
                         cTileSet TileSet = TileMap.TileSet;
                         int TileWidth = TileSet.TileWidth, TileHeight = TileSet.TileHeight;
-                        bool LoopNeedsToRepeat = false;
-                        while (!LoopNeedsToRepeat)
+                        bool Done = false;
+                        while (!Done)
                         {
                             int MaxX1 = (int)TempCollisionBox.X1 / TileWidth, MaxY1 = (int)TempCollisionBox.Y1 / TileHeight;
                             int MaxX2 = (int)TempCollisionBox.X2 / TileWidth, MaxY2 = (int)TempCollisionBox.Y2 / TileHeight;
@@ -145,8 +145,8 @@ namespace AstroMan
                                     Core.TilesToCheck[Index++] = new Point(X, MaxY1);
                                 }
                             }
-                            LoopNeedsToRepeat = true;
-                            for (int TileToCheckIndex = 0; TileToCheckIndex < Index && LoopNeedsToRepeat != false; TileToCheckIndex++)
+                            Done = true;
+                            for (int TileToCheckIndex = 0; TileToCheckIndex < Index && Done != false; TileToCheckIndex++)
                             {
                                 int TileX = Core.TilesToCheck[TileToCheckIndex].X, TileY = Core.TilesToCheck[TileToCheckIndex].Y;
                                 if (TileMap.Map[TileX, TileY].TileID != ushort.MaxValue)
@@ -232,7 +232,7 @@ namespace AstroMan
                                         {
                                             Location.Y += DeltaY + (CollisionStepMovement.Y > 0.0f ? -0.1f : 0.1f);
                                         }
-                                        LoopNeedsToRepeat = false;
+                                        Done = false;
                                         break;
                                     }
                                     else if (TileSolidity == eTileSolidity.OneWayTop)
@@ -243,7 +243,7 @@ namespace AstroMan
                                             if (NewX + CollisionBox.X1 < (TileX + 1) * TileWidth && NewX + CollisionBox.X2 > TileX * TileWidth)
                                             {
                                                 Location.Y = TileY * TileHeight - CollisionBox.Y2 - 0.1f;
-                                                LoopNeedsToRepeat = false;
+                                                Done = false;
                                             }
                                         }
                                     }
@@ -300,10 +300,10 @@ namespace AstroMan
         private void Initialize()
         {
             cSpriteSection ParticleSprite = ParticleSheet.SpriteSectionList[ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
-            float MinX = ParticleSprite.Origin.X, MinY = ParticleSprite.Origin.Y, MaxX = -MinX, MaxY = -MinY;
-            MinX = MaxX + ParticleSprite.SourceRect.Width;
-            MinY = MaxY + ParticleSprite.SourceRect.Height;
-            BoundingBox = new BoundingBox2D(MaxX, MaxY, MinX, MinY);
+            float MaxX = ParticleSprite.Origin.X, MaxY = ParticleSprite.Origin.Y, MinX = -MaxX, MinY = -MaxY;
+            MaxX = MinX + ParticleSprite.SourceRect.Width;
+            MaxY = MinY + ParticleSprite.SourceRect.Height;
+            BoundingBox = new BoundingBox2D(MinX, MinY, MaxX, MaxY);
             CollisionBox = BoundingBox;
             VerticalSpeed = InitialVerticalSpeed * (0.75f + ((float)Core.RandomNumberGenerator.NextDouble() * 0.25f));
             HorizontalSpeed = InitialHorizontalSpeed * (0.75f + ((float)Core.RandomNumberGenerator.NextDouble() * 0.25f));

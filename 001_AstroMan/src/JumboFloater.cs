@@ -222,7 +222,7 @@ namespace AstroMan
                 if (this.InvulnerabilityFrameCounter == 0)
                 {
                     this.InvulnerabilityFrameCounter = 2;
-                    this.FlashTime = 0.2f;
+                    this.FlashTime = Main.EnemyFlashLength;
                     this.CurrentAction = eJumboFloaterAction.Hit;
                     this.FacingLeft = Main.PlayerBulletCollection.GameObjectsList[ObjectIndex].CollisionStepMovement.X < 0;
                     this.Origin = this.Location;
@@ -387,7 +387,7 @@ namespace AstroMan
 						TileX = Core.TilesToCheck[TTC].X;
 						TileY = Core.TilesToCheck[TTC].Y;
 
-						if (TileMap.Map[TileX, TileY].TileID != 0xFFFF)
+						if (TileMap.Map[TileX, TileY].TileID != ushort.MaxValue)
 						{
 							eTileSolidity TileSolidity = TileSet.TileList[TileMap.Map[TileX, TileY].TileID].Solidity;
 
@@ -412,7 +412,7 @@ namespace AstroMan
 								{
 									if (this.CollisionStepMovement.Y > 0)
 									{
-										if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != 0xFFFF)
+										if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != ushort.MaxValue)
 										{
 											eTileSolidity TS = TileSet.TileList[TileMap.Map[TileX, TileY - 1].TileID].Solidity;
 
@@ -422,7 +422,7 @@ namespace AstroMan
 									}
 									else if (this.CollisionStepMovement.Y < 0)
 									{
-										if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != 0xFFFF)
+										if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != ushort.MaxValue)
 										{
 											eTileSolidity TS = TileSet.TileList[TileMap.Map[TileX, TileY + 1].TileID].Solidity;
 
@@ -436,7 +436,7 @@ namespace AstroMan
 								{
 									if (this.CollisionStepMovement.X > 0)
 									{
-										if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != 0xFFFF)
+										if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != ushort.MaxValue)
 										{
 											eTileSolidity TS = TileSet.TileList[TileMap.Map[TileX - 1, TileY].TileID].Solidity;
 
@@ -446,7 +446,7 @@ namespace AstroMan
 									}
 									else if (this.CollisionStepMovement.X < 0)
 									{
-										if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != 0xFFFF)
+										if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != ushort.MaxValue)
 										{
 											eTileSolidity TS = TileSet.TileList[TileMap.Map[TileX + 1, TileY].TileID].Solidity;
 
@@ -473,7 +473,7 @@ namespace AstroMan
 								if (X1 + CollisionBox.X1 < (TileX + 1) * TileWidth &&
 								    X1 + CollisionBox.X2 > TileX * TileWidth)
 								{
-									Location.Y = (float)(TileY * TileHeight - CollisionBox.Y2 - 0.1f);
+									Location.Y = TileY * TileHeight - CollisionBox.Y2 - 0.1f;
 									Done = false;
 								}
 							}

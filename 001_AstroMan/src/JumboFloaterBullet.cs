@@ -55,8 +55,8 @@ namespace AstroMan
 				Particle.InitialParticleLifeTime=2f-(VertSpeed/MaxVerticalSpeed)*1.5f;
 				
 				Particle.Location=new Vector2(
-					Location.X-HorzSpeed*ParticleCreateTime+(float)(Core.RandomNumberGenerator.Next(-200,200)/10f),
-					Location.Y-VertSpeed*ParticleCreateTime+(float)(Core.RandomNumberGenerator.Next(-200,200)/10f)
+					Location.X-HorzSpeed*ParticleCreateTime+Core.RandomNumberGenerator.Next(-200,200)/10f,
+					Location.Y-VertSpeed*ParticleCreateTime+Core.RandomNumberGenerator.Next(-200,200)/10f
 				);
 				
 				Core.GameObjects.AddGameObject(ref Particle,Layer);

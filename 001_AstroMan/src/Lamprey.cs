@@ -117,7 +117,7 @@ namespace AstroMan
                 }
             }
 
-            bool LampreyIsVisible = false;
+            bool ShouldWalk = false;
             Vector2 TargetLocation = Main.PlayerCollection.GameObjectsList[0].Location;
 
             // choose action
@@ -168,7 +168,7 @@ namespace AstroMan
             }
 
             // see if we should stand or walk
-            if (TongueLength == 0.0f && Math.Abs(TargetLocation.X - Location.X) < 250.0f && Math.Abs(TargetLocation.Y - Location.Y) < 80.0f + 10.0f) LampreyIsVisible = true;
+            if (TongueLength == 0.0f && Math.Abs(TargetLocation.X - Location.X) < 250.0f && Math.Abs(TargetLocation.Y - Location.Y) < 80.0f + 10.0f) ShouldWalk = true;
 
             // add tongue particles if it's time
             if (TongueLength > 28.0f)
@@ -208,12 +208,12 @@ namespace AstroMan
 
 
             // move according to action
-            if (LampreyIsVisible || CurrentAction == eLampreyAction.Walk)
+            if (ShouldWalk || CurrentAction == eLampreyAction.Walk)
             {
                 // check for turn around
                 Location.X += (FacingLeft ? -WalkSpeed : WalkSpeed) * Core.TimeElapsed;
                 WalkTime += Core.TimeElapsed;
-                if (!LampreyIsVisible && WalkTime < MinimumWalkTime) LampreyIsVisible = true;
+                if (!ShouldWalk && WalkTime < MinimumWalkTime) ShouldWalk = true;
                 float TileX = Location.X + (FacingLeft ? NormalCollisionBox.X1 : -NormalCollisionBox.X1);
                 int TileWidth = Layer.TileMap.TileSet.TileWidth;
                 if (Layer.IsTileColumnSolid(TileX, Location.Y + NormalCollisionBox.Y1, Location.Y + NormalCollisionBox.Y2) || !Layer.IsTileRowSolidAtAll(Location.Y + NormalCollisionBox.Y2 + 2, TileX, TileX))
@@ -225,7 +225,7 @@ namespace AstroMan
                 }
 
                 // check for visibility
-                if (!LampreyIsVisible)
+                if (!ShouldWalk)
                 {
                     CurrentAction = eLampreyAction.Stand;
                 }
@@ -483,8 +483,8 @@ namespace AstroMan
                 int _TileHeight = _TileSet.TileHeight;
 
                 // while loop used for collision redirection
-                bool CollisionRedirect = false;
-                while (!CollisionRedirect)
+                bool Done = false;
+                while (!Done)
                 {
                     // determine tilemap range to check
                     int StartTileX = (int)ObjectCollisionBox.X1 / _TileWidth;
@@ -527,10 +527,10 @@ namespace AstroMan
                     }
 
                     // we assume that we won't redirect
-                    CollisionRedirect = true;
+                    Done = true;
 
                     // check for collisions
-                    for (int TileToCheck = 0; TileToCheck < NumberOfTilesToCheck && CollisionRedirect != false; TileToCheck++)
+                    for (int TileToCheck = 0; TileToCheck < NumberOfTilesToCheck && Done != false; TileToCheck++)
                     {
                         int _TileX = Core.TilesToCheck[TileToCheck].X;
                         int _TileY = Core.TilesToCheck[TileToCheck].Y;
@@ -624,7 +624,7 @@ namespace AstroMan
                                     }
 
                                     // we're finished updating this object
-                                    CollisionRedirect = false;
+                                    Done = false;
                                     break;
                                 case eTileSolidity.OneWayTop:
                                     // check to see if we're moving down or to the side
@@ -641,7 +641,7 @@ namespace AstroMan
                                             Location.Y = _TileY * _TileHeight - this.CollisionBox.Y2 - 0.1f;
 
                                             // we've finished updating this object
-                                            CollisionRedirect = false;
+                                            Done = false;
                                         }
                                     }
 

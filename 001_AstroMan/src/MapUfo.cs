@@ -217,7 +217,7 @@ namespace AstroMan
 
                 InvulnerabilityFrameCounter = 2;
 
-                FlashTime = 0.2f;
+                FlashTime = Main.EnemyFlashLength;
                 HitPoints--;
                 if (HitPoints == 0)
                 {

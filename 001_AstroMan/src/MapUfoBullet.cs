@@ -58,8 +58,8 @@ namespace AstroMan
                     // Perform tile map collision detection:
 
                     // 1. Collect the tiles that need to be checked
-                    bool CollisionOccurred = false;
-                    while (!CollisionOccurred)
+                    bool Done = false;
+                    while (!Done)
                     {
                         int StartX = (int)CollisionBox.X1 / TileWidth;
                         int StartY = (int)CollisionBox.Y1 / TileHeight;
@@ -116,8 +116,8 @@ namespace AstroMan
                         }
 
                         // 2. Check tiles
-                        CollisionOccurred = true;
-                        for (int TileIndex = 0; TileIndex < Index && CollisionOccurred != false; TileIndex++)
+                        Done = true;
+                        for (int TileIndex = 0; TileIndex < Index && Done != false; TileIndex++)
                         {
                             int X = Core.TilesToCheck[TileIndex].X;
                             int Y = Core.TilesToCheck[TileIndex].Y;
@@ -205,7 +205,7 @@ namespace AstroMan
                                     else
                                         Location.Y += MoveY + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f);
 
-                                    CollisionOccurred = false;
+                                    Done = false;
                                     break;
                                 }
 
@@ -223,7 +223,7 @@ namespace AstroMan
                                         {
                                             // Resolve collision
                                             Location.Y = Y * TileHeight - this.CollisionBox.Y2 - 0.1f;
-                                            CollisionOccurred = false;
+                                            Done = false;
                                         }
                                     }
                                 }
@@ -300,7 +300,7 @@ namespace AstroMan
             if (this.HitSomething)
             {
                 this.Destroy = true;
-                for (int i = 0; i < AnimationSequenceIndex; i++)
+                for (int i = 0; i < 18; i++)
                 {
                     float ParticleAngle = MathHelper.ToRadians(20 * i + Core.RandomNumberGenerator.Next(20));
                     PlayerBulletParticle NewParticle = new PlayerBulletParticle();

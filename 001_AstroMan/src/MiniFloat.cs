@@ -192,7 +192,7 @@ namespace AstroMan
 			{
 				InvulnerabilityFrameCounter = 2;
 
-				FlashTime = 0.2f;
+				FlashTime = Main.EnemyFlashLength;
 				if (--HitPoints == 0)
 				{
 					Die = true;
@@ -426,11 +426,11 @@ namespace AstroMan
 							if (CollisionStepMovement.Y > 0 && Y == Y_LastTile && !(ColBox.Y2 - CollisionStepMovement.Y > Y * TileHeight))
 							{
 								//see where our X position was when the column our platform tile is on occupied our bounding box's y range
-								float Check = Location.X - (CollisionStepMovement.X / CollisionStepMovement.Y) * 
+								float CrossingX = Location.X - (CollisionStepMovement.X / CollisionStepMovement.Y) * 
 									(ColBox.Y2 - Y * TileHeight);
 
 								//check if there is overlap on the X axis
-								if (Check + CollisionBox.X1 < (X + 1) * TileWidth && (Check + CollisionBox.X2 > X * TileWidth))
+								if (CrossingX + CollisionBox.X1 < (X + 1) * TileWidth && (CrossingX + CollisionBox.X2 > X * TileWidth))
 								{
 									Location.Y = (Y * TileHeight) - CollisionBox.Y2 - 0.1f;
 

@@ -149,8 +149,8 @@ namespace AstroMan {
                         int x = Core.TilesToCheck[j].X;
                         int y = Core.TilesToCheck[j].Y;
                         if (TileMap.Map[x, y].TileID != ushort.MaxValue) {
-                            eTileSolidity Tmp = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
-                            if (Tmp == eTileSolidity.Solid) {
+                            eTileSolidity Solidity = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
+                            if (Solidity == eTileSolidity.Solid) {
                                 float DistanceAvailableX;
                                 if (CollisionStepMovement.X > 0)
                                     DistanceAvailableX = x * TileWidth - Box.X2;
@@ -212,7 +212,7 @@ namespace AstroMan {
 
                                 CollisionsAllDone = false;
                                 break;
-                            } else if (Tmp == eTileSolidity.OneWayTop) {
+                            } else if (Solidity == eTileSolidity.OneWayTop) {
 
                                 // Piton JumpThrough
                                 if (CollisionStepMovement.Y > 0 && y == TileY2 && (Box.Y2 - CollisionStepMovement.Y <= y * TileHeight)) {
@@ -443,7 +443,7 @@ namespace AstroMan {
                 if (CurrentAction != eRoccoAction.StayDown && InvulnerabilityFrameCounter == 0) {
                     // Take some damage
                     InvulnerabilityFrameCounter = 2;
-                    FlashTime = 0.2f;
+                    FlashTime = Main.EnemyFlashLength;
                     HitPoints--;
 
                     if (HitPoints == 0) {

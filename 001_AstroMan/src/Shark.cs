@@ -88,7 +88,7 @@ namespace AstroMan
             }
 
             Player Player = Main.PlayerCollection.GameObjectsList[0];
-            bool PlayerOnRight = Player.Location.X < Location.X;
+            bool PlayerOnLeft = Player.Location.X < Location.X;
 
             float NewXPosition = 0;
 
@@ -120,7 +120,7 @@ namespace AstroMan
                     CurrentAction = eSharkAction.Stand;
                 }
                 if (CurrentAction == eSharkAction.Run &&
-                    FacingLeft != PlayerOnRight &&
+                    FacingLeft != PlayerOnLeft &&
                     CurrentSpeed == MaximumSpeed)
                 {
                     CurrentAction = eSharkAction.SlowDown;
@@ -136,11 +136,11 @@ namespace AstroMan
                 {
                     Activated = false;
                 }
-                else if (!(PlayerOnRight && Barrier == -1) && !(!PlayerOnRight && Barrier == 1))
+                else if (!(PlayerOnLeft && Barrier == -1) && !(!PlayerOnLeft && Barrier == 1))
                 {
                     Barrier = 0;
                     CurrentAction = eSharkAction.Run;
-                    FacingLeft = PlayerOnRight;
+                    FacingLeft = PlayerOnLeft;
                 }
             }
 
@@ -183,7 +183,7 @@ namespace AstroMan
                 {
                     InvulnerabilityFrameCounter = 2;
 
-                    FlashTime = 0.2f;
+                    FlashTime = Main.EnemyFlashLength;
 
                     if (--HitPoints == 0)
                     {
@@ -303,8 +303,8 @@ namespace AstroMan
                 int TileWidth = TileSet.TileWidth;
                 int TileHeight = TileSet.TileHeight;
 
-                bool ContinueChecking = false;
-                while (!ContinueChecking)
+                bool Done = false;
+                while (!Done)
                 {
                     int LeftTile = (int)TempCollisionBox.X1 / TileWidth;
                     int TopTile = (int)TempCollisionBox.Y1 / TileHeight;
@@ -357,9 +357,9 @@ namespace AstroMan
                             Core.TilesToCheck[TilesToCheckIndex++] = new Point(x, TopTile);
                     }
 
-                    ContinueChecking = true;
+                    Done = true;
 
-                    for (int CollisionCheckTileIndex = 0; CollisionCheckTileIndex < TilesToCheckIndex && ContinueChecking != false; CollisionCheckTileIndex++)
+                    for (int CollisionCheckTileIndex = 0; CollisionCheckTileIndex < TilesToCheckIndex && Done != false; CollisionCheckTileIndex++)
                     {
                         int X = Core.TilesToCheck[CollisionCheckTileIndex].X;
                         int Y = Core.TilesToCheck[CollisionCheckTileIndex].Y;
@@ -465,7 +465,7 @@ namespace AstroMan
                                     Location.Y += (LengthOfOneY + ((CollisionStepMovement.Y > 0) ? -0.1f : 0.1f));
                                 }
 
-                                ContinueChecking = false;
+                                Done = false;
                                 break;
                             }
                             else if (TileSolidity == eTileSolidity.OneWayTop &&
@@ -480,7 +480,7 @@ namespace AstroMan
                                     PlatformCollisionX + CollisionBox.X2 > X * TileWidth)
                                 {
                                     Location.Y = Y * TileHeight - CollisionBox.Y2 - 0.1f;
-                                    ContinueChecking = false;
+                                    Done = false;
                                 }
                                 break;
                             }

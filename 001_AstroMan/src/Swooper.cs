@@ -164,21 +164,21 @@ namespace AstroMan
         {
             switch (NewAction)
             {
-                case eSwooperAction.Float: Sprite.RunAnimation((int)Type * 3 + 0); break;
+                case eSwooperAction.Float: Sprite.RunAnimation(Type * 3 + 0); break;
                 case eSwooperAction.TurnA1:
                     MovingDown = !MovingDown;
-                    Sprite.RunAnimation((int)Type * 3 + 1);
+                    Sprite.RunAnimation(Type * 3 + 1);
                     break;
                 case eSwooperAction.TurnA2:
-                    Sprite.RunAnimation((int)Type * 3 + 1, false);
+                    Sprite.RunAnimation(Type * 3 + 1, false);
                     FacingDown = !FacingDown;
                     break;
                 case eSwooperAction.TurnB1:
                     MovingDown = !MovingDown;
-                    Sprite.RunAnimation((int)Type * 3 + 2);
+                    Sprite.RunAnimation(Type * 3 + 2);
                     break;
                 case eSwooperAction.TurnB2:
-                    Sprite.RunAnimation((int)Type * 3 + 2, false);
+                    Sprite.RunAnimation(Type * 3 + 2, false);
                     FacingDown = !FacingDown;
                     break;
             }
@@ -222,7 +222,7 @@ namespace AstroMan
                 if (InvulnerabilityFrameCounter == 0)
                 {
                     InvulnerabilityFrameCounter = 2;
-                    FlashTime = 0.2f;
+                    FlashTime = Main.EnemyFlashLength;
                     HitPoints--;
 
                     if (HitPoints == 0)
@@ -332,8 +332,8 @@ namespace AstroMan
                 cTileMap TileMap = Layer.TileMap;
                 cTileSet TileSet = TileMap.TileSet;
                 int TileWidth = TileSet.TileWidth, TileHeight = TileSet.TileHeight;
-                bool QuailCollisionResponseLoop = false;
-                while (!QuailCollisionResponseLoop)
+                bool Done = false;
+                while (!Done)
                 {
                     int MinX = (int)(CollisionBoxCopy.X1 / TileWidth), MinY = (int)(CollisionBoxCopy.Y1 / TileHeight);
                     int MaxX = (int)(CollisionBoxCopy.X2 / TileWidth), MaxY = (int)(CollisionBoxCopy.Y2 / TileHeight);
@@ -371,8 +371,8 @@ namespace AstroMan
                             Core.TilesToCheck[TileCount++] = new Point(i, MinY);
                         }
                     }
-                    QuailCollisionResponseLoop = true;
-                    for (int i = 0; i < TileCount && QuailCollisionResponseLoop != false; i++)
+                    Done = true;
+                    for (int i = 0; i < TileCount && Done != false; i++)
                     {
                         int TileX = Core.TilesToCheck[i].X;
                         int TileY = Core.TilesToCheck[i].Y;
@@ -430,7 +430,7 @@ namespace AstroMan
                                 }
                                 if (TimeToCollideX < TimeToCollideY) { Location.X += OverlapX + (CollisionStepMovement.X > 0 ? -0.1f : 0.1f); }
                                 else { Location.Y += OverlapY + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f); }
-                                QuailCollisionResponseLoop = false; break;
+                                Done = false; break;
                             }
                             else if (TileSolidity == eTileSolidity.OneWayTop)
                             {
@@ -440,7 +440,7 @@ namespace AstroMan
                                     float X = Location.X - (CollisionStepMovement.X / CollisionStepMovement.Y * (CollisionBoxCopy.Y2 - TileY * TileHeight));
                                     if (X + CollisionBox.X1 < (TileX + 1) * TileWidth && X + CollisionBox.X2 > TileX * TileWidth)
                                     {
-                                        Location.Y = TileY * TileHeight - CollisionBox.Y2 - 0.1f; QuailCollisionResponseLoop = false; break;
+                                        Location.Y = TileY * TileHeight - CollisionBox.Y2 - 0.1f; Done = false; break;
                                     }
                                 }
                             }

@@ -323,9 +323,9 @@ namespace AstroMan
             {
                 cTileMap lMap = Layer.TileMap; cTileSet lTileSet = lMap.TileSet; int lTW = lTileSet.TileWidth, lTH = lTileSet.TileHeight;
 
-                bool lCollisionFound = false;
+                bool lCollisionsResolved = false;
 
-                while (!lCollisionFound)
+                while (!lCollisionsResolved)
                 {
                     /// Create smaller bounding boxes
 
@@ -394,9 +394,9 @@ namespace AstroMan
                     /// Assume that we don't need to move this object out any more than it is, until a
                     /// collision is actually found.
 
-                    lCollisionFound = true;
+                    lCollisionsResolved = true;
 
-                    for (int CheckCounter = 0; CheckCounter < lCount && lCollisionFound != false; CheckCounter++)
+                    for (int CheckCounter = 0; CheckCounter < lCount && lCollisionsResolved != false; CheckCounter++)
                     {
                         int lTileX = Core.TilesToCheck[CheckCounter].X, lTileY = Core.TilesToCheck[CheckCounter].Y;
 
@@ -492,7 +492,7 @@ namespace AstroMan
                                     Location.Y += MoveY + (CollisionStepMovement.Y > 0 ? -.1f : .1f);
                                 }
 
-                                lCollisionFound = false;
+                                lCollisionsResolved = false;
                                 break;
                             }
                             else if (lTileSolidity == eTileSolidity.OneWayTop)
@@ -515,7 +515,7 @@ namespace AstroMan
 
                                 Location.Y = (lTileY * lTH) - CollisionBox.Y2 - .1f;
 
-                                lCollisionFound = false;
+                                lCollisionsResolved = false;
                                 break;
                             }
                         }

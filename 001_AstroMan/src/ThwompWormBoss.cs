@@ -195,17 +195,14 @@ namespace AstroMan
                     while (Hole == oldHole)
                         if (Horizontal)
                         {
-                            int left = Flipped ? 4 : 1;
-                            Hole = left + Core.RandomNumberGenerator.Next(3);
+                            Hole = (Flipped ? 4 : 1) + Core.RandomNumberGenerator.Next(3);
                         }
                         else
                         {
-                            int down = Flipped ? 7 : 9;
-                            Hole = down + Core.RandomNumberGenerator.Next(2);
+                            Hole = (Flipped ? 7 : 9) + Core.RandomNumberGenerator.Next(2);
                         }
 
-                    float extent = Horizontal ? 1010 : MinimumExtent;
-                    Extent = extent;
+                    Extent = Horizontal ? 1010 : MinimumExtent;
 
                     int width = Layer.TileMap.TileSet.TileWidth;
                     int height = Layer.TileMap.TileSet.TileHeight;
@@ -246,8 +243,7 @@ namespace AstroMan
                     BulletDropped2 = false;
                     BulletDropped3 = false;
 
-                    float thwompDelay = HoleCounter > 3 ? 0 : Main.PlayerStats.GameDifficulty == eGameDifficulty.Normal ? MinimumThwompDelay : 2f;
-                    ThwompDelay = thwompDelay;
+                    ThwompDelay = HoleCounter > 3 ? 0 : Main.PlayerStats.GameDifficulty == eGameDifficulty.Normal ? MinimumThwompDelay : 2f;
 
                     Teleport = true;
 
@@ -284,7 +280,7 @@ namespace AstroMan
                     {
                         InvulnerabilityFrameCounter = 2;
 
-                        FlashTime = 0.2f;
+                        FlashTime = Main.EnemyFlashLength;
 
                         if (--HitPoints == 0)
                         {
@@ -471,7 +467,7 @@ namespace AstroMan
                         int tileY = Core.TilesToCheck[i].Y;
                         if (tileMap.Map[tileX, tileY].TileID != ushort.MaxValue)
                         {
-                            eTileSolidity tileSolidity = tileSet.TileList[(int)tileMap.Map[tileX, tileY].TileID].Solidity;
+                            eTileSolidity tileSolidity = tileSet.TileList[tileMap.Map[tileX, tileY].TileID].Solidity;
                             // Solid
                             if (tileSolidity == eTileSolidity.Solid)
                             {
@@ -507,7 +503,7 @@ namespace AstroMan
                                     {
                                         if (tileY - 1 >= 0 && tileMap.Map[tileX, tileY - 1].TileID != ushort.MaxValue)
                                         {
-                                            eTileSolidity otherTileSolidity = tileSet.TileList[(int)tileMap.Map[tileX, tileY - 1].TileID].Solidity;
+                                            eTileSolidity otherTileSolidity = tileSet.TileList[tileMap.Map[tileX, tileY - 1].TileID].Solidity;
                                             if (otherTileSolidity == eTileSolidity.Solid)
                                                 timeY = float.MaxValue;
                                         }
@@ -516,7 +512,7 @@ namespace AstroMan
                                     {
                                         if (tileY + 1 < tileMap.Height && tileMap.Map[tileX, tileY + 1].TileID != ushort.MaxValue)
                                         {
-                                            eTileSolidity otherTileSolidity = tileSet.TileList[(int)tileMap.Map[tileX, tileY + 1].TileID].Solidity;
+                                            eTileSolidity otherTileSolidity = tileSet.TileList[tileMap.Map[tileX, tileY + 1].TileID].Solidity;
                                             if (otherTileSolidity == eTileSolidity.Solid)
                                                 timeY = float.MaxValue;
                                         }
@@ -527,7 +523,7 @@ namespace AstroMan
                                     {
                                         if (tileX - 1 >= 0 && tileMap.Map[tileX - 1, tileY].TileID != ushort.MaxValue)
                                         {
-                                            eTileSolidity otherTileSolidity = tileSet.TileList[(int)tileMap.Map[tileX - 1, tileY].TileID].Solidity;
+                                            eTileSolidity otherTileSolidity = tileSet.TileList[tileMap.Map[tileX - 1, tileY].TileID].Solidity;
                                             if (otherTileSolidity == eTileSolidity.Solid)
                                                 timeX = float.MaxValue;
                                         }
@@ -536,7 +532,7 @@ namespace AstroMan
                                     {
                                         if (tileX + 1 < tileMap.Width && tileMap.Map[tileX + 1, tileY].TileID != ushort.MaxValue)
                                         {
-                                            eTileSolidity otherTileSolidity = tileSet.TileList[(int)tileMap.Map[tileX + 1, tileY].TileID].Solidity;
+                                            eTileSolidity otherTileSolidity = tileSet.TileList[tileMap.Map[tileX + 1, tileY].TileID].Solidity;
                                             if (otherTileSolidity == eTileSolidity.Solid)
                                                 timeX = float.MaxValue;
                                         }

@@ -166,8 +166,8 @@ namespace AstroMan
                 cTileSet TileSet = TileMap.TileSet;
                 int TileWidth = TileSet.TileWidth;
                 int TileHeight = TileSet.TileHeight;
-                bool CollisionDetected = false;
-                while (CollisionDetected == false)
+                bool Done = false;
+                while (Done == false)
                 {
                     // Calculate the tile values of the bounding box
                     int BoundingBoxLeft = (int)Box.X1 / TileWidth;
@@ -216,15 +216,15 @@ namespace AstroMan
                     }
 
                     // Check the tiles
-                    CollisionDetected = true;
-                    for (int i = 0; i < ArrayIndex && CollisionDetected != false; i++)
+                    Done = true;
+                    for (int i = 0; i < ArrayIndex && Done != false; i++)
                     {
                         // Get the tile index
                         int x = Core.TilesToCheck[i].X;
                         int y = Core.TilesToCheck[i].Y;
 
                         // Collide with solid tiles only, ignore the empty ones
-                        if (TileMap.Map[x, y].TileID != 65535)
+                        if (TileMap.Map[x, y].TileID != ushort.MaxValue)
                         {
                             eTileSolidity TileSolidity = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
 
@@ -248,7 +248,7 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.Y > 0)
                                     {
-                                        if ((y - 1) >= 0 && TileMap.Map[x, (y - 1)].TileID != 65535)
+                                        if ((y - 1) >= 0 && TileMap.Map[x, (y - 1)].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity AdjacentTileSolidity = TileSet.TileList[TileMap.Map[x, (y - 1)].TileID].Solidity;
                                             if(AdjacentTileSolidity == eTileSolidity.Solid)
@@ -259,7 +259,7 @@ namespace AstroMan
                                     }
                                     else if (CollisionStepMovement.Y < 0)
                                     {
-                                        if ((y + 1) < TileMap.Height && TileMap.Map[x, (y + 1)].TileID != 65535)
+                                        if ((y + 1) < TileMap.Height && TileMap.Map[x, (y + 1)].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity AdjacentTileSolidity = TileSet.TileList[TileMap.Map[x, (y + 1)].TileID].Solidity;
                                             if (AdjacentTileSolidity == eTileSolidity.Solid)
@@ -273,7 +273,7 @@ namespace AstroMan
                                 {
                                     if (CollisionStepMovement.X > 0)
                                     {
-                                        if ((x - 1) >= 0 && TileMap.Map[(x - 1), y].TileID != 65535)
+                                        if ((x - 1) >= 0 && TileMap.Map[(x - 1), y].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity AdjacentTileSolidity = TileSet.TileList[TileMap.Map[(x - 1), y].TileID].Solidity;
                                             if(AdjacentTileSolidity == eTileSolidity.Solid)
@@ -284,7 +284,7 @@ namespace AstroMan
                                     }
                                     else if (CollisionStepMovement.X < 0)
                                     {
-                                        if ((x + 1) < TileMap.Width && TileMap.Map[(x + 1), y].TileID != 65535)
+                                        if ((x + 1) < TileMap.Width && TileMap.Map[(x + 1), y].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity AdjacentTileSolidity = TileSet.TileList[TileMap.Map[(x + 1), y].TileID].Solidity;
                                             if (AdjacentTileSolidity == eTileSolidity.Solid)
@@ -308,7 +308,7 @@ namespace AstroMan
                                 }
 
                                 // Update bounding box and check again
-                                CollisionDetected = false;
+                                Done = false;
                                 break;
                             }
                             // Collision with a platform
@@ -323,7 +323,7 @@ namespace AstroMan
                                         if (XLocationOfLastStep + CollisionBox.X1 < (x + 1) * TileWidth && XLocationOfLastStep + CollisionBox.X2 > x * TileWidth)
                                         {
                                             Location.Y = y * TileHeight - CollisionBox.Y2 - 0.1f;
-                                            CollisionDetected = false;
+                                            Done = false;
                                         }
                                     }
                                 }

@@ -231,7 +231,7 @@ namespace AstroMan
                     }
                     else if (ShotMode == -1)
                     {
-                        Bullet.Direction = new Vector2((FacingLeft ? -1 : 1) * TimeBetweenShots, -0.25f);
+                        Bullet.Direction = new Vector2((FacingLeft ? -1 : 1) * 1.5f, -0.25f);
                         ShotMode = 0;
                     }
                     Bullet.Location = Location + new Vector2(FacingLeft ? -30 : 30, -72);
@@ -287,7 +287,7 @@ namespace AstroMan
             if (typeof(U) == typeof(PlayerBullet) && InvulnerabilityFrameCounter == 0)
             {
                 InvulnerabilityFrameCounter = 2;
-                FlashTime = 0.2f;
+                FlashTime = Main.EnemyFlashLength;
 
                 if (--HitPoints == 0)
                 {
@@ -444,7 +444,7 @@ namespace AstroMan
                         int ii = Quail2D.Core.TilesToCheck[i].X;
                         int jj = Quail2D.Core.TilesToCheck[i].Y;
 
-                        if (TileMap.Map[ii, jj].TileID != 65535)
+                        if (TileMap.Map[ii, jj].TileID != ushort.MaxValue)
                         {
                             // Are we hitting the tile?
                             Quail2D.eTileSolidity Solidity = TileSet.TileList[TileMap.Map[ii, jj].TileID].Solidity;
@@ -482,7 +482,7 @@ namespace AstroMan
                                     {
                                         if (CollisionStepMovement.Y > 0.0f)
                                         {
-                                            if (jj - 1 >= 0 && TileMap.Map[ii, jj - 1].TileID != 65535)
+                                            if (jj - 1 >= 0 && TileMap.Map[ii, jj - 1].TileID != ushort.MaxValue)
                                             {
                                                 Quail2D.eTileSolidity Solidity2 = TileSet.TileList[TileMap.Map[ii, jj - 1].TileID].Solidity;
                                                 if (Solidity2 == Quail2D.eTileSolidity.Solid)
@@ -493,7 +493,7 @@ namespace AstroMan
                                         }
                                         else if (CollisionStepMovement.Y < 0.0f)
                                         {
-                                            if (jj + 1 < TileMap.Height && TileMap.Map[ii, jj + 1].TileID != 65535)
+                                            if (jj + 1 < TileMap.Height && TileMap.Map[ii, jj + 1].TileID != ushort.MaxValue)
                                             {
                                                 Quail2D.eTileSolidity Solidity2 = TileSet.TileList[TileMap.Map[ii, jj + 1].TileID].Solidity;
                                                 if (Solidity2 == Quail2D.eTileSolidity.Solid)
@@ -510,7 +510,7 @@ namespace AstroMan
                                     {
                                         if (CollisionStepMovement.X > 0.0f)
                                         {
-                                            if (ii - 1 >= 0 && TileMap.Map[ii - 1, jj].TileID != 65535)
+                                            if (ii - 1 >= 0 && TileMap.Map[ii - 1, jj].TileID != ushort.MaxValue)
                                             {
                                                 Quail2D.eTileSolidity Solidity2 = TileSet.TileList[TileMap.Map[ii - 1, jj].TileID].Solidity;
                                                 if (Solidity2 == Quail2D.eTileSolidity.Solid)
@@ -521,7 +521,7 @@ namespace AstroMan
                                         }
                                         else if (CollisionStepMovement.X < 0.0f)
                                         {
-                                            if (ii + 1 < TileMap.Width && TileMap.Map[ii + 1, jj].TileID != 65535)
+                                            if (ii + 1 < TileMap.Width && TileMap.Map[ii + 1, jj].TileID != ushort.MaxValue)
                                             {
                                                 Quail2D.eTileSolidity Solidity2 = TileSet.TileList[TileMap.Map[ii + 1, jj].TileID].Solidity;
                                                 if (Solidity2 == Quail2D.eTileSolidity.Solid)

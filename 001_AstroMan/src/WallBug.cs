@@ -433,7 +433,7 @@ namespace AstroMan
                     break;
 
                 case eWallBugOrientation.Left:
-                    TargetRotation = RotationRate;
+                    TargetRotation = 270;
                     WallCollisionBox = new BoundingBox2D(-52, -27, 0, 27);
                     CollisionBox = new BoundingBox2D(-46, -23, 0, 23);
                     break;
@@ -453,7 +453,7 @@ namespace AstroMan
             if (typeof(U) == typeof(PlayerBullet) && InvulnerabilityFrameCounter == 0)
             {
                 InvulnerabilityFrameCounter = 2;
-                FlashTime = 0.2f;
+                FlashTime = Main.EnemyFlashLength;
                 if (--HitPoints == 0)
                 {
                     Die = true;
