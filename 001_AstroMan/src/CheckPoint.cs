@@ -166,8 +166,8 @@ namespace AstroMan
                 int TileWidth = TileSet.TileWidth;
                 int TileHeight = TileSet.TileHeight;
 
-                bool Loop = false;
-                while (!Loop)
+                bool Done = false;
+                while (!Done)
                 {
                     int Top     = (int)ColBox.Y1 / TileHeight;
                     int Bottom  = (int)ColBox.Y2 / TileHeight;
@@ -228,8 +228,8 @@ namespace AstroMan
                     }
 
 
-                    Loop = true;
-                    for (int i = 0; i < TileIndex && Loop != false; ++i)
+                    Done = true;
+                    for (int i = 0; i < TileIndex && Done != false; ++i)
                     {
                         int x = Core.TilesToCheck[i].X;
                         int y = Core.TilesToCheck[i].Y;
@@ -307,7 +307,7 @@ namespace AstroMan
                                 Location.Y += YMovement + (CollisionStepMovement.Y > 0f ? -0.1f : 0.1f);
 
 
-                            Loop = false;
+                            Done = false;
                             break;
                         }
 
@@ -326,7 +326,7 @@ namespace AstroMan
                             //move up
                             Location.Y = y * TileHeight - CollisionBox.Y2 - 0.1f;
 
-                            Loop = false;
+                            Done = false;
                         }
                     }
 

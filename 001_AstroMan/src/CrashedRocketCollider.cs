@@ -84,8 +84,8 @@ namespace AstroMan
                         cTileMap TileMap = Layer.TileMap;
                         cTileSet TileSet = TileMap.TileSet;
                         int TileWidth = TileSet.TileWidth, TileHeight = TileSet.TileHeight;
-                        bool LoopNeedsToRepeat = false;
-                        while (!LoopNeedsToRepeat)
+                        bool CollisionsResolved = false;
+                        while (!CollisionsResolved)
                         {
                             int MaxX1 = (int)TempCollisionBox.X1 / TileWidth, MaxY1 = (int)TempCollisionBox.Y1 / TileHeight;
                             int MaxX2 = (int)TempCollisionBox.X2 / TileWidth, MaxY2 = (int)TempCollisionBox.Y2 / TileHeight;
@@ -140,8 +140,8 @@ namespace AstroMan
                                     Core.TilesToCheck[Index++] = new Point(X, MaxY1);
                                 }
                             }
-                            LoopNeedsToRepeat = true;
-                            for (int TileToCheckIndex = 0; TileToCheckIndex < Index && LoopNeedsToRepeat != false; TileToCheckIndex++)
+                            CollisionsResolved = true;
+                            for (int TileToCheckIndex = 0; TileToCheckIndex < Index && CollisionsResolved != false; TileToCheckIndex++)
                             {
                                 int TileX = Core.TilesToCheck[TileToCheckIndex].X, TileY = Core.TilesToCheck[TileToCheckIndex].Y;
                                 if (TileMap.Map[TileX, TileY].TileID != ushort.MaxValue)
@@ -227,7 +227,7 @@ namespace AstroMan
                                         {
                                             Location.Y += DeltaY + (CollisionStepMovement.Y > 0.0f ? -0.1f : 0.1f);
                                         }
-                                        LoopNeedsToRepeat = false;
+                                        CollisionsResolved = false;
                                         break;
                                     }
                                     else if (TileSolidity == eTileSolidity.OneWayTop)
@@ -238,7 +238,7 @@ namespace AstroMan
                                             if (NewX + CollisionBox.X1 < (TileX + 1) * TileWidth && NewX + CollisionBox.X2 > TileX * TileWidth)
                                             {
                                                 Location.Y = TileY * TileHeight - CollisionBox.Y2 - 0.1f;
-                                                LoopNeedsToRepeat = false;
+                                                CollisionsResolved = false;
                                             }
                                         }
                                     }
@@ -288,9 +288,9 @@ namespace AstroMan
         public bool Collided;
         private void Initialize()
         {
-            cSprite Temp = new cSprite();
-            Temp.Init(CrashedShipSheet);
-            Temp.SetBoundingBox(ref CollisionBox);
+            cSprite ShipSprite = new cSprite();
+            ShipSprite.Init(CrashedShipSheet);
+            ShipSprite.SetBoundingBox(ref CollisionBox);
             Location.Y -= 65;
         }
         private void Collide<U>(ref U GameObject, int ObjectIndex) where U : struct, IGameObject<U>

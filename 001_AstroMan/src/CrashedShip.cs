@@ -266,7 +266,7 @@ namespace AstroMan
           for(int t = 0; t < i && Finished != false; t++)
           {
             int x = Core.TilesToCheck[t].X, y = Core.TilesToCheck[t].Y;
-            if(TileMap.Map[x, y].TileID == 65535) continue;
+            if(TileMap.Map[x, y].TileID == ushort.MaxValue) continue;
             eTileSolidity Solidity = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
 
             if(Solidity == eTileSolidity.Solid)
@@ -293,7 +293,7 @@ namespace AstroMan
                 if(CollisionStepMovement.Y > 0)
                 {
                   if(y - 1 >= 0 &&
-                     TileMap.Map[x, y - 1].TileID != 65535)
+                     TileMap.Map[x, y - 1].TileID != ushort.MaxValue)
                   {
                     eTileSolidity TDSolidity = TileSet.TileList[TileMap.Map[x, y - 1].TileID].Solidity;
                     if(TDSolidity == eTileSolidity.Solid)
@@ -303,7 +303,7 @@ namespace AstroMan
                 else if(CollisionStepMovement.Y < 0)
                 {
                   if(y + 1 < TileMap.Height &&
-                     TileMap.Map[x, y + 1].TileID != 65535)
+                     TileMap.Map[x, y + 1].TileID != ushort.MaxValue)
                   {
                     eTileSolidity TUSolidity = TileSet.TileList[TileMap.Map[x, y + 1].TileID].Solidity;
                     if(TUSolidity == eTileSolidity.Solid)
@@ -316,7 +316,7 @@ namespace AstroMan
                 if(CollisionStepMovement.X > 0)
                 {
                   if(x - 1 >= 0 &&
-                     TileMap.Map[x - 1, y].TileID != 65535)
+                     TileMap.Map[x - 1, y].TileID != ushort.MaxValue)
                   {
                     eTileSolidity SDSolidity = TileSet.TileList[TileMap.Map[x - 1, y].TileID].Solidity;
                     if(SDSolidity == eTileSolidity.Solid)
@@ -326,7 +326,7 @@ namespace AstroMan
                 else if(CollisionStepMovement.X < 0)
                 {
                   if(x + 1 < TileMap.Width &&
-                     TileMap.Map[x + 1, y].TileID != 65535)
+                     TileMap.Map[x + 1, y].TileID != ushort.MaxValue)
                   {
                     eTileSolidity SUSolidity = TileSet.TileList[TileMap.Map[x + 1, y].TileID].Solidity;
                     if(SUSolidity == eTileSolidity.Solid)

@@ -166,8 +166,8 @@ namespace AstroMan {
                         int x = Core.TilesToCheck[j].X;
                         int y = Core.TilesToCheck[j].Y;
                         if (TileMap.Map[x, y].TileID != ushort.MaxValue) {
-                            eTileSolidity Tmp = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
-                            if (Tmp == eTileSolidity.Solid) {
+                            eTileSolidity Solidity = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
+                            if (Solidity == eTileSolidity.Solid) {
                                 float DistanceAvailableX;
                                 if (CollisionStepMovement.X > 0)
                                     DistanceAvailableX = x * TileWidth - Box.X2;
@@ -229,7 +229,7 @@ namespace AstroMan {
 
                                 CollisionsAllDone = false;
                                 break;
-                            } else if (Tmp == eTileSolidity.OneWayTop) {
+                            } else if (Solidity == eTileSolidity.OneWayTop) {
 
                                 // Piton JumpThrough
                                 if (CollisionStepMovement.Y > 0 && y == TileY2 && (Box.Y2 - CollisionStepMovement.Y <= y * TileHeight)) {

@@ -49,7 +49,7 @@ namespace AstroMan
         {
 			Color Shade = EndBoss ? (Primary ? new Color(160, 160, 160) : new Color(88, 88, 48)) : (Primary ? new Color(255, 255, 255) : new Color(160, 160, 88));
 			Shade.A = (byte)((ParticleLifeTime / InitialParticleLifeTime) * 255);
-			cSpriteSection Section = ParticleSheet.SpriteSectionList[(int)ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
+			cSpriteSection Section = ParticleSheet.SpriteSectionList[ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
 			Display.DrawQuad(cTransform.Default.Move(-Section.Origin).Resize(new Vector2(Size)), false, false, Shade, ParticleSheet.SheetTexture, Section.SourceRect, null);
 		}
 		
@@ -157,7 +157,7 @@ namespace AstroMan
 					
 						if (Map.Map[X, Y].TileID == ushort.MaxValue) continue;
 
-						eTileSolidity Solidity = TS.TileList[(int)Map.Map[X, Y].TileID].Solidity;
+						eTileSolidity Solidity = TS.TileList[Map.Map[X, Y].TileID].Solidity;
 						
 						if (Solidity == eTileSolidity.Solid)
 						{
@@ -182,7 +182,7 @@ namespace AstroMan
                                 {
 									if (Y - 1 >= 0 && Map.Map[X, Y - 1].TileID != ushort.MaxValue)
                                     {
-                                        eTileSolidity TS1 = TS.TileList[(int)Map.Map[X, Y - 1].TileID].Solidity;
+                                        eTileSolidity TS1 = TS.TileList[Map.Map[X, Y - 1].TileID].Solidity;
 
                                         if (TS1 == eTileSolidity.Solid)
                                         {
@@ -194,7 +194,7 @@ namespace AstroMan
                                 {
 									if (Y + 1 < Map.Height && Map.Map[X, Y + 1].TileID != ushort.MaxValue)
                                     {
-                                        eTileSolidity TS1 = TS.TileList[(int)Map.Map[X, Y + 1].TileID].Solidity;
+                                        eTileSolidity TS1 = TS.TileList[Map.Map[X, Y + 1].TileID].Solidity;
 
                                         if (TS1 == eTileSolidity.Solid)
                                         {
@@ -210,7 +210,7 @@ namespace AstroMan
                                 {
 									if (X - 1 >= 0 && Map.Map[X - 1, Y].TileID != ushort.MaxValue)
                                     {
-                                        eTileSolidity TS1 = TS.TileList[(int)Map.Map[X - 1, Y].TileID].Solidity;
+                                        eTileSolidity TS1 = TS.TileList[Map.Map[X - 1, Y].TileID].Solidity;
 
                                         if (TS1 == eTileSolidity.Solid)
                                         {
@@ -222,7 +222,7 @@ namespace AstroMan
                                 {
 									if (X + 1 < Map.Width && Map.Map[X + 1, Y].TileID != ushort.MaxValue)
                                     {
-                                        eTileSolidity TS1 = TS.TileList[(int)Map.Map[X + 1, Y].TileID].Solidity;
+                                        eTileSolidity TS1 = TS.TileList[Map.Map[X + 1, Y].TileID].Solidity;
 
                                         if (TS1 == eTileSolidity.Solid)
                                         {
@@ -243,9 +243,9 @@ namespace AstroMan
 						else if (Solidity == eTileSolidity.OneWayTop && CollisionStepMovement.Y > 0
 							&& Y == ToTileY && B.Y2 - CollisionStepMovement.Y <= Y * TileHeight)
 						{
-							float X_Temp = Location.X - CollisionStepMovement.X / CollisionStepMovement.Y * (B.Y2 - Y * TileHeight);
+							float CrossingX = Location.X - CollisionStepMovement.X / CollisionStepMovement.Y * (B.Y2 - Y * TileHeight);
 
-							if (X_Temp + CollisionBox.X1 < (X + 1) * TileWidth && X_Temp + CollisionBox.X2 > X * TileWidth)
+							if (CrossingX + CollisionBox.X1 < (X + 1) * TileWidth && CrossingX + CollisionBox.X2 > X * TileWidth)
 							{
 								Location.Y = Y * TileHeight - CollisionBox.Y2 - 0.1f;
 								NoTileCollision = false;

@@ -164,7 +164,7 @@ namespace AstroMan
                                 int X = Core.TilesToCheck[i].X;
                                 int Y = Core.TilesToCheck[i].Y;
 
-                                if (TileMap.Map[X, Y].TileID == 65535)
+                                if (TileMap.Map[X, Y].TileID == ushort.MaxValue)
                                     continue;
 
                                 eTileSolidity TileSolidity = TileSet.TileList[TileMap.Map[X, Y].TileID].Solidity;
@@ -190,7 +190,7 @@ namespace AstroMan
                                         if (CollisionStepMovement.Y > 0f)
                                         {
                                             if (Y - 1 >= 0)
-                                                if (TileMap.Map[X, Y - 1].TileID != 65535)
+                                                if (TileMap.Map[X, Y - 1].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity TileSolidity_ = TileSet.TileList[TileMap.Map[X, Y - 1].TileID].Solidity;
                                                     if (TileSolidity_ == eTileSolidity.Solid)
@@ -200,7 +200,7 @@ namespace AstroMan
                                         else if (CollisionStepMovement.Y < 0f)
                                         {
                                             if (Y + 1 < TileMap.Height)
-                                                if (TileMap.Map[X, Y + 1].TileID != 65535)
+                                                if (TileMap.Map[X, Y + 1].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity TileSolidity_ = TileSet.TileList[TileMap.Map[X, Y + 1].TileID].Solidity;
                                                     if (TileSolidity_ == eTileSolidity.Solid)
@@ -213,7 +213,7 @@ namespace AstroMan
                                         if (CollisionStepMovement.X > 0f)
                                         {
                                             if (X - 1 >= 0)
-                                                if (TileMap.Map[X - 1, Y].TileID != 65535)
+                                                if (TileMap.Map[X - 1, Y].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity TileSolidity_ = TileSet.TileList[TileMap.Map[X - 1, Y].TileID].Solidity;
                                                     if (TileSolidity_ == eTileSolidity.Solid)
@@ -223,7 +223,7 @@ namespace AstroMan
                                         else if (CollisionStepMovement.X < 0f)
                                         {
                                             if (X + 1 < TileMap.Width)
-                                                if (TileMap.Map[X + 1, Y].TileID != 65535)
+                                                if (TileMap.Map[X + 1, Y].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity TileSolidity_ = TileSet.TileList[TileMap.Map[X + 1, Y].TileID].Solidity;
                                                     if (TileSolidity_ == eTileSolidity.Solid)

@@ -70,7 +70,7 @@ namespace AstroMan
 
             if (!Bursting)
             {
-                float ScaleSubtractAmount = (float)(BurstStopLength * Core.TimeElapsed);
+                float ScaleSubtractAmount = BurstStopLength * Core.TimeElapsed;
 
                 Sprite.SpriteTransform.Scale.X -= ScaleSubtractAmount;
                 Sprite.SpriteTransform.Scale.Y -= ScaleSubtractAmount;
@@ -204,9 +204,9 @@ namespace AstroMan
                 int TileWidth = TileSet.TileWidth;
                 int TileHeight = TileSet.TileHeight;
 
-                bool FoundIntersection = false;
+                bool CollisionsResolved = false;
 
-                while (!FoundIntersection)
+                while (!CollisionsResolved)
                 {
                     //Get indices of tiles that we're going to check.
                     int LeftIndex = (int)OldBoundingBox.X1 / TileWidth;
@@ -266,7 +266,7 @@ namespace AstroMan
                         }
                     }
 
-                    FoundIntersection = true;
+                    CollisionsResolved = true;
 
                     float DistRequiredX;
                     float DistRequiredY;
@@ -274,7 +274,7 @@ namespace AstroMan
                     float ClosestStepTimeX;
                     float ClosestStepTimeY;
                     
-                    for (int i = 0; i < TilesToCheckIndex && FoundIntersection != false; i++)
+                    for (int i = 0; i < TilesToCheckIndex && CollisionsResolved != false; i++)
                     {
                         int CheckX = Core.TilesToCheck[i].X;
                         int CheckY = Core.TilesToCheck[i].Y;
@@ -304,8 +304,8 @@ namespace AstroMan
                                 }
 
 
-                                ClosestStepTimeX = CollisionStepMovement.X == 0 ? float.MaxValue : (float)Math.Abs(DistRequiredX / CollisionStepMovement.X); //The amount of movement steps we have to make to reach this object.
-                                ClosestStepTimeY = CollisionStepMovement.Y == 0 ? float.MaxValue : (float)Math.Abs(DistRequiredY / CollisionStepMovement.Y); //The amount of movement steps we have to make to reach this object.
+                                ClosestStepTimeX = CollisionStepMovement.X == 0 ? float.MaxValue : Math.Abs(DistRequiredX / CollisionStepMovement.X); //The amount of movement steps we have to make to reach this object.
+                                ClosestStepTimeY = CollisionStepMovement.Y == 0 ? float.MaxValue : Math.Abs(DistRequiredY / CollisionStepMovement.Y); //The amount of movement steps we have to make to reach this object.
 
                                 if (CollisionStepMovement.X != 0)
                                 {
@@ -373,7 +373,7 @@ namespace AstroMan
                                     Location.Y += DistRequiredY + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f);
                                 }
 
-                                FoundIntersection = false;
+                                CollisionsResolved = false;
 
                                 break;
                             }
@@ -389,7 +389,7 @@ namespace AstroMan
                                         {
                                             Location.Y = CheckY * TileHeight - CollisionBox.Y2 - 0.1f;
 
-                                            FoundIntersection = false;
+                                            CollisionsResolved = false;
                                         }
                                     }
                                 }

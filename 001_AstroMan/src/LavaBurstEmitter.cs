@@ -228,8 +228,8 @@ namespace AstroMan
                                     PositionCorrectionY = ((TileY + 1) * TileHeight) - CollisionBox.Y1;
                                 }
 
-                                float DistanceToTravelInXForFullCorrectionInX = (this.CollisionStepMovement.X == 0.0f) ? float.MaxValue : (float)System.Math.Abs(PositionCorrectionX / CollisionStepMovement.X);
-                                float DistanceToTravelInYForFullCorrectionInY = (this.CollisionStepMovement.Y == 0.0f) ? float.MaxValue : (float)System.Math.Abs(PositionCorrectionY / CollisionStepMovement.Y);
+                                float DistanceToTravelInXForFullCorrectionInX = (this.CollisionStepMovement.X == 0.0f) ? float.MaxValue : System.Math.Abs(PositionCorrectionX / CollisionStepMovement.X);
+                                float DistanceToTravelInYForFullCorrectionInY = (this.CollisionStepMovement.Y == 0.0f) ? float.MaxValue : System.Math.Abs(PositionCorrectionY / CollisionStepMovement.Y);
                                 
                                 if (this.CollisionStepMovement.X != 0.0f)
                                 {

@@ -110,9 +110,9 @@ namespace AstroMan
 				cTileMap TileMap = this.Layer.TileMap;
 				cTileSet TileSet = TileMap.TileSet;
 				Int32 TileWidth = TileSet.TileWidth, TileHeight = TileSet.TileHeight;
-				Boolean NeedToCheckForFloor = false;
+				Boolean Done = false;
 
-				while ( NeedToCheckForFloor == false )
+				while ( Done == false )
 				{
 					#region Find all possible tiles to check
 
@@ -173,9 +173,9 @@ namespace AstroMan
 							Core.TilesToCheck[TileIndex++] = new Point( i, TopTileToCheck );
 						}
 					}
-					NeedToCheckForFloor = true;
+					Done = true;
 
-					for ( Int32 i = 0; i < TileIndex && NeedToCheckForFloor != false; i++ )
+					for ( Int32 i = 0; i < TileIndex && Done != false; i++ )
 					{
 						// Go through all the tiles to check and check for collision
 						Int32 TileX = Core.TilesToCheck[i].X, TileY = Core.TilesToCheck[i].Y;
@@ -273,7 +273,7 @@ namespace AstroMan
 									this.Location.Y += YDistance + ( CollisionStepMovement.Y > 0 ? -0.1f : 0.1f );
 								}
 
-								NeedToCheckForFloor = false;
+								Done = false;
 								break;
 							}
 							if ( Solidity == eTileSolidity.OneWayTop )
@@ -285,7 +285,7 @@ namespace AstroMan
 									if ( XCollisionLocation + this.CollisionBox.X1 < ( TileX + 1 ) * TileWidth && XCollisionLocation + this.CollisionBox.X2 > TileX * TileWidth )
 									{
 										this.Location.Y = TileY * TileHeight - this.CollisionBox.Y2 - 0.1f;
-										NeedToCheckForFloor = false;
+										Done = false;
 									}
 								}
 							}
@@ -461,9 +461,9 @@ namespace AstroMan
 
 			// Thrust calculations
 			Single ThrusterPower = ( this.CurrentAction != eLevelRocketAction.TakingOff ? Math.Max( Math.Min( ( this.TargetY - this.Location.Y ) / ( 48 * 8 ), 1 ) * 1.25f - 0.25f, 0 ) : 1 );
-			Single SizeMultiplier = ( this.CurrentAction != eLevelRocketAction.TakingOff ? 1 : Math.Min( ( this.TargetY - this.Location.Y ) / ( 48 * 8 ), 1 ) * DoorOpenLength + 0.25f );
+			Single SizeMultiplier = ( this.CurrentAction != eLevelRocketAction.TakingOff ? 1 : Math.Min( ( this.TargetY - this.Location.Y ) / ( 48 * 8 ), 1 ) * 0.75f + 0.25f );
 
-			if ( ThrusterPower > TimeBetweenThrustSecondaryParticles )
+			if ( ThrusterPower > 0.01f )
 			{
 				// Add particles from left and right boosters
 				this.ThrustParticleTime += Core.TimeElapsed;
@@ -476,7 +476,7 @@ namespace AstroMan
 						LeftSide = XPosition <= 0,
 						Location = new Vector2( this.Location.X + 30 * XPosition, this.Location.Y - Core.RandomNumberGenerator.Next( 30 ) / 10f ),
 						Scale = ( 1 - Math.Abs( XPosition ) ) * 1.25f * SizeMultiplier + 0.25f,
-						Speed = { Y = ( this.Location.Y - this.OldLocation.Y ) / Core.TimeElapsed + 225 * ThrusterPower * ( ( 1 - Math.Abs( XPosition ) ) * 0.25f + DoorOpenLength ) },
+						Speed = { Y = ( this.Location.Y - this.OldLocation.Y ) / Core.TimeElapsed + 225 * ThrusterPower * ( ( 1 - Math.Abs( XPosition ) ) * 0.25f + 0.75f ) },
 						InitialParticleLifeTime = 1,
 						ParticleLifeTime = 1 - ( Math.Abs( XPosition ) * 0.6f + 0.2f ),
 						Tint = Color.White

@@ -65,7 +65,7 @@ namespace AstroMan
         private void Draw()
         {
             cSpriteSection SpriteSection = ParticleSheet.SpriteSectionList[ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
-            Display.DrawQuad(cTransform.Default.Move(-SpriteSection.Origin).Resize(this.Scale, this.Scale * 2), false, false, new Color(this.Tint.R / 255f, this.Tint.G / 255f, this.Tint.B / 255f, this.ParticleLifeTime / this.InitialParticleLifeTime), ParticleSheet.SheetTexture, SpriteSection.SourceRect, (Effect)null);
+            Display.DrawQuad(cTransform.Default.Move(-SpriteSection.Origin).Resize(this.Scale, this.Scale * 2), false, false, new Color(this.Tint.R / 255f, this.Tint.G / 255f, this.Tint.B / 255f, this.ParticleLifeTime / this.InitialParticleLifeTime), ParticleSheet.SheetTexture, SpriteSection.SourceRect, null);
         }
 
 		#region IGameObject Members
@@ -188,7 +188,7 @@ namespace AstroMan
 						TileX = Core.TilesToCheck[TTC].X;
 						TileY = Core.TilesToCheck[TTC].Y;
 
-						if (TileMap.Map[TileX, TileY].TileID != 0xFFFF)
+						if (TileMap.Map[TileX, TileY].TileID != ushort.MaxValue)
 						{
 							eTileSolidity TileSolidity = TileSet.TileList[TileMap.Map[TileX, TileY].TileID].Solidity;
 
@@ -213,7 +213,7 @@ namespace AstroMan
 								{
 									if (this.CollisionStepMovement.Y > 0)
 									{
-										if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != 0xFFFF)
+										if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != ushort.MaxValue)
 										{
 											eTileSolidity TS = TileSet.TileList[TileMap.Map[TileX, TileY - 1].TileID].Solidity;
 
@@ -223,7 +223,7 @@ namespace AstroMan
 									}
 									else if (this.CollisionStepMovement.Y < 0)
 									{
-										if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != 0xFFFF)
+										if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != ushort.MaxValue)
 										{
 											eTileSolidity TS = TileSet.TileList[TileMap.Map[TileX, TileY + 1].TileID].Solidity;
 
@@ -237,7 +237,7 @@ namespace AstroMan
 								{
 									if (this.CollisionStepMovement.X > 0)
 									{
-										if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != 0xFFFF)
+										if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != ushort.MaxValue)
 										{
 											eTileSolidity TS = TileSet.TileList[TileMap.Map[TileX - 1, TileY].TileID].Solidity;
 
@@ -247,7 +247,7 @@ namespace AstroMan
 									}
 									else if (this.CollisionStepMovement.X < 0)
 									{
-										if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != 0xFFFF)
+										if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != ushort.MaxValue)
 										{
 											eTileSolidity TS = TileSet.TileList[TileMap.Map[TileX + 1, TileY].TileID].Solidity;
 
@@ -274,7 +274,7 @@ namespace AstroMan
 								if (X1 + CollisionBox.X1 < (TileX + 1) * TileWidth &&
 								    X1 + CollisionBox.X2 > TileX * TileWidth)
 								{
-									Location.Y = (float)(TileY * TileHeight - CollisionBox.Y2 - 0.1f);
+									Location.Y = TileY * TileHeight - CollisionBox.Y2 - 0.1f;
 									Done = false;
 								}
 							}

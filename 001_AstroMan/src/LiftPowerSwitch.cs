@@ -200,7 +200,7 @@ namespace AstroMan
                     {
                         int TileX = Core.TilesToCheck[TileIndex].X;
                         int TileY = Core.TilesToCheck[TileIndex].Y;
-                        if (TileMap.Map[TileX, TileY].TileID == 65535)
+                        if (TileMap.Map[TileX, TileY].TileID == ushort.MaxValue)
                         {
                             continue;
                         }
@@ -217,7 +217,7 @@ namespace AstroMan
                             {
                                 if (CollisionStepMovement.Y > 0)
                                 {
-                                    if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != 65535
+                                    if (TileY - 1 >= 0 && TileMap.Map[TileX, TileY - 1].TileID != ushort.MaxValue
                                         && TileSet.TileList[TileMap.Map[TileX, TileY - 1].TileID].Solidity == eTileSolidity.Solid)
                                     {
                                         TimeY = float.MaxValue;
@@ -225,7 +225,7 @@ namespace AstroMan
                                 }
                                 else if (CollisionStepMovement.Y < 0)
                                 {
-                                    if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != 65535
+                                    if (TileY + 1 < TileMap.Height && TileMap.Map[TileX, TileY + 1].TileID != ushort.MaxValue
                                         && TileSet.TileList[TileMap.Map[TileX, TileY + 1].TileID].Solidity == eTileSolidity.Solid)
                                     {
                                         TimeY = float.MaxValue;
@@ -236,7 +236,7 @@ namespace AstroMan
                             {
                                 if (CollisionStepMovement.X > 0)
                                 {
-                                    if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != 65535
+                                    if (TileX - 1 >= 0 && TileMap.Map[TileX - 1, TileY].TileID != ushort.MaxValue
                                         && TileSet.TileList[TileMap.Map[TileX - 1, TileY].TileID].Solidity == eTileSolidity.Solid)
                                     {
                                         TimeX = float.MaxValue;
@@ -244,7 +244,7 @@ namespace AstroMan
                                 }
                                 else if (CollisionStepMovement.X < 0)
                                 {
-                                    if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != 65535
+                                    if (TileX + 1 < TileMap.Width && TileMap.Map[TileX + 1, TileY].TileID != ushort.MaxValue
                                         && TileSet.TileList[TileMap.Map[TileX + 1, TileY].TileID].Solidity == eTileSolidity.Solid)
                                     {
                                         TimeX = float.MaxValue;

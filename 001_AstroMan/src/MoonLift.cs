@@ -74,9 +74,9 @@ namespace AstroMan
                 int              TileWidth = TileSet.TileWidth;
                 int              TileHeight = TileSet.TileHeight;
 
-                bool             CollisionFound = false;
+                bool             Done = false;
 
-                while (!CollisionFound)
+                while (!Done)
                 {
                     int          MinX = (int)MyBounds.X1 / TileWidth,
                                  MinY = (int)MyBounds.Y1 / TileHeight,
@@ -136,10 +136,10 @@ namespace AstroMan
                         }
                     }
 
-                    CollisionFound = true;
+                    Done = true;
 
 
-                    for (int i = 0; i < Count && CollisionFound != false; i++)
+                    for (int i = 0; i < Count && Done != false; i++)
                     {
                         int      x = Core.TilesToCheck[i].X,
                                  y = Core.TilesToCheck[i].Y;
@@ -158,8 +158,8 @@ namespace AstroMan
                                 if (CollisionStepMovement.Y > 0) { VertDistanceToMove = -(MyBounds.Y2 - (y * TileHeight)); }
                                 else { VertDistanceToMove = ((y + 1) * TileHeight) - MyBounds.Y1; }
 
-                                float   HorzDistanceToMove2 = CollisionStepMovement.X == 0 ? float.MaxValue : (float)Math.Abs(HorzDistanceToMove / CollisionStepMovement.X),
-                                        VertDistanceToMove2 = CollisionStepMovement.Y == 0 ? float.MaxValue : (float)Math.Abs(VertDistanceToMove / CollisionStepMovement.Y);
+                                float   HorzDistanceToMove2 = CollisionStepMovement.X == 0 ? float.MaxValue : Math.Abs(HorzDistanceToMove / CollisionStepMovement.X),
+                                        VertDistanceToMove2 = CollisionStepMovement.Y == 0 ? float.MaxValue : Math.Abs(VertDistanceToMove / CollisionStepMovement.Y);
 
                                 if (CollisionStepMovement.X != 0)
                                 {
@@ -226,7 +226,7 @@ namespace AstroMan
                                     Location.Y += VertDistanceToMove + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f);
                                 }
 
-                                CollisionFound = false;
+                                Done = false;
                                 break;
                             }
                             else if (Solidity == eTileSolidity.OneWayTop)
@@ -241,7 +241,7 @@ namespace AstroMan
                                         MyLocationX + CollisionBox.X2 > x * TileWidth)
                                     {
                                         Location.Y = y * TileHeight - CollisionBox.Y2 - 0.1f;
-                                        CollisionFound = false;
+                                        Done = false;
                                     }
                                 }
                             }

@@ -64,7 +64,7 @@ namespace AstroMan
 
                 Vector2 VecToPlayer = Main.PlayerCollection.GameObjectsList[0].Location - new Vector2(0, 50) - Location;
 
-                Location += Vector2.Normalize(VecToPlayer) * (float)Math.Min(Speed * Core.TimeElapsed,
+                Location += Vector2.Normalize(VecToPlayer) * Math.Min(Speed * Core.TimeElapsed,
                     VecToPlayer.Length());
             }
             else
@@ -210,8 +210,8 @@ namespace AstroMan
                 int TileWidth = TileSet.TileWidth;
                 int TileHeight = TileSet.TileHeight;
 
-                bool ContinueChecking = false;
-                while (!ContinueChecking)
+                bool Done = false;
+                while (!Done)
                 {
                     int LeftTile = (int)TempCollisionBox.X1 / TileWidth;
                     int TopTile = (int)TempCollisionBox.Y1 / TileHeight;
@@ -264,9 +264,9 @@ namespace AstroMan
                             Core.TilesToCheck[TilesToCheckIndex++] = new Point(x, TopTile);
                     }
 
-                    ContinueChecking = true;
+                    Done = true;
 
-                    for (int CollisionCheckTileIndex = 0; CollisionCheckTileIndex < TilesToCheckIndex && ContinueChecking != false; CollisionCheckTileIndex++)
+                    for (int CollisionCheckTileIndex = 0; CollisionCheckTileIndex < TilesToCheckIndex && Done != false; CollisionCheckTileIndex++)
                     {
                         int X = Core.TilesToCheck[CollisionCheckTileIndex].X;
                         int Y = Core.TilesToCheck[CollisionCheckTileIndex].Y;
@@ -365,14 +365,14 @@ namespace AstroMan
 
                                 if (TimeToTravelOneXLength < TimeToTravelOneYLength)
                                 {
-                                    Location.X += (LengthOfOneX + ((CollisionStepMovement.X > 0) ? -0.1f : TimeBetweenParticles));
+                                    Location.X += (LengthOfOneX + ((CollisionStepMovement.X > 0) ? -0.1f : 0.1f));
                                 }
                                 else
                                 {
-                                    Location.Y += (LengthOfOneY + ((CollisionStepMovement.Y > 0) ? -0.1f : TimeBetweenParticles));
+                                    Location.Y += (LengthOfOneY + ((CollisionStepMovement.Y > 0) ? -0.1f : 0.1f));
                                 }
 
-                                ContinueChecking = false;
+                                Done = false;
                                 break;
                             }
                             else if (TileSolidity == eTileSolidity.OneWayTop &&
@@ -386,8 +386,8 @@ namespace AstroMan
                                 if (PlatformCollisionX + CollisionBox.X1 < (X + 1) * TileWidth &&
                                     PlatformCollisionX + CollisionBox.X2 > X * TileWidth)
                                 {
-                                    Location.Y = Y * TileHeight - CollisionBox.Y2 - TimeBetweenParticles;
-                                    ContinueChecking = false;
+                                    Location.Y = Y * TileHeight - CollisionBox.Y2 - 0.1f;
+                                    Done = false;
                                 }
                                 break;
                             }
