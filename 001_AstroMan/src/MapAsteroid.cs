@@ -282,7 +282,7 @@ namespace AstroMan
             switch (Size)
             {
                 case 0: case 1: case 2: case 3: Radius = 10f; break;
-                case 4: case 5: Radius = OrbitSpeed; break;
+                case 4: case 5: Radius = 15f; break;
                 case 6: Radius = 30f; break;
                 case 7: Radius = 35f; break;
             }

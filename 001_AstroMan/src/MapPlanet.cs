@@ -315,7 +315,7 @@ namespace AstroMan
                         int x = Core.TilesToCheck[i].X;
                         int y = Core.TilesToCheck[i].Y;
 
-                        if (TileMap.Map[x, y].TileID != 65535)
+                        if (TileMap.Map[x, y].TileID != ushort.MaxValue)
                         {
                             eTileSolidity TileSolidity = TileSet.TileList[TileMap.Map[x, y].TileID].Solidity;
 
@@ -347,7 +347,7 @@ namespace AstroMan
                                 {
                                     if (y - 1 >= 0)
                                     {
-                                        if (TileMap.Map[x, y - 1].TileID != 65535)
+                                        if (TileMap.Map[x, y - 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity OtherTileSolidity = TileSet.TileList[TileMap.Map[x, y - 1].TileID].Solidity;
                                             if (OtherTileSolidity == eTileSolidity.Solid)
@@ -361,7 +361,7 @@ namespace AstroMan
                                 {
                                     if (y + 1 < TileMap.Height)
                                     {
-                                        if (TileMap.Map[x, y + 1].TileID != 65535)
+                                        if (TileMap.Map[x, y + 1].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity OtherTileSolidity = TileSet.TileList[TileMap.Map[x, y + 1].TileID].Solidity;
                                             if (OtherTileSolidity == eTileSolidity.Solid)
@@ -375,7 +375,7 @@ namespace AstroMan
                                 {
                                     if (x - 1 >= 0)
                                     {
-                                        if (TileMap.Map[x - 1, y].TileID != 65535)
+                                        if (TileMap.Map[x - 1, y].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity OtherTileSolidity = TileSet.TileList[TileMap.Map[x - 1, y].TileID].Solidity;
                                             if (OtherTileSolidity == eTileSolidity.Solid)
@@ -389,7 +389,7 @@ namespace AstroMan
                                 {
                                     if (x + 1 < TileMap.Width)
                                     {
-                                        if (TileMap.Map[x + 1, y].TileID != 65535)
+                                        if (TileMap.Map[x + 1, y].TileID != ushort.MaxValue)
                                         {
                                             eTileSolidity OtherTileSolidity = TileSet.TileList[TileMap.Map[x + 1, y].TileID].Solidity;
                                             if (OtherTileSolidity == eTileSolidity.Solid)

@@ -159,7 +159,7 @@ namespace AstroMan
                                 int X = Core.TilesToCheck[i].X;
                                 int Y = Core.TilesToCheck[i].Y;
 
-                                if (TileMap.Map[X, Y].TileID == 65535)
+                                if (TileMap.Map[X, Y].TileID == ushort.MaxValue)
                                     continue;
 
                                 eTileSolidity TileSolidity = TileSet.TileList[TileMap.Map[X, Y].TileID].Solidity;
@@ -185,7 +185,7 @@ namespace AstroMan
                                         if (CollisionStepMovement.Y > 0f)
                                         {
                                             if (Y - 1 >= 0)
-                                                if (TileMap.Map[X, Y - 1].TileID != 65535)
+                                                if (TileMap.Map[X, Y - 1].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity TileSolidity_ = TileSet.TileList[TileMap.Map[X, Y - 1].TileID].Solidity;
                                                     if (TileSolidity_ == eTileSolidity.Solid)
@@ -195,7 +195,7 @@ namespace AstroMan
                                         else if (CollisionStepMovement.Y < 0f)
                                         {
                                             if (Y + 1 < TileMap.Height)
-                                                if (TileMap.Map[X, Y + 1].TileID != 65535)
+                                                if (TileMap.Map[X, Y + 1].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity TileSolidity_ = TileSet.TileList[TileMap.Map[X, Y + 1].TileID].Solidity;
                                                     if (TileSolidity_ == eTileSolidity.Solid)
@@ -208,7 +208,7 @@ namespace AstroMan
                                         if (CollisionStepMovement.X > 0f)
                                         {
                                             if (X - 1 >= 0)
-                                                if (TileMap.Map[X - 1, Y].TileID != 65535)
+                                                if (TileMap.Map[X - 1, Y].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity TileSolidity_ = TileSet.TileList[TileMap.Map[X - 1, Y].TileID].Solidity;
                                                     if (TileSolidity_ == eTileSolidity.Solid)
@@ -218,7 +218,7 @@ namespace AstroMan
                                         else if (CollisionStepMovement.X < 0f)
                                         {
                                             if (X + 1 < TileMap.Width)
-                                                if (TileMap.Map[X + 1, Y].TileID != 65535)
+                                                if (TileMap.Map[X + 1, Y].TileID != ushort.MaxValue)
                                                 {
                                                     eTileSolidity TileSolidity_ = TileSet.TileList[TileMap.Map[X + 1, Y].TileID].Solidity;
                                                     if (TileSolidity_ == eTileSolidity.Solid)

@@ -71,13 +71,13 @@ namespace AstroMan
             {
                 Hit = false;
 
-                bool Exploded = Main.CurrentLevelIndex == -(int)MapLevels.Two;
+                bool Exploded = Main.CurrentLevelIndex == -(int)MapLevels.Map;
 
                 if (Main.CurrentLevelIndex == -(int)MapLevels.EndStage)
                 {
                     if (!Main.GodMode)
                     {
-                        Main.PlayerStats.QuarterHealth = (int)Math.Max(Main.PlayerStats.QuarterHealth - 4, 0);
+                        Main.PlayerStats.QuarterHealth = Math.Max(Main.PlayerStats.QuarterHealth - 4, 0);
                         Main.PlayerStats.TotalDamageTaken++;
                     }
 
@@ -188,9 +188,9 @@ namespace AstroMan
 
             float InnerBelt = 1275;
 
-            float Strength = Main.CurrentLevelIndex == -(int)MapLevels.Two ? (1 - Math.Abs(Diff.Length() - InnerBelt) / 125) * (UpgradeState >= 3 ? 275 : 1000) : 0;
+            float Strength = Main.CurrentLevelIndex == -(int)MapLevels.Map ? (1 - Math.Abs(Diff.Length() - InnerBelt) / 125) * (UpgradeState >= 3 ? 275 : 1000) : 0;
 
-            if (Strength > 0 && Main.CurrentLevelIndex == -(int)MapLevels.Two)
+            if (Strength > 0 && Main.CurrentLevelIndex == -(int)MapLevels.Map)
             {
                 Diff.Normalize();
                 Inertia += Diff * Strength * Quail2D.Core.TimeElapsed;
@@ -204,7 +204,7 @@ namespace AstroMan
 
             if (UpgradeState >= 3)
             {
-                float OuterBelt = Main.CurrentLevelIndex == -(int)MapLevels.Two ? 1800 : 1000;
+                float OuterBelt = Main.CurrentLevelIndex == -(int)MapLevels.Map ? 1800 : 1000;
                 Strength = Diff.Length() - OuterBelt;
                 Strength *= 5;
                 if (Strength > 0)
@@ -334,7 +334,7 @@ namespace AstroMan
             if (Location.X > Layer.Size.X) Location.X = Layer.Size.X;
             if (Location.Y > Layer.Size.Y) Location.Y = Layer.Size.Y;
 
-            if ((MapCenter - Location).Length() > 800 && Main.MapUFOCollection.NumberOfObjects == 0 && (Main.CurrentLevelIndex == -(int)MapLevels.Two))
+            if ((MapCenter - Location).Length() > 800 && Main.MapUFOCollection.NumberOfObjects == 0 && (Main.CurrentLevelIndex == -(int)MapLevels.Map))
             {
                 UfoTime -= Quail2D.Core.TimeElapsed;
 
@@ -384,7 +384,7 @@ namespace AstroMan
                     typeof(U) == typeof(MapAsteroid) ||
                     typeof(U) == typeof(MapUfo) ||
                     (       typeof(U) == typeof(EndBoss) &&
-                            ((Quail2D.Core.GameObjects.GameObjectCollections[typeof(AstroMan.EndBoss)] as Quail2D.cGameObjectCollection<AstroMan.EndBoss>).GameObjectsList[0].Location - Location).Length() < RotationRate))
+                            ((Quail2D.Core.GameObjects.GameObjectCollections[typeof(AstroMan.EndBoss)] as Quail2D.cGameObjectCollection<AstroMan.EndBoss>).GameObjectsList[0].Location - Location).Length() < 180))
                 {
                     Hit = true;
                 }
@@ -500,7 +500,7 @@ namespace AstroMan
 
 
 
-                     bool MoreCollisions = false;
+                     bool Done = false;
                      do
                      {
                          int Tile1X = (int)TruncatedBoundingBox.X1 / TileWidth;
@@ -547,8 +547,8 @@ namespace AstroMan
                              }
                          }
 
-                         MoreCollisions = true;
-                         for (int TilesToCheckIndex = 0; TilesToCheckIndex < TilesToCheckCount && MoreCollisions != false; TilesToCheckIndex++)
+                         Done = true;
+                         for (int TilesToCheckIndex = 0; TilesToCheckIndex < TilesToCheckCount && Done != false; TilesToCheckIndex++)
                          {
                              int CollisionX = Quail2D.Core.TilesToCheck[TilesToCheckIndex].X;
                              int CollisionY = Quail2D.Core.TilesToCheck[TilesToCheckIndex].Y;
@@ -633,7 +633,7 @@ namespace AstroMan
                                          Location.Y += DistanceToTileY + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f);
                                      }
 
-                                     MoreCollisions = false;
+                                     Done = false;
                                      break;
                                  }
 
@@ -647,7 +647,7 @@ namespace AstroMan
                                              if (CrossPoint + CollisionBox.X1 < (CollisionX + 1) * TileWidth && CrossPoint + CollisionBox.X2 > CollisionX * TileWidth)
                                              {
                                                  Location.Y = CollisionY * TileHeight - CollisionBox.Y2 - 0.1f;
-                                                 MoreCollisions = false;
+                                                 Done = false;
                                              }
                                          }
                                      }
@@ -658,7 +658,7 @@ namespace AstroMan
 
                          TruncatedBoundingBox.Set(ref CollisionBox, ref Location);
 
-                     } while (MoreCollisions == false);
+                     } while (Done == false);
                 } // if (Location != OldLocation)
                                 
             }

@@ -16,14 +16,14 @@ namespace AstroMan
 
         void Initialize()
         {
-            cSpriteSection Clone = ParticleSheet.SpriteSectionList[ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
-            float BoundsX1 = Clone.Origin.X;
-            float BoundsY1 = Clone.Origin.Y;
-            float Bounds1 = -BoundsX1;
-            float Bounds2 = -BoundsY1;
-            float Bounds3 = Bounds1 + Clone.SourceRect.Width;
-            float Bounds4 = Bounds2 + Clone.SourceRect.Height;
-            float MaxBounds = ((float)Math.Max(Math.Max(Math.Abs(Bounds1), Math.Abs(Bounds3)), Math.Max(Math.Abs(Bounds2), Math.Abs(Bounds4)))) * 1.5f;
+            cSpriteSection SpriteSection = ParticleSheet.SpriteSectionList[ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
+            float OriginX = SpriteSection.Origin.X;
+            float OriginY = SpriteSection.Origin.Y;
+            float X1 = -OriginX;
+            float Y1 = -OriginY;
+            float X2 = X1 + SpriteSection.SourceRect.Width;
+            float Y2 = Y1 + SpriteSection.SourceRect.Height;
+            float MaxBounds = Math.Max(Math.Max(Math.Abs(X1), Math.Abs(X2)), Math.Max(Math.Abs(Y1), Math.Abs(Y2))) * 1.5f;
             BoundingBox = new BoundingBox2D(-MaxBounds, -MaxBounds, MaxBounds, MaxBounds);
             CollisionBox = new BoundingBox2D(-10, -10, 10, 10);
         }
@@ -55,9 +55,9 @@ namespace AstroMan
         void Draw()
         {
             cSpriteSection SpriteSection = ParticleSheet.SpriteSectionList[ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
-            cTransform CloneClone = cTransform.Default.Move(-SpriteSection.Origin);
+            cTransform Transform = cTransform.Default.Move(-SpriteSection.Origin);
 
-            Display.DrawQuad(CloneClone.Rotate(Rotation).Resize(.5f, .5f), false, false, new Color(1, 1, 1, 1f), ParticleSheet.SheetTexture, SpriteSection.SourceRect, null);
+            Display.DrawQuad(Transform.Rotate(Rotation).Resize(.5f, .5f), false, false, new Color(1, 1, 1, 1f), ParticleSheet.SheetTexture, SpriteSection.SourceRect, null);
         }
 
         #region IGameObject interface implementation
@@ -135,8 +135,8 @@ namespace AstroMan
                 cTileMap TileMap = Layer.TileMap;
                 cTileSet TileSet = TileMap.TileSet;
                 int TileWidth = TileSet.TileWidth, TileHeight = TileSet.TileHeight;
-                bool QuailCollisionResponseLoop = false;
-                while (!QuailCollisionResponseLoop)
+                bool Done = false;
+                while (!Done)
                 {
                     int MinX = (int)(CollisionBoxCopy.X1 / TileWidth), MinY = (int)(CollisionBoxCopy.Y1 / TileHeight);
                     int MaxX = (int)(CollisionBoxCopy.X2 / TileWidth), MaxY = (int)(CollisionBoxCopy.Y2 / TileHeight);
@@ -174,8 +174,8 @@ namespace AstroMan
                             Core.TilesToCheck[TileCount++] = new Point(i, MinY);
                         }
                     }
-                    QuailCollisionResponseLoop = true;
-                    for (int i = 0; i < TileCount && QuailCollisionResponseLoop != false; i++)
+                    Done = true;
+                    for (int i = 0; i < TileCount && Done != false; i++)
                     {
                         int TileX = Core.TilesToCheck[i].X;
                         int TileY = Core.TilesToCheck[i].Y;
@@ -233,7 +233,7 @@ namespace AstroMan
                                 }
                                 if (TimeToCollideX < TimeToCollideY) { Location.X += OverlapX + (CollisionStepMovement.X > 0 ? -0.1f : 0.1f); }
                                 else { Location.Y += OverlapY + (CollisionStepMovement.Y > 0 ? -0.1f : 0.1f); }
-                                QuailCollisionResponseLoop = false; break;
+                                Done = false; break;
                             }
                             else if (TileSolidity == eTileSolidity.OneWayTop)
                             {
@@ -243,7 +243,7 @@ namespace AstroMan
                                     float X = Location.X - (CollisionStepMovement.X / CollisionStepMovement.Y * (CollisionBoxCopy.Y2 - TileY * TileHeight));
                                     if (X + CollisionBox.X1 < (TileX + 1) * TileWidth && X + CollisionBox.X2 > TileX * TileWidth)
                                     {
-                                        Location.Y = TileY * TileHeight - CollisionBox.Y2 - 0.1f; QuailCollisionResponseLoop = false; break;
+                                        Location.Y = TileY * TileHeight - CollisionBox.Y2 - 0.1f; Done = false; break;
                                     }
                                 }
                             }

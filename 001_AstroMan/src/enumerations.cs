@@ -66,7 +66,7 @@ namespace AstroMan
 
     public enum eWallBugOrientation { Up, Left, Down, Right }
 
-    public enum MapLevels { Two = 2, EndStage = 4 }
+    public enum MapLevels { Map = 2, EndStage = 4 }
 
     public enum seLampreyAnimations { Stand, Walk, StandToIdle, WalkToIdle, StandToWalk, IdleToWalk, IdleToStand }
 
