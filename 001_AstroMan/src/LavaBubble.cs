@@ -31,7 +31,7 @@ namespace AstroMan
 		
 		private void Initialize()
         {
-			cSpriteSection Section = ParticleSheet.SpriteSectionList[(int)ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
+			cSpriteSection Section = ParticleSheet.SpriteSectionList[ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
 			float OriginX = Section.Origin.X, OriginY = Section.Origin.Y;
 			float Left = -OriginX, Top = -OriginY;
 			float Right = Left + Section.SourceRect.Width, Bottom = Top + Section.SourceRect.Height;
@@ -57,7 +57,7 @@ namespace AstroMan
 		
 		private void Draw()
         {
-			cSpriteSection Section = ParticleSheet.SpriteSectionList[(int)ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
+			cSpriteSection Section = ParticleSheet.SpriteSectionList[ParticleSheet.SpriteAnimationList[ParticleAnimationIndex].AnimationFrameList[0].SpriteSectionIndex];
 			Display.DrawQuad(cTransform.Default.Move(-Section.Origin).Resize(Scale, Scale), false, false, new Color(1, 1, 1, Alpha), ParticleSheet.SheetTexture, Section.SourceRect, null);
 		}
 		
@@ -165,7 +165,7 @@ namespace AstroMan
 					
 						if (Map.Map[X, Y].TileID == ushort.MaxValue) continue;
 
-						eTileSolidity Solidity = TS.TileList[(int)Map.Map[X, Y].TileID].Solidity;
+						eTileSolidity Solidity = TS.TileList[Map.Map[X, Y].TileID].Solidity;
 						
 						if (Solidity == eTileSolidity.Solid)
 						{
@@ -190,7 +190,7 @@ namespace AstroMan
                                 {
 									if (Y - 1 >= 0 && Map.Map[X, Y - 1].TileID != ushort.MaxValue)
                                     {
-                                        eTileSolidity TS1 = TS.TileList[(int)Map.Map[X, Y - 1].TileID].Solidity;
+                                        eTileSolidity TS1 = TS.TileList[Map.Map[X, Y - 1].TileID].Solidity;
 
                                         if (TS1 == eTileSolidity.Solid)
                                         {
@@ -202,7 +202,7 @@ namespace AstroMan
                                 {
 									if (Y + 1 < Map.Height && Map.Map[X, Y + 1].TileID != ushort.MaxValue)
                                     {
-                                        eTileSolidity TS1 = TS.TileList[(int)Map.Map[X, Y + 1].TileID].Solidity;
+                                        eTileSolidity TS1 = TS.TileList[Map.Map[X, Y + 1].TileID].Solidity;
 
                                         if (TS1 == eTileSolidity.Solid)
                                         {
@@ -218,7 +218,7 @@ namespace AstroMan
                                 {
 									if (X - 1 >= 0 && Map.Map[X - 1, Y].TileID != ushort.MaxValue)
                                     {
-                                        eTileSolidity TS1 = TS.TileList[(int)Map.Map[X - 1, Y].TileID].Solidity;
+                                        eTileSolidity TS1 = TS.TileList[Map.Map[X - 1, Y].TileID].Solidity;
 
                                         if (TS1 == eTileSolidity.Solid)
                                         {
@@ -230,7 +230,7 @@ namespace AstroMan
                                 {
 									if (X + 1 < Map.Width && Map.Map[X + 1, Y].TileID != ushort.MaxValue)
                                     {
-                                        eTileSolidity TS1 = TS.TileList[(int)Map.Map[X + 1, Y].TileID].Solidity;
+                                        eTileSolidity TS1 = TS.TileList[Map.Map[X + 1, Y].TileID].Solidity;
 
                                         if (TS1 == eTileSolidity.Solid)
                                         {
